@@ -1,0 +1,25 @@
+using System;
+
+namespace TorneTor.Service.Download.Exceptions
+{
+    /// <summary>
+    /// Thrown when an expected registry entry is missing.
+    /// </summary>
+    [Serializable]
+    public class RegistryDataNotFoundException : Exception
+    {
+        public RegistryDataNotFoundException()
+        {
+        }
+
+        public RegistryDataNotFoundException(string message)
+            : base(message)
+        {
+        }
+
+        public RegistryDataNotFoundException(string message, Exception inner)
+            : base(message, inner)
+        {
+        }
+    }
+}
