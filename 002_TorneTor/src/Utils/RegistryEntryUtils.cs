@@ -133,7 +133,7 @@ namespace TorneTor.Utils
             AddLockStatus(documentMetadata, registryEntry, registryEntry.UserId);
             return registryEntry;
         }
-        public static RegistryEntry CreateFolderEntry(RegistryEntry parentEntry, Folder folder)
+        public static RegistryEntry CreateFolderEntry(this RegistryEntry parentEntry, Folder folder)
         {
             var registryEntry = new RegistryEntry
             {
@@ -194,19 +194,19 @@ namespace TorneTor.Utils
             return registryEntry;
         }
 
-        public static bool IsSyncedPath(RegistryPersistence _registryPersistence, string path)
+        public static bool IsSyncedPath(this RegistryPersistence _registryPersistence, string path)
         {
             return _registryPersistence.AnyPathHasStatus(GetAllParentPaths(path), RegistryStatus.SYNCED_FOLDER_ROOT);
         }
 
-        public static bool IsLostFoundPath(RegistryPersistence _registryPersistence, string path)
+        public static bool IsLostFoundPath(this RegistryPersistence _registryPersistence, string path)
         {
             // An unknown path gives a null type, which defaults to the enum's zero value and so
             // does not equal SYNCED_LOST_FOUND unless that member is zero.
             return _registryPersistence.GetFileType(GetSyncRootPath(path)).GetValueOrDefault() == RegistryType.SYNCED_LOST_FOUND;
         }
 
-        public static RegistryEntry FindEntryInRootBranchOf(RegistryPersistence _registryPersistence, string backendId, string path)
+        public static RegistryEntry FindEntryInRootBranchOf(this RegistryPersistence _registryPersistence, string backendId, string path)
         {
             return _registryPersistence.LoadByBackendIdAndDirectoryPrefix(backendId, GetSyncRootPath(path));
         }
@@ -233,7 +233,7 @@ namespace TorneTor.Utils
             }
         }
 
-        public static RegistryEntry StoreNewCloudDocumentEntry<T>(RegistryPersistence _registryPersistence, RegistryEntry parent, T metadata)
+        public static RegistryEntry StoreNewCloudDocumentEntry<T>(this RegistryPersistence _registryPersistence, RegistryEntry parent, T metadata)
             where T : IDocumentBasicMetadata, IDocumentLockMetadata
         {
 
@@ -324,7 +324,7 @@ namespace TorneTor.Utils
             return entry;
         }
 
-        public static RegistryStatus GetDocumentStatus<T>(string userId, T document)
+        public static RegistryStatus GetDocumentStatus<T>(this string userId, T document)
             where T : IDocumentBasicMetadata, IDocumentLockMetadata
         {
             var registryStatus = RegistryStatus.NONE;
@@ -354,7 +354,7 @@ namespace TorneTor.Utils
             return status;
         }
 
-        public static RegistryStatus GetSharingStatus(Collection collection)
+        public static RegistryStatus GetSharingStatus(this Collection collection)
         {
             return collection.Shared ? RegistryStatus.IS_SHARED : RegistryStatus.NONE;
         }

@@ -177,10 +177,11 @@ namespace TorneTor.Persistence.Registry
 
         public RegistryEntry Clone()
         {
-            // The object initializer runs each setter, so the clone's changed properties list the
-            // properties it sets, and IsTrackingChanges is set last.
+            // The object initializer runs each setter, and IsTrackingChanges is set first, so the
+            // clone's changed properties list the properties it sets.
             return new RegistryEntry
             {
+                IsTrackingChanges = true,
                 Id = Id,
                 FileType = FileType,
                 BackendId = BackendId,
@@ -202,8 +203,7 @@ namespace TorneTor.Persistence.Registry
                 VersionDate = VersionDate,
                 UploadDate = UploadDate,
                 AccessDate = AccessDate,
-                FileSize = FileSize,
-                IsTrackingChanges = true
+                FileSize = FileSize
             };
         }
     }

@@ -67,7 +67,7 @@ namespace TorneTor.Persistence.Registry
             // bit, or lies anywhere below one. It is matched through the "\%" prefix, so "c:\a"
             // covers "c:\a\b.txt" but not "c:\ab". When synced folders are nested, a row can match
             // more than one of them and show up more than once.
-            string syncedSelect = $"CREATE VIEW IF NOT EXISTS Registry_Synced AS SELECT r.* FROM Registry AS s INDEXED BY FiletypeAndStatus JOIN Registry AS r ON (r.FilePath LIKE s.FilePath || '\\%' OR r.FilePath = s.FilePath) WHERE s.Status & {(int)RegistryStatus.SYNCED} > 0 AND (s.FileType = {(int)RegistryType.FOLDER} OR s.FileType = {(int)RegistryType.COLLECTION})";
+            string syncedSelect = $"CREATE VIEW IF NOT EXISTS Registry_Synced AS SELECT r.* FROM Registry AS s INDEXED BY FiletypeAndStatus JOIN Registry AS r ON (r.FilePath LIKE s.FilePath || '{System.IO.Path.DirectorySeparatorChar}%' OR r.FilePath = s.FilePath) WHERE s.Status & {(int)RegistryStatus.SYNCED} > 0 AND (s.FileType = {(int)RegistryType.FOLDER} OR s.FileType = {(int)RegistryType.COLLECTION})";
             using (var command = new SQLiteCommand(syncedSelect, connection))
             {
                 command.ExecuteNonQuery();
@@ -315,7 +315,7 @@ namespace TorneTor.Persistence.Registry
             using (var command = new SQLiteCommand("UPDATE Registry SET Status = (Status & ~@STATES_TO_REMOVE) | @STATES_TO_ADD WHERE FilePath = @PATH OR FilePath LIKE @PREFIX", connectionProvider.GetConnection() as SQLiteConnection))
             {
                 command.Parameters.AddWithValue("@PATH", prefix.ToLower());
-                command.Parameters.AddWithValue("@PREFIX", prefix.ToLower() + "\\%");
+                command.Parameters.AddWithValue("@PREFIX", prefix.ToLower() + System.IO.Path.DirectorySeparatorChar + "%");
                 command.Parameters.AddWithValue("@STATES_TO_REMOVE", statesToRemove);
                 command.Parameters.AddWithValue("@STATES_TO_ADD", statesToAdd);
                 return command.ExecuteNonQuery();
@@ -327,7 +327,7 @@ namespace TorneTor.Persistence.Registry
             using (var command = new SQLiteCommand("UPDATE Registry SET Status = (Status & ~@STATES_TO_REMOVE) | @STATES_TO_ADD WHERE FilePath = @PATH OR FilePath LIKE @PREFIX AND Status & @STATUS_TO_MATCH > 0 AND FileType = @FILE_TYPE", connectionProvider.GetConnection() as SQLiteConnection))
             {
                 command.Parameters.AddWithValue("@PATH", prefix.ToLower());
-                command.Parameters.AddWithValue("@PREFIX", prefix.ToLower() + "\\%");
+                command.Parameters.AddWithValue("@PREFIX", prefix.ToLower() + System.IO.Path.DirectorySeparatorChar + "%");
                 command.Parameters.AddWithValue("@STATES_TO_REMOVE", statesToRemove);
                 command.Parameters.AddWithValue("@STATES_TO_ADD", statesToAdd);
                 command.Parameters.AddWithValue("@STATUS_TO_MATCH", statusToMatch);
@@ -404,7 +404,7 @@ namespace TorneTor.Persistence.Registry
             using (var command = new SQLiteCommand("UPDATE Registry SET Status = (Status & ~@STATES_TO_REMOVE) | @STATES_TO_ADD WHERE (FilePath = @PATH OR FilePath LIKE @PREFIX) AND FileType = @FILE_TYPE", connectionProvider.GetConnection() as SQLiteConnection))
             {
                 command.Parameters.AddWithValue("@PATH", prefix.ToLower());
-                command.Parameters.AddWithValue("@PREFIX", prefix.ToLower() + "\\%");
+                command.Parameters.AddWithValue("@PREFIX", prefix.ToLower() + System.IO.Path.DirectorySeparatorChar + "%");
                 command.Parameters.AddWithValue("@FILE_TYPE", type);
                 command.Parameters.AddWithValue("@STATES_TO_REMOVE", statesToRemove);
                 command.Parameters.AddWithValue("@STATES_TO_ADD", statesToAdd);
@@ -478,9 +478,9 @@ namespace TorneTor.Persistence.Registry
         {
             using (var command = new SQLiteCommand("UPDATE Registry SET Filepath = @NEWPATH || substr(Filepath, @OLDPATH_LENGTH) WHERE Filepath like @FILEPATH", connectionProvider.GetConnection() as SQLiteConnection))
             {
-                command.Parameters.AddWithValue("@FILEPATH", oldPath.ToLower() + "\\%");
+                command.Parameters.AddWithValue("@FILEPATH", oldPath.ToLower() + System.IO.Path.DirectorySeparatorChar + "%");
                 command.Parameters.AddWithValue("@OLDPATH_LENGTH", oldPath.Length + 2);
-                command.Parameters.AddWithValue("@NEWPATH", newPath.ToLower() + "\\");
+                command.Parameters.AddWithValue("@NEWPATH", newPath.ToLower() + System.IO.Path.DirectorySeparatorChar);
                 return command.ExecuteNonQuery();
             }
         }
@@ -494,9 +494,9 @@ namespace TorneTor.Persistence.Registry
         {
             using (var command = new SQLiteCommand("UPDATE Registry SET Filepath = @NEWPATH || substr(Filepath, @OLDPATH_LENGTH), CollectionId = @COLLECTION_ID, LastModified = datetime('now', 'localtime') WHERE Filepath like @FILEPATH", connectionProvider.GetConnection() as SQLiteConnection))
             {
-                command.Parameters.AddWithValue("@FILEPATH", oldPath.ToLower() + "\\%");
+                command.Parameters.AddWithValue("@FILEPATH", oldPath.ToLower() + System.IO.Path.DirectorySeparatorChar + "%");
                 command.Parameters.AddWithValue("@OLDPATH_LENGTH", oldPath.Length + 2);
-                command.Parameters.AddWithValue("@NEWPATH", newPath.ToLower() + "\\");
+                command.Parameters.AddWithValue("@NEWPATH", newPath.ToLower() + System.IO.Path.DirectorySeparatorChar);
                 command.Parameters.AddWithValue("@COLLECTION_ID", collectionId);
                 return command.ExecuteNonQuery();
             }
@@ -587,7 +587,7 @@ namespace TorneTor.Persistence.Registry
                 "SELECT * FROM Registry WHERE FilePath LIKE @ParentPath",
                 new
                 {
-                    ParentPath = _parentPath + "\\%",
+                    ParentPath = _parentPath + System.IO.Path.DirectorySeparatorChar + "%",
                 }
             ).Select(ActivateChangeTracking);
         }
@@ -854,7 +854,7 @@ namespace TorneTor.Persistence.Registry
                 statement += " AND FileType IN @Types";
             }
             return connectionProvider.GetConnection().Query<string>(statement,
-                new { Prefix = rootPath.ToLower() + "\\%", Status = status, Types = types }
+                new { Prefix = rootPath.ToLower() + System.IO.Path.DirectorySeparatorChar + "%", Status = status, Types = types }
             );
         }
 
@@ -882,7 +882,7 @@ namespace TorneTor.Persistence.Registry
         {
             return connectionProvider.GetConnection().Query<string>(
                 "SELECT DISTINCT BackendId FROM Registry WHERE FilePath LIKE @Prefix AND FileType = @Type",
-                new { Prefix = prefix.ToLower() + "\\%", Type = type }
+                new { Prefix = prefix.ToLower() + System.IO.Path.DirectorySeparatorChar + "%", Type = type }
             );
         }
 
@@ -893,7 +893,7 @@ namespace TorneTor.Persistence.Registry
                 "SELECT * FROM Registry WHERE FilePath LIKE @Prefix AND FileType IN @Types AND ChangeType & @ChangeType > 0 AND Status & @Status > 0",
                 new
                 {
-                    Prefix = prefix.ToLower() + "\\%",
+                    Prefix = prefix.ToLower() + System.IO.Path.DirectorySeparatorChar + "%",
                     Types = types,
                     ChangeType = changeType,
                     Status = status
@@ -990,7 +990,7 @@ namespace TorneTor.Persistence.Registry
         {
             return ActivateChangeTracking(connectionProvider.GetConnection().QueryFirstOrDefault<RegistryEntry>(
                 "SELECT * FROM Registry WHERE BackendId = @BackendId AND FilePath LIKE @PathPrefix LIMIT 1",
-                new { BackendId = backendId, PathPrefix = pathPrefix.ToLower() + "\\%" }
+                new { BackendId = backendId, PathPrefix = pathPrefix.ToLower() + System.IO.Path.DirectorySeparatorChar + "%" }
             ));
         }
 
@@ -1070,7 +1070,7 @@ namespace TorneTor.Persistence.Registry
             {
                 command.Parameters.AddWithValue("@SYNC_CONFIRMED", RegistryStatus.SYNC_CONFIRMED);
                 command.Parameters.AddWithValue("@OVERLAY_STATUS", IconStatus.DOWNLOADED);
-                command.Parameters.AddWithValue("@FILE_PATH", filePath.ToLower() + "\\%");
+                command.Parameters.AddWithValue("@FILE_PATH", filePath.ToLower() + System.IO.Path.DirectorySeparatorChar + "%");
                 command.Parameters.AddWithValue("@CHANGED", RegistryChangeType.CHANGED);
                 command.ExecuteNonQuery();
             }
@@ -1080,7 +1080,7 @@ namespace TorneTor.Persistence.Registry
         {
             using (var command = new SQLiteCommand("UPDATE Registry SET CollectionId = @COLLECTION_ID WHERE Filepath like @FILEPATH AND CollectionId is null", connectionProvider.GetConnection() as SQLiteConnection))
             {
-                command.Parameters.AddWithValue("@FILEPATH", path.ToLower() + "\\%");
+                command.Parameters.AddWithValue("@FILEPATH", path.ToLower() + System.IO.Path.DirectorySeparatorChar + "%");
                 command.Parameters.AddWithValue("@COLLECTION_ID", collectionId);
                 return command.ExecuteNonQuery();
             }
@@ -1269,7 +1269,7 @@ namespace TorneTor.Persistence.Registry
         {
             connectionProvider.GetConnection().Execute(
                     "UPDATE Registry SET IconOverlayStatus = @IconOverlayStatus WHERE FilePath LIKE @Prefix OR FilePath = @Path",
-                    new { IconOverlayStatus = syncStatus, Path = path.ToLower(), Prefix = path.ToLower() + "\\%" }
+                    new { IconOverlayStatus = syncStatus, Path = path.ToLower(), Prefix = path.ToLower() + System.IO.Path.DirectorySeparatorChar + "%" }
             );
         }
 
@@ -1277,7 +1277,7 @@ namespace TorneTor.Persistence.Registry
         {
             connectionProvider.GetConnection().Execute(
                     "UPDATE Registry SET IconOverlayStatus = @IconOverlayStatus WHERE (FilePath LIKE @Prefix OR FilePath = @Path) AND Status & @Status != 0",
-                    new { IconOverlayStatus = syncStatus, Path = path.ToLower(), Prefix = path.ToLower() + "\\%", Status = registryStatus }
+                    new { IconOverlayStatus = syncStatus, Path = path.ToLower(), Prefix = path.ToLower() + System.IO.Path.DirectorySeparatorChar + "%", Status = registryStatus }
             );
         }
 
@@ -1317,7 +1317,7 @@ namespace TorneTor.Persistence.Registry
         {
             return connectionProvider.GetConnection().ExecuteScalar(
                 @"SELECT 1 FROM Registry WHERE FileType = @FileType AND FilePath LIKE @Prefix LIMIT 1",
-                new { FileType = RegistryType.FOLDER, Prefix = prefix.ToLower() + "\\%" }
+                new { FileType = RegistryType.FOLDER, Prefix = prefix.ToLower() + System.IO.Path.DirectorySeparatorChar + "%" }
             ) != null;
         }
 
@@ -1352,7 +1352,7 @@ namespace TorneTor.Persistence.Registry
         public IEnumerable<string> LoadBackendIdsWithSyncedSubfoldersByParent(string parentId)
         {
             return connectionProvider.GetConnection().Query<string>(
-                @"SELECT DISTINCT R1.BackendId FROM Registry AS R1 JOIN Registry AS R2 ON R2.FilePath LIKE R1.FilePath || '\%'
+                $@"SELECT DISTINCT R1.BackendId FROM Registry AS R1 JOIN Registry AS R2 ON R2.FilePath LIKE R1.FilePath || '{System.IO.Path.DirectorySeparatorChar}%'
                   WHERE R1.ParentId = @ParentId AND R2.FileType = @Folder AND R2.Status & @Synced > 0 AND R1.BackendId IS NOT NULL",
                 new { ParentId = parentId, Folder = RegistryType.FOLDER, Synced = RegistryStatus.SYNCED }
             );
@@ -1390,7 +1390,7 @@ namespace TorneTor.Persistence.Registry
                 new
                 {
                     TargetCollectionId = targetCollectionId,
-                    SrcPath = srcPath.ToLower() + "\\%",
+                    SrcPath = srcPath.ToLower() + System.IO.Path.DirectorySeparatorChar + "%",
                     Type = RegistryType.DOCUMENT
                 }
             );
@@ -1409,7 +1409,7 @@ namespace TorneTor.Persistence.Registry
                     Remote = RegistryStatus.REMOTE,
                     Unsync = RegistryStatus.SYNCED_CLEAR,
                     Document = RegistryType.DOCUMENT,
-                    Prefix = prefix.ToLower() + "\\%"
+                    Prefix = prefix.ToLower() + System.IO.Path.DirectorySeparatorChar + "%"
                 }
             );
         }
@@ -1504,7 +1504,7 @@ namespace TorneTor.Persistence.Registry
         {
             return connectionProvider.GetConnection().ExecuteScalar<int>(
                 @"SELECT 1 FROM Registry WHERE FileType = @Document AND (Registry.FilePath = @Path OR Registry.FilePath LIKE @Prefix) AND Registry.ChangeType & @ChangeType != 0 LIMIT 1",
-                new { Path = pathPrefix.ToLower(), Prefix = pathPrefix.ToLower() + "\\%", ChangeType = change, Document = RegistryType.DOCUMENT }
+                new { Path = pathPrefix.ToLower(), Prefix = pathPrefix.ToLower() + System.IO.Path.DirectorySeparatorChar + "%", ChangeType = change, Document = RegistryType.DOCUMENT }
             ) == 1;
         }
 
@@ -1515,8 +1515,8 @@ namespace TorneTor.Persistence.Registry
         public IEnumerable<string> GetChildFolderBackendIdsContainingChanges(string parentId, RegistryChangeType change)
         {
             return connectionProvider.GetConnection().Query<string>(
-                @"SELECT DISTINCT Child.BackendId FROM Registry AS Child
-                JOIN Registry AS Ancestor ON Ancestor.FilePath LIKE Child.FilePath || '\%'
+                $@"SELECT DISTINCT Child.BackendId FROM Registry AS Child
+                JOIN Registry AS Ancestor ON Ancestor.FilePath LIKE Child.FilePath || '{System.IO.Path.DirectorySeparatorChar}%'
                 WHERE Child.ParentId = @ParentId AND Child.FileType = @Folder AND Ancestor.ChangeType & @ChangeType > 0 AND Ancestor.FileType = @Document",
                 new { ParentId = parentId, ChangeType = change, Folder = RegistryType.FOLDER, Document = RegistryType.DOCUMENT }
             );
@@ -1559,7 +1559,7 @@ namespace TorneTor.Persistence.Registry
         {
             return connectionProvider.GetConnection().ExecuteScalar(
                 @"SELECT 1 FROM Registry Where FilePath LIKE @Prefix AND FileName = @FileName AND Status & @Running != 0 AND FileType = @Document AND BackendId IS NULL LIMIT 1",
-                new { Prefix = pathPrefix + "\\%", FileName = fileName, Running = RegistryStatus.RUNNING, Document = RegistryType.DOCUMENT }
+                new { Prefix = pathPrefix + System.IO.Path.DirectorySeparatorChar + "%", FileName = fileName, Running = RegistryStatus.RUNNING, Document = RegistryType.DOCUMENT }
             ) != null;
         }
 
@@ -1627,7 +1627,7 @@ namespace TorneTor.Persistence.Registry
                   WHERE FilePath LIKE @Prefix AND FileType = @Document AND Status & @Remote != 0 AND Status & @Running = 0 AND ChangeType = @ChangeType",
                 new
                 {
-                    Prefix = prefix.ToLower() + "\\%",
+                    Prefix = prefix.ToLower() + System.IO.Path.DirectorySeparatorChar + "%",
                     Document = RegistryType.DOCUMENT,
                     Remote = RegistryStatus.REMOTE,
                     Running = RegistryStatus.RUNNING,
@@ -1720,7 +1720,7 @@ namespace TorneTor.Persistence.Registry
         {
             connectionProvider.GetConnection().Execute(
                 "DELETE FROM Registry WHERE FilePath = @Path OR FilePath LIKE @Prefix",
-                new { Path = prefix.ToLower(), Prefix = prefix.ToLower() + "\\%" }
+                new { Path = prefix.ToLower(), Prefix = prefix.ToLower() + System.IO.Path.DirectorySeparatorChar + "%" }
             );
         }
 
@@ -1771,7 +1771,7 @@ namespace TorneTor.Persistence.Registry
                 new
                 {
                     Path = prefix.ToLower(),
-                    Prefix = prefix.ToLower() + "\\%",
+                    Prefix = prefix.ToLower() + System.IO.Path.DirectorySeparatorChar + "%",
                     Document = RegistryType.DOCUMENT,
                     IgnoredFile = RegistryType.IGNORED_FILE,
                     VersionFile = RegistryType.VERSON_FILE
@@ -1849,7 +1849,7 @@ namespace TorneTor.Persistence.Registry
         {
             // A null prefix searches all paths. Otherwise only entries below the prefix are
             // searched.
-            var usedPrefix = prefix == null ? "%" : prefix.ToLower() + "\\%";
+            var usedPrefix = prefix == null ? "%" : prefix.ToLower() + System.IO.Path.DirectorySeparatorChar + "%";
             return connectionProvider.GetConnection().ExecuteScalar<int>(
                  "SELECT count(*) FROM Registry WHERE FileName like @FileName AND UserId = @UserId AND FileType = @Document AND FilePath LIKE @Prefix",
                 new { FileName = CreateSearchString(pattern), UserId = userId, Document = RegistryType.DOCUMENT, Prefix = usedPrefix }
@@ -1864,7 +1864,7 @@ namespace TorneTor.Persistence.Registry
         public IEnumerable<RegistryEntry> Search(string userId, string pattern, string prefix, int offset, int rows, string sortField, string sortOrder)
         {
             var searchString = CreateSearchString(pattern);
-            var usedPrefix = prefix == null ? "%" : prefix.ToLower() + "\\%";
+            var usedPrefix = prefix == null ? "%" : prefix.ToLower() + System.IO.Path.DirectorySeparatorChar + "%";
             var usedSortField = IsPlainIdentifier(sortField) ? sortField : "FileName";
             var usedSortOrder = string.Equals(sortOrder?.Trim(), "DESC", StringComparison.OrdinalIgnoreCase) ? "DESC" : "ASC";
             return connectionProvider.GetConnection().Query<RegistryEntry>(

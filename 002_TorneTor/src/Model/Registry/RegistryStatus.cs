@@ -1,0 +1,185 @@
+using System;
+
+namespace TorneTor.Model.Registry
+{
+    /// <summary>
+    /// Status flags of a registry entry, stored in Registry.Status as INTEGER. The lower 16 bits
+    /// hold states that leave an entry eligible for upload; every bit in the upper 16 bits
+    /// (running states and errors) keeps it out of LoadEntryIdsToSync (mask 0xFFFF0000). Names
+    /// that spell the same meaning are aliases of one value.
+    /// </summary>
+    [Flags]
+    public enum RegistryStatus
+    {
+        NONE = 0,
+        None = NONE,
+        OK = NONE,
+        NORMAL = NONE,
+        normal = NONE,
+        NO_STATE = NONE,
+        UNKNOWN = NONE,
+        PENDING = NONE,
+        PendingRegistration = NONE,
+        RegisteredInCloudView = NONE,
+        DOCUMENT_UNLOCKED = NONE,
+        USER_LOGGED_OUT = NONE,
+
+        /// <summary>Set on every document by DB update V5, cleared once its metadata is fetched.</summary>
+        EXISTS_IN_BACKEND = 0x1,
+
+        /// <summary>The user confirmed uploading a changed document (V5: old SyncConfirmed 1).</summary>
+        SYNC_CONFIRMED = 0x2,
+        BackendSyncConfirmed = SYNC_CONFIRMED,
+        KEPT = SYNC_CONFIRMED,
+        UPLOAD_CONFIRMED = SYNC_CONFIRMED,
+        VIRTUAL_CANCELLED = SYNC_CONFIRMED,
+
+        /// <summary>Marked for local removal (DeleteCollection, V10 LocalDelete).</summary>
+        Deleted = 0x4,
+        MARK_DELETE = Deleted,
+        REGISTRY_DELETED = Deleted,
+        LOST = Deleted,
+
+        /// <summary>V5: old SyncConfirmed 3; cleared when local changes are reverted.</summary>
+        POSSIBLE_CONFLICT = 0x8,
+        SKIP_UPLOAD = POSSIBLE_CONFLICT,
+
+        IS_OWNER = 0x10,
+        CLOUD_VIEW_V5_OWNER = IS_OWNER,
+        DRAFT = IS_OWNER,
+        LOCKADMIN = IS_OWNER,
+
+        ARCHIVED = 0x20,
+        Archived = ARCHIVED,
+        archived = ARCHIVED,
+        Archive = ARCHIVED,
+        ARCHIVE = ARCHIVED,
+        REMOTE_COLLECTION_ARCHIVED = ARCHIVED,
+        RejectedInCollection = ARCHIVED,
+        InRejectedCollection = ARCHIVED,
+
+        /// <summary>The document carries the "create-new-version" lock.</summary>
+        DOCUMENT_LOCKED = 0x40,
+        LOCKED = DOCUMENT_LOCKED,
+        Locked = DOCUMENT_LOCKED,
+        CLOUD_VIEW_V5_LOCKED = DOCUMENT_LOCKED,
+        LOCKED_NEW_VERSION_REQUIRED = DOCUMENT_LOCKED,
+        VAULT = DOCUMENT_LOCKED,
+        RoleForFolderReaderAndOthers = DOCUMENT_LOCKED,
+
+        /// <summary>The lock is held by the entry's own user.</summary>
+        DOCUMENT_LOCK_BY_YOU = 0x80,
+        CLOUD_VIEW_V5_LOCKED_SELF = DOCUMENT_LOCK_BY_YOU,
+        LOCKED_BY_SELF = DOCUMENT_LOCK_BY_YOU,
+        LOCK_OWNED = DOCUMENT_LOCK_BY_YOU,
+        VAULTOWNER = DOCUMENT_LOCK_BY_YOU,
+        UNLOCK = DOCUMENT_LOCK_BY_YOU,
+        RolegForFolderWriter = DOCUMENT_LOCK_BY_YOU,
+
+        /// <summary>A container whose children can be fetched from the server.</summary>
+        IS_FOLDER = 0x100,
+        UBER_COLLECTION = IS_FOLDER,
+
+        /// <summary>Waits for its initial sync (LoadEntryIdsForInitialSync).</summary>
+        NEW_REMOTE = 0x200,
+        PendingInitialSync = NEW_REMOTE,
+        INITIALSYNCNEEDED = NEW_REMOTE,
+        HasBeenSynced = NEW_REMOTE,
+        SYNC_INVESTIGATED = NEW_REMOTE,
+        SYNCED_FOLDER_NOT_SCANNED = NEW_REMOTE,
+
+        /// <summary>A cloud view folder whose content has to be (re)loaded.</summary>
+        FOLDER_CONTENT_NOT_LOADED = 0x400,
+        RECENT_FOLDER_CONTENT_LOADED = FOLDER_CONTENT_NOT_LOADED,
+        CloudViewPopulated = FOLDER_CONTENT_NOT_LOADED,
+        ContentSynced = FOLDER_CONTENT_NOT_LOADED,
+
+        /// <summary>The local copy is being removed (RemoveLocalCopyByPrefix).</summary>
+        SYNCED_CLEAR = 0x800,
+        UNSYNC_FOLDER = SYNCED_CLEAR,
+        SYNCED_DOCUMENT = SYNCED_CLEAR,
+        ShouldDelete = SYNCED_CLEAR,
+
+        /// <summary>A synced root: a folder, collection or tenant whose content is kept locally.</summary>
+        SYNCED = 0x1000,
+        Synced = SYNCED,
+        SYNCED_FOLDER_ROOT = SYNCED,
+        FOLDERSYNCED = SYNCED,
+        SYNC_COLLECTION = SYNCED,
+        syncable = SYNCED,
+        NotSynced = SYNCED,
+        ShouldSync = SYNCED,
+        CloudViewActive = SYNCED,
+        CLOUD_VIEW_INITIALIZED = SYNCED,
+        PROCESSING = SYNCED,
+        TENANT_NEW = SYNCED,
+        RoleForCollectionSelf = SYNCED,
+
+        SHARED = 0x2000,
+        shared = SHARED,
+        IS_SHARED = SHARED,
+        External = SHARED,
+        NoLongerVisible = SHARED,
+
+        /// <summary>Known from the backend only: the content is not downloaded.</summary>
+        REMOTE = 0x4000,
+        CLOUD_ONLY = REMOTE,
+        CLOUD = REMOTE,
+        cloud = REMOTE,
+        DocumentCloud = REMOTE,
+        CloudWithoutOriginal = REMOTE,
+        NoHashValue = REMOTE,
+        LOCAL_SYNC_FOLDER = REMOTE,
+        DOWNLOAD = REMOTE,
+        DOWNLOADED = REMOTE,
+        DELAYED_DOWNLOAD = REMOTE,
+        NOT_AVAILABLE = REMOTE,
+        OUTDATED = REMOTE,
+        UPDATE_CHECKSUM = REMOTE,
+        HAS_COLLABORATION = REMOTE,
+        FILE_SYSTEM_ICONS_DISABLED = REMOTE,
+        ONLY_LOCAL = REMOTE,
+        PendingUpdate = REMOTE,
+
+        /// <summary>A deletion that also removes the item in the backend.</summary>
+        ERASING = 0x8000,
+        IsMountpoint = ERASING,
+        DELETED_AT_BACKEND = ERASING,
+
+        // Upper 16 bits: the entry is not picked up for upload while any of these is set.
+
+        /// <summary>V5: old RunningState -100.</summary>
+        RUNNING = 0x10000,
+        UPLOADING = RUNNING,
+        IN_PROCESS = RUNNING,
+
+        /// <summary>V5: old RunningState -101.</summary>
+        DOWNLOADING = 0x20000,
+        DownloadPending = DOWNLOADING,
+
+        IS_WRITING = 0x40000,
+        OPEN_FILE = IS_WRITING,
+        FILE_WRITEABLE = IS_WRITING,
+
+        REMOVE_CLONE = 0x80000,
+
+        /// <summary>V5: old RunningState -400. A permanent upload error.</summary>
+        ERROR = 0x100000,
+
+        /// <summary>V5: old RunningState -401.</summary>
+        PermissionDenied = 0x200000,
+
+        MaxReached = 0x400000,
+        MaxDepthReached = 0x800000,
+        ErrorCollectionMustBeEmpty = 0x1000000,
+
+        IGNORED_COLLECTION_DELETE = 0x2000000,
+        SHARED_COLLECTION_MARKED_AS_DELETED = IGNORED_COLLECTION_DELETE,
+
+        /// <summary>The folder's icon state has to be recomputed.</summary>
+        FOLDER_OUTDATED = 0x4000000,
+
+        /// <summary>All error flags; clearing them lets the entry sync again.</summary>
+        UP_SYNC_BLOCKED = ERROR | PermissionDenied | MaxReached | MaxDepthReached | ErrorCollectionMustBeEmpty
+    }
+}
