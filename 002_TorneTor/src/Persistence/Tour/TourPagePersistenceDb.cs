@@ -1,5 +1,4 @@
 using TorneTor.Persistence.Db;
-using TorneTor.Rest.Clients.Quickstart;
 using TorneTor.Rest.Clients.Session;
 using TorneTor.Rest.Clients.Timeline;
 using TorneTor.Rest.Clients.User;
