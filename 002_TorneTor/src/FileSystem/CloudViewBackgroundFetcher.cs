@@ -178,7 +178,7 @@ namespace TorneTor.FileSystem
             catch (FolderParentNotFoundException) when (context.Parent.FileType == RegistryType.FOLDER)
             {
                 logger.ErrorFormat("Folder parent '{0}' cannot be found.", context.Parent.BackendId);
-                fileSystemResource.DeleteFolder(context.Parent, deleteFromServer: true);
+                fileSystemResource.DeleteFolder(context.Parent, useLostFound: true);
             }
             catch (OperationCanceledException)
             {

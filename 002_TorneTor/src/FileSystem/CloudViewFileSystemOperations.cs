@@ -217,7 +217,7 @@ namespace TorneTor.FileSystem
             IFileSystemElement element,
             FileShare share,
             FileMode mode,
-            FileAccess fileAccess,
+            System.IO.FileAccess fileAccess,
             FileOptions fileOptions)
         {
             RegistryEntry entry = registryPersistence.LoadById(element.Id);

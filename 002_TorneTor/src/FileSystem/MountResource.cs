@@ -50,14 +50,19 @@ namespace TorneTor.FileSystem
             DriveType2DokanOption.Add("removableDrive", DokanOptions.RemovableDrive);
         }
 
+        /// <summary>
+        /// Loads the Dokan library; every mount and unmount goes through this instance.
+        /// </summary>
+        private Dokan dokan;
+
         internal void Init()
         {
-            Dokan.Init();
+            dokan = new Dokan(new DokanLogWrapper());
         }
 
         internal void ShutDown()
         {
-            Dokan.Shutdown();
+            dokan?.Dispose();
         }
 
         public void MountVFS()
@@ -154,8 +159,8 @@ namespace TorneTor.FileSystem
         private static readonly ILog logger = LogManager.GetLogger(typeof(MountResource));
 
         /// <summary>
-        /// Dokan.Mount returns when the drive is unmounted; the loop mounts again until the target
-        /// path is cleared or changed, so an external unmount is undone.
+        /// Waiting on the mounted instance returns when the drive is unmounted; the loop mounts
+        /// again until the target path is cleared or changed, so an external unmount is undone.
         /// </summary>
         private void MountWithAutomaticReMount(string baseDir)
         {
@@ -188,14 +193,20 @@ namespace TorneTor.FileSystem
                     timeout = Common.Config.Constants.OpenDocumentDownloadWait;
                 }
 
-                Dokan.Mount(fileSystemFactory.Create(Assets.ApplicationName, baseDir, DataPathUtils.DataDir, log),
-                    baseDir,
-                    dokanOptions,
-                    threadCount == 1,
-                    Dokan.Version,
-                    timeout,
-                    driveLabel,
-                    log);
+                using (var dokanInstance = new DokanInstanceBuilder(dokan)
+                    .ConfigureLogger(() => log)
+                    .ConfigureOptions(options =>
+                    {
+                        options.MountPoint = baseDir;
+                        options.Options = dokanOptions;
+                        options.SingleThread = threadCount == 1;
+                        options.TimeOut = timeout;
+                        options.UNCName = driveLabel;
+                    })
+                    .Build(fileSystemFactory.Create(Assets.ApplicationName, baseDir, DataPathUtils.DataDir, log)))
+                {
+                    dokanInstance.WaitForFileSystemClosed(uint.MaxValue);
+                }
 
                 logger.InfoFormat("Virtual file system mounted.");
             } while (automaticallyReMountVfsToPath == baseDir);
@@ -264,7 +275,7 @@ namespace TorneTor.FileSystem
             try
             {
                 // Try unmounting, maybe there is a left-over from a previous crash
-                return Dokan.RemoveMountPoint(baseDir);
+                return dokan.RemoveMountPoint(baseDir);
             }
             catch (DllNotFoundException e)
             {

@@ -102,7 +102,7 @@ namespace TorneTor.FileSystem.Cache {
             return target.Move(srcPath, dstPath, replace);
         }
 
-        public FileStream OpenStream(string fileName, IFileSystemElement element, FileShare share, FileMode mode, FileAccess fileAccess, FileOptions fileOptions) {
+        public FileStream OpenStream(string fileName, IFileSystemElement element, FileShare share, FileMode mode, System.IO.FileAccess fileAccess, FileOptions fileOptions) {
             return target.OpenStream(fileName, element, share, mode, fileAccess, fileOptions);
         }
 

@@ -10,7 +10,6 @@ using TorneTor.FileSystem.Exceptions;
 using TorneTor.FileSystem.Resources;
 using TorneTor.FileSystem.Util;
 using TorneTor.Localization;
-using TorneTor.Logging;
 using TorneTor.Model.Registry;
 using TorneTor.Persistence.Db;
 using TorneTor.Persistence.Delete;
@@ -973,7 +972,7 @@ namespace TorneTor.FileSystem.Local
         }
 
         public FileStream OpenStream(string fileName, IFileSystemElement element, FileShare share, FileMode mode,
-            FileAccess fileAccess, FileOptions fileOptions)
+            System.IO.FileAccess fileAccess, FileOptions fileOptions)
         {
             if (element == null)
             {
