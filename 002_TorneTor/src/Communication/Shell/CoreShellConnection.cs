@@ -4,7 +4,6 @@ using TorneTor.CommunicationService.Service;
 using System.ServiceModel.Channels;
 using TorneTor.CommunicationService.Connection;
 using TorneTor.CommunicationService.Model;
-using TorneTor.Common.Logging;
 
 namespace TorneTor.Communication.Shell
 {
