@@ -88,7 +88,7 @@ namespace TorneTor.Resource
                 {
                     foreach (var collectionId in collectionIds)
                     {
-                        var parentCollection = moveTargetResource.GetOrCreateCollection(collectionId, userId, synced: true, tenant: tenant);
+                        var parentCollection = moveTargetResource.GetOrCreateCollection(collectionId, userId, useCloudView: true, tenantEntry: tenant);
                         if (parentCollection != null)
                         {
                             yield return CreateCloudDocumentEntry(parentCollection, document);

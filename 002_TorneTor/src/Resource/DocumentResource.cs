@@ -6,7 +6,6 @@ using TorneTor.Rest.Clients.Collections;
 using TorneTor.Rest.Clients.Documents;
 using TorneTor.Rest.Clients.Documents.Metadata;
 using TorneTor.Rest.Clients.Folders;
-using TorneTor.Rest.Clients.Search;
 using TorneTor.Service.Download;
 using TorneTor.Service.Transfer;
 using TorneTor.Utils;

@@ -88,11 +88,11 @@ namespace TorneTor.Resource
         {
             if (shared)
             {
-                registryPersistence.UpdateStatusByBackendId(backendId, remove: RegistryStatus.NORMAL, add: RegistryStatus.SHARED);
+                registryPersistence.UpdateStatusByBackendId(backendId, RegistryStatus.NORMAL, RegistryStatus.SHARED);
             }
             else
             {
-                registryPersistence.UpdateStatusByBackendId(backendId, remove: RegistryStatus.SHARED, add: RegistryStatus.NORMAL);
+                registryPersistence.UpdateStatusByBackendId(backendId, RegistryStatus.SHARED, RegistryStatus.NORMAL);
             }
         }
 

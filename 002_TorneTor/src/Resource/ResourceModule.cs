@@ -1,4 +1,3 @@
-using TorneTor.VirtualFileSystem.Ui.Messages;
 using Ninject.Modules;
 
 namespace TorneTor.Resource

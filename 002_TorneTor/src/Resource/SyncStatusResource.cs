@@ -71,6 +71,11 @@ namespace TorneTor.Resource
             UpdateSyncStatusByBackendId(backendId, RegistryType.TENANT);
         }
 
+        public void UpdateSyncStatusByBackendId(string backendId, RegistryType registryType)
+        {
+            UpdateSyncStatusByEntityIds(registryPersistence.LoadByBackendId(backendId, registryType).Select(e => e.EntityId));
+        }
+
         public void UpdateSyncStatusByRegistryId(string registryId)
         {
             if (registryId != null)

@@ -1,10 +1,8 @@
 using TorneTor.Common.Config;
 using TorneTor.Persistence.User;
-using TorneTor.Resources.FileSystem;
 using TorneTor.Rest.Clients;
 using TorneTor.Rest.Clients.Timeline;
 using TorneTor.Rest.Clients.User;
-using TorneTor.Synchronization.Model;
 using TorneTor.Utils;
 using log4net;
 using System;

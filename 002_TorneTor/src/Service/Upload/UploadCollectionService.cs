@@ -1,5 +1,4 @@
 using TorneTor.Localization;
-using TorneTor.Model.Common.Action;
 using TorneTor.Model.Registry;
 using TorneTor.Persistence.Db;
 using TorneTor.Persistence.Registry;

@@ -109,8 +109,8 @@ namespace TorneTor.Service.Upload
                 }
             }
 
-            registryPersistence.MarkAsUploaded(entry.EntityId, entry.BackendId);
-            registryPersistence.MarkAsRenamed(entry.EntityId, entry.FileName);
+            registryPersistence.MarkAsUploaded(entry.EntityId, entry.BackendId, 0L);
+            registryPersistence.MarkAsRenamed(entry.EntityId, entry.FileName, 0L);
             registryPersistence.MarkAsMoved(entry.Id, entry.ParentId);
         }
 

@@ -1,5 +1,4 @@
 using TorneTor.Common.Config;
-using TorneTor.Model.Config;
 using TorneTor.Model.Registry;
 using TorneTor.Persistence.Registry;
 using TorneTor.Resource;

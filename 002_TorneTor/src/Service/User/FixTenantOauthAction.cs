@@ -78,7 +78,7 @@ namespace TorneTor.Service.User
             {
                 // Deletes the whole local tenant folder recursively, including any files that were
                 // not yet uploaded.
-                fileSystemResource.DeleteDirectory(registryEntry.FilePath, recursive: true);
+                fileSystemResource.DeleteDirectory(registryEntry.FilePath, null, null, false);
             }
         }
     }

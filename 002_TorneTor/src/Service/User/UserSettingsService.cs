@@ -1,4 +1,3 @@
-using TorneTor.Common.Serialization;
 using TorneTor.Persistence.Db;
 using TorneTor.Persistence.User;
 using TorneTor.Rest.Clients.User;
