@@ -25,6 +25,7 @@ namespace DesktopClient.Tray.Windows
             Bind<IUpdateWindow>().To<UpdateWindow>();
             Bind<IAboutWindow>().To<AboutWindow>();
             Bind<ISearchWindow>().To<SearchWindow>();
+            Bind<Core>().ToSelf().InSingletonScope();
         }
     }
 }

@@ -714,8 +714,8 @@ namespace TorneTor.Utils
                 if (!DataPathUtils.IsDriveLetter(path))
                 {
                     // A folder path must pass validation, including the availability test, to
-                    // count as set.
-                    return DataPathUtils.ValidateSyncDirPath(path, skipAvailabilityTest: false);
+                    // count as set; failures are logged, not shown.
+                    return DataPathUtils.ValidateSyncDirPath(path, _showNotifications: false);
                 }
 
                 // A drive letter counts only if the letter was not already in use when the client

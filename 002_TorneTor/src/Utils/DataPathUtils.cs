@@ -159,7 +159,7 @@ namespace TorneTor.Utils
             CreateDataDirIfNeeded();
         }
 
-        public static string GetDataFilePath(RegistryEntry entry)
+        public static string GetDataFilePath(this RegistryEntry entry)
         {
             if (entry == null)
             {

@@ -6,7 +6,6 @@ using System.IO;
 using static TorneTor.Utils.PropertyUtils;
 using Microsoft.Win32;
 using static TorneTor.Utils.ThrowIf;
-using TorneTor.Common.PInvoke;
 
 namespace TorneTor.Common.Config
 {

@@ -1,0 +1,97 @@
+using System;
+using System.Configuration;
+using System.IO;
+using System.Reflection;
+using Microsoft.Win32;
+using Ninject;
+using TorneTor.Common.Config;
+using TorneTor.Communication;
+using TorneTor.FileSystem;
+using TorneTor.Migration;
+using TorneTor.Persistence;
+using TorneTor.Resource;
+using TorneTor.Rest;
+using TorneTor.Service;
+using TorneTor.Utils;
+using Xunit;
+
+// The program keeps paths, settings and notification handlers in static state, so test classes run one
+// after the other.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TorneTor.Tests
+{
+    /// <summary>
+    /// Class fixture: the kernel of the core modules as AppConfig joins them (without UiModule, WPF does
+    /// not load here), over a fresh data folder and a fresh user registry key per test class.
+    /// </summary>
+    public class TestKernel : IDisposable
+    {
+        /// <summary>
+        /// The stand-in backend (stubs/Backend) that the server URIs of App.config point at.
+        /// </summary>
+        public const string BackendUri = "https://127.0.0.1:47443";
+
+        /// <summary>
+        /// The installed version the update check compares with (HKLM "Version").
+        /// </summary>
+        public const string InstalledVersion = "1.0.0";
+
+        private static readonly string TestRoot = Path.Combine(Path.GetTempPath(), "tornetor-tests", Guid.NewGuid().ToString());
+
+        public IKernel Kernel { get; }
+
+        public string DataRoot { get; }
+
+        static TestKernel()
+        {
+            // Mono keeps HKLM in the folder MONO_REGISTRY_PATH names (read on first registry use), so the
+            // installer's values can be written here; this must happen before Constants reads the version.
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(TestRoot, "registry"));
+            using (var key = Registry.LocalMachine.CreateSubKey(ConfigurationManager.AppSettings["hklmRegistryPath"]))
+            {
+                key.SetValue("Version", InstalledVersion);
+            }
+        }
+
+        public TestKernel()
+        {
+            DataRoot = Path.Combine(TestRoot, Guid.NewGuid().ToString());
+            Environment.SetEnvironmentVariable("TORNETOR_TEST_DATA", DataRoot);
+            // HKCU is Mono's per-user store (~/.mono/registry); the tests use their own key in it.
+            Registry.CurrentUser.DeleteSubKeyTree(Constants.HkcuRegistryPath, false);
+            AppEnvironmentUtils.Reset();
+            DataPathUtils.Load();
+            // DataPathUtils caches the database path for the process; a new data folder needs a new one.
+            typeof(DataPathUtils).GetField("databasePath", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            DataPathUtils.CreateDataDirectoriesIfNeeded();
+            Constants.InitLogger();
+
+            Kernel = new StandardKernel(
+                new PersistenceModule(),
+                new RestModule(),
+                new ServiceModule(),
+                new CommunicationModule(),
+                new ResourceModule(),
+                new FileSystemModule(),
+                new MigrationModule());
+        }
+
+        public T Get<T>()
+        {
+            return Kernel.Get<T>();
+        }
+
+        public void Dispose()
+        {
+            System.Data.SQLite.SQLiteConnection.ClearAllPools();
+            try
+            {
+                Directory.Delete(DataRoot, true);
+            }
+            catch (IOException)
+            {
+            }
+        }
+    }
+}
