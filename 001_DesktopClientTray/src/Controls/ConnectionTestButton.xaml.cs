@@ -3,7 +3,7 @@ using System.ComponentModel;
 using System.Windows.Controls;
 
 using TorneTor.Localization;
-using TorneTor.Notifications;
+using static TorneTor.Notifications;
 using TorneTor.Resources;
 using TorneTor.Rest.Clients.HealthCheck;
 

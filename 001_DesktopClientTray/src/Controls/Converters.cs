@@ -11,7 +11,7 @@ using System.Windows.Data;
 using System.Windows.Media;
 using DesktopClient.Tray.Utils;
 using System.Windows.Markup;
-using TorneTor.Notifications;
+using static TorneTor.Notifications;
 using TorneTor.Resources;
 using System.Windows;
 using TorneTor.Model.Registry;

@@ -29,7 +29,7 @@ namespace DesktopClient.Tray.Utils
         public ListCollectionView TransfersView { get; private set; }
 
         /// <summary>
-        /// Only Pending and InProgress count as active.
+        /// Only Pending and in progress (down or up) count as active.
         /// </summary>
         public int ActiveCount => transfers.Count(IsActive);
 
@@ -65,7 +65,7 @@ namespace DesktopClient.Tray.Utils
 
         private static bool IsActive(FileTransferItem transfer)
         {
-            return transfer.Status == FileTransferStatus.Pending || transfer.Status == FileTransferStatus.InProgress;
+            return transfer.Status == FileTransferStatus.Pending || transfer.Status == FileTransferStatus.InProgress || transfer.Status == FileTransferStatus.IN_PROGRESS_UP;
         }
 
         public void Add(FileTransferItem item)

@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Windows;
 using Ninject;
-using DesktopClient.Ninject;
 using DesktopClient.Tray.Extensions;
 using DesktopClient.Tray.Windows;
 

@@ -12,7 +12,7 @@ namespace DesktopClient.Tray.Utils
         /// Clears the element's logical focus within its focus scope as well as keyboard focus.
         /// Clearing only keyboard focus would leave the scope's focused element set.
         /// </summary>
-        public static void UnfocusControl(IInputElement focusedControl)
+        public static void UnfocusControl(this IInputElement focusedControl)
         {
             if (focusedControl is DependencyObject obj)
             {
@@ -25,7 +25,7 @@ namespace DesktopClient.Tray.Utils
         /// Depth-first search. It matches the exact type only, not subclasses, and returns the
         /// first hit or null.
         /// </summary>
-        public static T GetDescendantByType<T>(Visual element) where T : Visual
+        public static T GetDescendantByType<T>(this Visual element) where T : Visual
         {
             if (element == null)
             {
@@ -58,7 +58,7 @@ namespace DesktopClient.Tray.Utils
         /// Disables each control but still shows a tooltip on it saying an administrator set the
         /// value.
         /// </summary>
-        public static void AdminLockControls(Control[] _controls)
+        public static void AdminLockControls(params Control[] _controls)
         {
             foreach (var control in _controls)
             {

@@ -4,7 +4,6 @@ using TorneTor.Resource;
 using Ninject;
 using TorneTor.Utils;
 using System.IO;
-using DesktopClient.Utils;
 using DesktopClient.Tray.Utils;
 using TorneTor.Localization;
 using DesktopClient.Tray.Extensions;

@@ -123,7 +123,7 @@ namespace DesktopClient.Tray.Windows.Search
             {
                 yield break;
             }
-            if (resource.CanUnlock(documentEntry, recursive: false))
+            if (resource.CanUnlock(documentEntry, isMultiselect: false))
             {
                 yield return CreateMenuItem(Localization.Extensions.Unlock, (object s, RoutedEventArgs a) =>
                 {
@@ -133,7 +133,7 @@ namespace DesktopClient.Tray.Windows.Search
                     reloadContextMenu?.Invoke();
                 });
             }
-            if (resource.CanLock(documentEntry, recursive: false))
+            if (resource.CanLock(documentEntry, isMultiselect: false))
             {
                 yield return CreateMenuItem(Localization.Extensions.Lock, (object s, RoutedEventArgs a) =>
                 {
