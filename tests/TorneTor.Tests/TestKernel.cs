@@ -33,9 +33,10 @@ namespace TorneTor.Tests
         public const string BackendUri = "https://127.0.0.1:47443";
 
         /// <summary>
-        /// The installed version the update check compares with (HKLM "Version").
+        /// The installed version the update check compares with (HKLM "Version"), older than the 1.0.0 that
+        /// the stand-in's update index offers.
         /// </summary>
-        public const string InstalledVersion = "1.0.0";
+        public const string InstalledVersion = "0.9.0";
 
         private static readonly string TestRoot = Path.Combine(Path.GetTempPath(), "tornetor-tests", Guid.NewGuid().ToString());
 

@@ -54,17 +54,17 @@ namespace TorneTor.Persistence.FileTransfer
 
         public void DeleteForEntity(string entityId, FileTransferDirection direction, FileTransferStatus status)
         {
-            this.connectionProvider.GetConnection().Execute("DELETE FROM FileTransfer WHERE EntityId=@EntityId AND Direction=@Direction AND Status=@Status", new { direction, status, entityId });
+            this.connectionProvider.GetConnection().Execute("DELETE FROM FileTransfer WHERE EntityId=@EntityId AND Direction=@Direction AND Status=@Status", new { Direction = direction, Status = status, EntityId = entityId });
         }
 
         public bool HasTransfer(string entityId, FileTransferDirection direction)
         {
-            return this.connectionProvider.GetConnection().ExecuteScalar("SELECT 1 FROM FileTransfer WHERE EntityId=@EntityId AND Direction=@Direction", new { direction, entityId }) != null;
+            return this.connectionProvider.GetConnection().ExecuteScalar("SELECT 1 FROM FileTransfer WHERE EntityId=@EntityId AND Direction=@Direction", new { Direction = direction, EntityId = entityId }) != null;
         }
 
         public bool HasTransfer(string entityId, FileTransferDirection direction, FileTransferStatus status)
         {
-            return this.connectionProvider.GetConnection().ExecuteScalar("SELECT 1 FROM FileTransfer WHERE EntityId=@EntityId AND Direction=@Direction AND Status=@Status", new { direction, status, entityId }) != null;
+            return this.connectionProvider.GetConnection().ExecuteScalar("SELECT 1 FROM FileTransfer WHERE EntityId=@EntityId AND Direction=@Direction AND Status=@Status", new { Direction = direction, Status = status, EntityId = entityId }) != null;
         }
 
         public bool UpdateStatus(string id, FileTransferStatus status)

@@ -50,7 +50,7 @@ namespace TorneTor.Persistence.Tenant
         {
             // LIMIT 1 on the primary key yields zero or one row, so Single below cannot see
             // duplicates.
-            var tenantInfos = connectionProvider.GetConnection().Query<Tenant>("SELECT * FROM Tenant WHERE Id=@Id LIMIT 1", new { id });
+            var tenantInfos = connectionProvider.GetConnection().Query<Tenant>("SELECT * FROM Tenant WHERE Id=@Id LIMIT 1", new { Id = id });
             // A missing tenant is reported as null, not as an exception.
             if (!tenantInfos.Any())
             {
