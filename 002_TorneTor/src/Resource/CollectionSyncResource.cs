@@ -219,7 +219,7 @@ namespace TorneTor.Resource
         {
             registryPersistence.UpdateStatusByCollectionId(collectionEntry.CollectionId, RegistryStatus.CLOUD | RegistryStatus.UPDATE_CHECKSUM, RegistryStatus.NONE);
 
-            registryPersistence.UpdateStatusById(collectionEntry.Id, RegistryStatus.NONE, RegistryStatus.SYNCED | RegistryStatus.PROCESSING);
+            registryPersistence.UpdateStatusById(collectionEntry.Id, RegistryStatus.NONE, RegistryStatus.SYNCED | RegistryStatus.PROCESSING | RegistryStatus.PendingInitialSync);
             registryPersistence.UpdateIconOverlayStatusByPrefix(collectionEntry.FilePath, IconStatus.FolderOutOfSync);
             syncStatusResource.UpdateSyncStatusByEntityId(collectionEntry.EntityId);
         }

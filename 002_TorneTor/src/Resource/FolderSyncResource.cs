@@ -376,19 +376,20 @@ namespace TorneTor.Resource
 					requiredParentFolders, requiredCollections, tenantEntry, folder);
 				var folderEntry = RegistryEntryUtils.CreateFolderEntry(parentEntry, folder);
 
-				folderEntry.Status |= RegistryStatus.Synced | RegistryStatus.CloudViewActive;
+				folderEntry.Status |= RegistryStatus.Synced | RegistryStatus.CloudViewActive | RegistryStatus.PendingInitialSync;
 				_registryPersistence.StoreWithUniqueName(folderEntry);
 			}
 		}
 
 		/// <summary>
 		/// Clears pending delete or sync flags for the whole subtree, then marks the folder itself
-		/// synced and in cloud view, sets the subtree overlay to syncing and refreshes status.
+		/// synced, in cloud view and due for its initial sync, sets the subtree overlay to syncing and
+		/// refreshes status.
 		/// </summary>
 		public void SyncFolder(RegistryPersistence _registryPersistence, RegistryEntry folderEntry)
 		{
 			_registryPersistence.UpdateStatusByPrefix(folderEntry.FilePath, RegistryStatus.ShouldDelete | RegistryStatus.ShouldSync, RegistryStatus.None);
-			_registryPersistence.UpdateStatusById(folderEntry.Id, RegistryStatus.None, RegistryStatus.Synced | RegistryStatus.CloudViewActive);
+			_registryPersistence.UpdateStatusById(folderEntry.Id, RegistryStatus.None, RegistryStatus.Synced | RegistryStatus.CloudViewActive | RegistryStatus.PendingInitialSync);
 			_registryPersistence.UpdateIconOverlayStatusByPrefix(folderEntry.FilePath, IconStatus.Syncing);
 			syncStatusResource.UpdateSyncStatusByEntityId(folderEntry.EntityId);
 		}

@@ -341,7 +341,7 @@ namespace TorneTor.Utils
 
         public static RegistryStatus GetSyncedCollectionStatus(Collection collection)
         {
-            return GetCollectionStatus(collection) | RegistryStatus.SYNCED_FOLDER_ROOT;
+            return GetCollectionStatus(collection) | RegistryStatus.SYNCED_FOLDER_ROOT | RegistryStatus.PendingInitialSync;
         }
 
         public static RegistryStatus GetCollectionStatus(Collection collection)
