@@ -770,9 +770,10 @@ namespace TorneTor.Persistence.Registry
                 // error flags must stay in that range.
                 command.Parameters.AddWithValue("@ERROR_MASK", 0xFFFF0000u);
                 // PrepareRegistryInsert and PrepareRegistryUpdate stamp LastModified with local
-                // time. The cutoff therefore uses DateTime.Now as well, so that both sides compare
-                // in the same clock.
-                command.Parameters.AddWithValue("@SYNC_DELAY", DateTime.Now.Subtract(syncDelay));
+                // time, the updates with datetime('now', 'localtime') in whole seconds. The cutoff
+                // uses DateTime.Now in that whole-second text, so a stamp of the cutoff's own
+                // second does not count as older.
+                command.Parameters.AddWithValue("@SYNC_DELAY", DateTime.Now.Subtract(syncDelay).ToString("yyyy-MM-dd HH:mm:ss"));
                 command.Parameters.AddWithValue("@VERSION_FILE", RegistryType.VERSON_FILE);
                 command.Parameters.AddWithValue("@TEMP_FILE", RegistryType.TEMP_FILE);
                 command.Parameters.AddWithValue("@IGNORED_DIRECTORY", RegistryType.IGNORED_DIRECTORY);
@@ -1857,9 +1858,9 @@ namespace TorneTor.Persistence.Registry
         }
 
         /// <summary>
-        /// sortField is concatenated into the SQL, so only plain identifiers get through and
-        /// anything else falls back to FileName. The order is DESC only when asked for, otherwise
-        /// ASC. Offset and rows map to LIMIT skip, count.
+        /// sortField is concatenated into the SQL, so only plain identifiers (optionally with
+        /// COLLATE NOCASE) get through and anything else falls back to FileName. The order is DESC
+        /// only when asked for, otherwise ASC. Offset and rows map to LIMIT skip, count.
         /// </summary>
         public IEnumerable<RegistryEntry> Search(string userId, string pattern, string prefix, int offset, int rows, string sortField, string sortOrder)
         {
@@ -1884,7 +1885,7 @@ namespace TorneTor.Persistence.Registry
 
         private static bool IsPlainIdentifier(string value)
         {
-            return !string.IsNullOrEmpty(value) && Regex.IsMatch(value, "^[A-Za-z_][A-Za-z0-9_]*$");
+            return !string.IsNullOrEmpty(value) && Regex.IsMatch(value, "^[A-Za-z_][A-Za-z0-9_]*( COLLATE NOCASE)?$");
         }
 
         /// <summary>
