@@ -274,8 +274,9 @@ namespace TorneTor.FileSystem
         {
             try
             {
-                // Try unmounting, maybe there is a left-over from a previous crash
-                return dokan.RemoveMountPoint(baseDir);
+                // Try unmounting, maybe there is a left-over from a previous crash. Before Init
+                // (no-sync mode activates the cloud view first) nothing is mounted yet.
+                return dokan?.RemoveMountPoint(baseDir) ?? false;
             }
             catch (DllNotFoundException e)
             {

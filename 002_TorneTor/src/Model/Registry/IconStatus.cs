@@ -9,7 +9,6 @@ namespace TorneTor.Model.Registry
         /// <summary>No overlay.</summary>
         Clean = 0,
         IGNORED = Clean,
-        Ignored = Clean,
         DEFAULT = Clean,
         DISABLED = Clean,
         OVERLAY_CLOUD_OFFLINE = Clean,
@@ -36,7 +35,9 @@ namespace TorneTor.Model.Registry
         FolderOutOfSync = SYNCING,
         DOWNLOADED = SYNCING,
 
+        /// <summary>A local change waits for its upload (SyncStatusResource's fallback state).</summary>
         CHANGE_PENDING = 6,
+        Ignored = CHANGE_PENDING,
         CHANGED = CHANGE_PENDING,
         UPLOAD = CHANGE_PENDING,
         CLOUD_ONLY = CHANGE_PENDING,

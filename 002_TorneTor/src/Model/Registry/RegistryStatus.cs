@@ -79,6 +79,7 @@ namespace TorneTor.Model.Registry
         /// <summary>A container whose children can be fetched from the server.</summary>
         IS_FOLDER = 0x100,
         UBER_COLLECTION = IS_FOLDER,
+        cloud = IS_FOLDER,
 
         /// <summary>Waits for its initial sync (LoadEntryIdsForInitialSync).</summary>
         NEW_REMOTE = 0x200,
@@ -125,7 +126,6 @@ namespace TorneTor.Model.Registry
         REMOTE = 0x4000,
         CLOUD_ONLY = REMOTE,
         CLOUD = REMOTE,
-        cloud = REMOTE,
         DocumentCloud = REMOTE,
         CloudWithoutOriginal = REMOTE,
         NoHashValue = REMOTE,

@@ -24,6 +24,8 @@ namespace TorneTor.Model.Registry
         TENANT = 3,
         Tenant = TENANT,
         tenant = TENANT,
+        GROUP = TENANT,
+        UBER = TENANT,
 
         IGNORED_FILE = 4,
         IGNOREDDOCUMENT = IGNORED_FILE,
@@ -50,9 +52,6 @@ namespace TorneTor.Model.Registry
         SHARED_FOLDER_VIRTUAL = 12,
         SharedFolder = SHARED_FOLDER_VIRTUAL,
         VIRTUAL_FOLDER = SHARED_FOLDER_VIRTUAL,
-
-        GROUP = 13,
-        UBER = GROUP,
 
         BUNDLE = 14,
         CLOUD_FILE = 15,

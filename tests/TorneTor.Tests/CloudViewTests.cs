@@ -1,0 +1,206 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using DesktopClient.Tray;
+using DokanNet;
+using DokanNet.Logging;
+using TorneTor.FileSystem;
+using TorneTor.Resource;
+using TorneTor.Rest.Clients.Collections;
+using TorneTor.Rest.Clients.Documents;
+using TorneTor.Rest.Clients.Documents.Metadata;
+using TorneTor.Rest.Clients.OAuth;
+using TorneTor.Service.Transfer;
+using TorneTor.Service.Upload;
+using TorneTor.Utils;
+using Xunit;
+using FileAccess = DokanNet.FileAccess;
+
+namespace TorneTor.Tests
+{
+    /// <summary>
+    /// The virtual drive in cloud view. The Dokan driver can't run here, so the tests call the
+    /// IDokanOperations members of the file system the program builds as the driver would, with the
+    /// program's transfer loop running and the upload component run as its loop does.
+    /// </summary>
+    public class CloudViewTests : IClassFixture<TestKernel>, IDisposable
+    {
+        private const string Password = "Secret-1";
+        private const string CloudContent = "cloud content";
+
+        private readonly TestKernel kernel;
+
+        public CloudViewTests(TestKernel kernel)
+        {
+            this.kernel = kernel;
+        }
+
+        public void Dispose()
+        {
+            kernel.Get<FileTransferService>().Stop();
+        }
+
+        [Fact]
+        public void ListingShowsTheTenantItsCollectionsAndTheirDocumentsFromTheServer()
+        {
+            var drive = SignInWithCloudView();
+
+            Assert.Contains(drive.Tenant, List(drive.Fs, Path.DirectorySeparatorChar.ToString()));
+            Assert.Equal(new[] { "Coll" }, List(drive.Fs, drive.Path()));
+            Assert.Equal(new[] { "cloud.txt" }, List(drive.Fs, drive.Path("Coll")));
+        }
+
+        [Fact]
+        public void OpeningADocumentThatIsOnlyInTheCloudDownloadsIt()
+        {
+            var drive = SignInWithCloudView();
+            var path = drive.Path("Coll", "cloud.txt");
+            var info = NewInfo();
+
+            Assert.Equal(DokanResult.Success, drive.Fs.CreateFile(path, FileAccess.GenericRead, FileShare.Read, FileMode.Open, FileOptions.None, FileAttributes.Normal, info));
+            var buffer = new byte[100];
+            Assert.Equal(DokanResult.Success, drive.Fs.ReadFile(path, buffer, out var read, 0, info));
+            Close(drive.Fs, path, info);
+
+            Assert.Equal(CloudContent, Encoding.UTF8.GetString(buffer, 0, read));
+        }
+
+        [Fact]
+        public void NewFileWrittenOnTheDriveIsUploaded()
+        {
+            var drive = SignInWithCloudView();
+            var path = drive.Path("Coll", "new.txt");
+            var info = NewInfo();
+
+            Assert.Equal(DokanResult.Success, drive.Fs.CreateFile(path, FileAccess.GenericWrite, FileShare.None, FileMode.CreateNew, FileOptions.None, FileAttributes.Normal, info));
+            var content = Encoding.UTF8.GetBytes("new content");
+            Assert.Equal(DokanResult.Success, drive.Fs.WriteFile(path, content, out _, 0, info));
+            Close(drive.Fs, path, info);
+
+            RunUploadsUntil(() => ServerDocuments(drive).ContainsKey("new.txt"));
+            var document = ServerDocuments(drive)["new.txt"];
+            using (var reader = new StreamReader(kernel.Get<DocumentRestClient>().DownloadDocument(drive.UserId, document.Id, document.Version, null)))
+            {
+                Assert.Equal("new content", reader.ReadToEnd());
+            }
+        }
+
+        [Fact]
+        public void RenameAndDeleteOnTheDriveReachTheServer()
+        {
+            var drive = SignInWithCloudView();
+            var renamed = drive.Path("Coll", "renamed.txt");
+
+            Assert.Equal(DokanResult.Success, drive.Fs.MoveFile(drive.Path("Coll", "cloud.txt"), renamed, false, NewInfo()));
+            RunUploadsUntil(() => ServerDocuments(drive).Keys.SequenceEqual(new[] { "renamed.txt" }));
+
+            // Explorer deletes by opening for delete, marking the delete and closing the handle.
+            var info = NewInfo();
+            Assert.Equal(DokanResult.Success, drive.Fs.CreateFile(renamed, FileAccess.Delete, FileShare.Delete, FileMode.Open, FileOptions.None, FileAttributes.Normal, info));
+            Assert.Equal(DokanResult.Success, drive.Fs.DeleteFile(renamed, info));
+            info.DeletePending = true;
+            Close(drive.Fs, renamed, info);
+
+            Assert.DoesNotContain("renamed.txt", List(drive.Fs, drive.Path("Coll")));
+            RunUploadsUntil(() => !ServerDocuments(drive).Any());
+        }
+
+        [Fact]
+        public void DeletingATenantFolderOrCreatingAFileInTheRootIsRefused()
+        {
+            var drive = SignInWithCloudView();
+            var balloons = new List<string>();
+            Notifications.ShowErrorBalloonTip = balloons.Add;
+            try
+            {
+                Assert.Equal(NtStatus.AccessDenied, drive.Fs.DeleteDirectory(drive.Path(), NewInfo()));
+                var rootFile = Path.DirectorySeparatorChar + "new.txt";
+                Assert.Equal(NtStatus.AccessDenied, drive.Fs.CreateFile(rootFile, FileAccess.GenericWrite, FileShare.None, FileMode.CreateNew, FileOptions.None, FileAttributes.Normal, NewInfo()));
+            }
+            finally
+            {
+                Notifications.ShowErrorBalloonTip = null;
+            }
+
+            Assert.Equal(2, balloons.Count);
+            Assert.Contains(drive.Tenant, List(drive.Fs, Path.DirectorySeparatorChar.ToString()));
+        }
+
+        /// <summary>
+        /// A new user signed in, in a tenant of its own with the collection "Coll" holding
+        /// "cloud.txt" on the server; cloud view turned on as the settings do (once on, the sign-in
+        /// itself prepares the next users), and the drive the mount would hand to Dokan.
+        /// </summary>
+        private Drive SignInWithCloudView()
+        {
+            var email = Guid.NewGuid().ToString("N") + "@example.org";
+            var drive = new Drive { Tenant = "T" + email.Substring(0, 8) };
+            drive.UserId = (string)BackendServer.CreateUser(email, Password, drive.Tenant)["id"];
+            kernel.Get<Core>().Login(kernel.Get<ExtendedOAuthRestClient>().Authenticate(email, Password));
+            drive.CollectionId = kernel.Get<CollectionsRestClient>().CreateCollection(drive.UserId, "Coll").Id;
+            var seed = Path.Combine(kernel.DataRoot, Guid.NewGuid().ToString("N"));
+            File.WriteAllText(seed, CloudContent);
+            kernel.Get<DocumentsRestClient>().UploadDocument(drive.UserId, "cloud.txt", seed, null, new List<string> { drive.CollectionId }, null, false, CancellationToken.None);
+
+            kernel.Get<SyncResource>().ActivateCloudView();
+            kernel.Get<FileTransferService>().Start();
+            drive.Fs = kernel.Get<FileSystemFactory>().Create("TorneTor", DataPathUtils.SyncBaseDir, DataPathUtils.DataDir, new NullLogger());
+            return drive;
+        }
+
+        private static MockDokanFileInfo NewInfo()
+        {
+            return new MockDokanFileInfo { ProcessId = Process.GetCurrentProcess().Id };
+        }
+
+        private static List<string> List(TorneTorFileSystem fs, string directory)
+        {
+            var info = NewInfo();
+            Assert.Equal(DokanResult.Success, fs.CreateFile(directory, FileAccess.ReadData, FileShare.ReadWrite, FileMode.Open, FileOptions.None, FileAttributes.Normal, info));
+            Assert.Equal(DokanResult.Success, fs.FindFiles(directory, out var files, info));
+            Close(fs, directory, info);
+            return files.Select(f => f.FileName).ToList();
+        }
+
+        private static void Close(TorneTorFileSystem fs, string path, IDokanFileInfo info)
+        {
+            fs.Cleanup(path, info);
+            fs.CloseFile(path, info);
+        }
+
+        private Dictionary<string, DocumentSyncMetadata> ServerDocuments(Drive drive)
+        {
+            return kernel.Get<DocumentsRestClient>().Get<DocumentSyncMetadata>(drive.UserId, drive.CollectionId).Documents.ToDictionary(d => d.Filename);
+        }
+
+        private void RunUploadsUntil(Func<bool> done)
+        {
+            var uploadService = kernel.Get<UploadService>();
+            var deadline = DateTime.Now.AddSeconds(15);
+            while (!done())
+            {
+                Assert.True(DateTime.Now < deadline, "The change did not reach the server in time.");
+                uploadService.DoWork();
+                Thread.Sleep(100);
+            }
+        }
+
+        private class Drive
+        {
+            public string UserId;
+            public string CollectionId;
+            public string Tenant;
+            public TorneTorFileSystem Fs;
+
+            public string Path(params string[] names)
+            {
+                var separator = System.IO.Path.DirectorySeparatorChar.ToString();
+                return separator + string.Join(separator, new[] { Tenant }.Concat(names));
+            }
+        }
+    }
+}
