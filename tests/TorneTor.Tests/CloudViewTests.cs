@@ -137,14 +137,10 @@ namespace TorneTor.Tests
         /// </summary>
         private Drive SignInWithCloudView()
         {
-            var email = Guid.NewGuid().ToString("N") + "@example.org";
-            var drive = new Drive { Tenant = "T" + email.Substring(0, 8) };
-            drive.UserId = (string)BackendServer.CreateUser(email, Password, drive.Tenant)["id"];
-            kernel.Get<Core>().Login(kernel.Get<ExtendedOAuthRestClient>().Authenticate(email, Password));
+            var user = kernel.SignInNewUser(Password);
+            var drive = new Drive { Tenant = "T" + user.Email.Substring(0, 8), UserId = user.Id };
             drive.CollectionId = kernel.Get<CollectionsRestClient>().CreateCollection(drive.UserId, "Coll").Id;
-            var seed = Path.Combine(kernel.DataRoot, Guid.NewGuid().ToString("N"));
-            File.WriteAllText(seed, CloudContent);
-            kernel.Get<DocumentsRestClient>().UploadDocument(drive.UserId, "cloud.txt", seed, null, new List<string> { drive.CollectionId }, null, false, CancellationToken.None);
+            kernel.UploadToServer(drive.UserId, "cloud.txt", CloudContent, drive.CollectionId);
 
             kernel.Get<SyncResource>().ActivateCloudView();
             kernel.Get<FileTransferService>().Start();

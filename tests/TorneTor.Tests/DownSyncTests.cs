@@ -47,7 +47,7 @@ namespace TorneTor.Tests
         [Fact]
         public void ServerChangesBecomeTheSameInTheSyncFolder()
         {
-            var user = SignIn();
+            var user = kernel.SignInNewUser(Password);
             var collectionId = kernel.Get<ICollectionsRestClient>().CreateCollection(user.Id, "Papers").Id;
             ChooseForSync(user, collectionId);
             RunSync();
@@ -55,7 +55,7 @@ namespace TorneTor.Tests
 
             var folders = kernel.Get<IFoldersRestClient>();
             var folderId = folders.CreateFolder(user.Id, "Inbox", collectionId, null).Id;
-            var documentId = Upload(user, "note.txt", "first", collectionId, folderId);
+            var documentId = kernel.UploadToServer(user.Id, "note.txt", "first", collectionId, folderId);
             RunSync();
 
             Assert.Equal("first", Content(Path.Combine(root, "Inbox", "note.txt")));
@@ -84,13 +84,13 @@ namespace TorneTor.Tests
         [Fact]
         public void ChoosingACollectionSyncsItsContentAndUnchoosingRemovesTheLocalCopy()
         {
-            var user = SignIn();
+            var user = kernel.SignInNewUser(Password);
             var collectionId = kernel.Get<ICollectionsRestClient>().CreateCollection(user.Id, "Books").Id;
             var folders = kernel.Get<IFoldersRestClient>();
             var chapterId = folders.CreateFolder(user.Id, "Chapter", collectionId, null).Id;
             var partId = folders.CreateFolder(user.Id, "Part", collectionId, chapterId).Id;
-            Upload(user, "top.txt", "t", collectionId, null);
-            Upload(user, "deep.txt", "d", collectionId, partId);
+            kernel.UploadToServer(user.Id, "top.txt", "t", collectionId, null);
+            kernel.UploadToServer(user.Id, "deep.txt", "d", collectionId, partId);
 
             ChooseForSync(user, collectionId);
             RunSync();
@@ -124,11 +124,11 @@ namespace TorneTor.Tests
         [Fact]
         public void ChoosingAFolderSyncsItsContent()
         {
-            var user = SignIn();
+            var user = kernel.SignInNewUser(Password);
             var collectionId = kernel.Get<ICollectionsRestClient>().CreateCollection(user.Id, "Mixed").Id;
             var folderId = kernel.Get<IFoldersRestClient>().CreateFolder(user.Id, "Pick", collectionId, null).Id;
-            Upload(user, "in.txt", "i", collectionId, folderId);
-            Upload(user, "out.txt", "o", collectionId, null);
+            kernel.UploadToServer(user.Id, "in.txt", "i", collectionId, folderId);
+            kernel.UploadToServer(user.Id, "out.txt", "o", collectionId, null);
 
             kernel.Get<SyncResource>().SyncFolders(user, new[] { folderId });
             RunSync();
@@ -149,9 +149,9 @@ namespace TorneTor.Tests
         [Fact]
         public void UserTurnedGuestOnTheServerIsToldAndItsLocalDataRemoved()
         {
-            var user = SignIn();
+            var user = kernel.SignInNewUser(Password);
             var collectionId = kernel.Get<ICollectionsRestClient>().CreateCollection(user.Id, "Shared").Id;
-            Upload(user, "a.txt", "a", collectionId, null);
+            kernel.UploadToServer(user.Id, "a.txt", "a", collectionId, null);
             ChooseForSync(user, collectionId);
             RunSync();
             BackendServer.Call("PUT", "/test/tenants/" + user.TenantId, new { unarchiving = true });
@@ -208,10 +208,10 @@ namespace TorneTor.Tests
         [Fact]
         public void EventsMadeRedundantByLaterOnesInTheSameScrollAreSkipped()
         {
-            var user = SignIn();
+            var user = kernel.SignInNewUser(Password);
             var collectionId = kernel.Get<ICollectionsRestClient>().CreateCollection(user.Id, "Letters").Id;
             ChooseForSync(user, collectionId);
-            var documentId = Upload(user, "a.txt", "a", collectionId, null);
+            var documentId = kernel.UploadToServer(user.Id, "a.txt", "a", collectionId, null);
             RunSync();
             var root = kernel.Get<RegistryPersistence>().LoadCollectionById(collectionId).FilePath;
             var documents = kernel.Get<IDocumentRestClient>();
@@ -236,27 +236,10 @@ namespace TorneTor.Tests
 
         // ---- helpers ----
 
-        // Signs a new user (of its own tenant) in.
-        private UserData SignIn()
-        {
-            var email = Guid.NewGuid().ToString("N") + "@example.org";
-            BackendServer.CreateUser(email, Password, "T" + email.Substring(0, 8));
-            kernel.Get<Core>().Login(kernel.Get<ExtendedOAuthRestClient>().Authenticate(email, Password));
-            return kernel.Get<UserPersistence>().LoadByEmail(email).Single();
-        }
-
         // As the sync tab applies a checked collection of a tenant not synced as a whole.
         private void ChooseForSync(UserData user, string collectionId)
         {
             kernel.Get<SyncResource>().SyncCollections(user, new[] { collectionId });
-        }
-
-        private string Upload(UserData user, string name, string content, string collectionId, string folderId)
-        {
-            var file = Path.Combine(kernel.DataRoot, Guid.NewGuid().ToString("N"));
-            File.WriteAllText(file, content);
-            var folderIds = folderId == null ? new List<string>() : new List<string> { folderId };
-            return kernel.Get<IDocumentsRestClient>().UploadDocument(user.Id, name, file, null, new List<string> { collectionId }, folderIds, false, CancellationToken.None).Id;
         }
 
         // Passes of SyncService's components in their order, each followed by the file transfers, until

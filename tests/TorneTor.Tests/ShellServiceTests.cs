@@ -174,17 +174,12 @@ namespace TorneTor.Tests
         /// </summary>
         private Synced SignInAndSync(params string[] names)
         {
-            var email = Guid.NewGuid().ToString("N") + "@example.org";
-            BackendServer.CreateUser(email, Password, "T" + email.Substring(0, 8));
-            kernel.Get<Core>().Login(kernel.Get<ExtendedOAuthRestClient>().Authenticate(email, Password));
-            var user = kernel.Get<UserPersistence>().LoadByEmail(email).Single();
+            var user = kernel.SignInNewUser(Password);
             var collectionId = kernel.Get<ICollectionsRestClient>().CreateCollection(user.Id, "Coll").Id;
             var synced = new Synced { UserId = user.Id };
             foreach (var name in names)
             {
-                var file = Path.Combine(kernel.DataRoot, Guid.NewGuid().ToString("N"));
-                File.WriteAllText(file, name);
-                synced.DocumentIds.Add(kernel.Get<IDocumentsRestClient>().UploadDocument(user.Id, name, file, null, new List<string> { collectionId }, null, false, CancellationToken.None).Id);
+                synced.DocumentIds.Add(kernel.UploadToServer(user.Id, name, name, collectionId));
             }
             kernel.Get<SyncResource>().SyncCollections(user, new[] { collectionId });
 

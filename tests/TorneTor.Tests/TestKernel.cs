@@ -1,4 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using DesktopClient.Tray;
 using System.Configuration;
 using System.IO;
 using System.Reflection;
@@ -11,6 +15,10 @@ using TorneTor.Migration;
 using TorneTor.Persistence;
 using TorneTor.Resource;
 using TorneTor.Rest;
+using TorneTor.Rest.Clients.Documents;
+using TorneTor.Rest.Clients.OAuth;
+using TorneTor.Rest.Clients.User;
+using TorneTor.Persistence.User;
 using TorneTor.Service;
 using TorneTor.Utils;
 using Xunit;
@@ -81,6 +89,29 @@ namespace TorneTor.Tests
         public T Get<T>()
         {
             return Kernel.Get<T>();
+        }
+
+        /// <summary>
+        /// A new login with one user in its own tenant ("T" and the e-mail's first eight letters), signed in
+        /// through Core.Login as the login window does.
+        /// </summary>
+        public UserData SignInNewUser(string password)
+        {
+            var email = Guid.NewGuid().ToString("N") + "@example.org";
+            BackendServer.CreateUser(email, password, "T" + email.Substring(0, 8));
+            Get<Core>().Login(Get<ExtendedOAuthRestClient>().Authenticate(email, password));
+            return Get<UserPersistence>().LoadByEmail(email).Single();
+        }
+
+        /// <summary>
+        /// Uploads a document to the server as the given user, into a collection and optionally a folder.
+        /// </summary>
+        public string UploadToServer(string userId, string name, string content, string collectionId, string folderId = null)
+        {
+            var file = Path.Combine(DataRoot, Guid.NewGuid().ToString("N"));
+            File.WriteAllText(file, content);
+            var folderIds = folderId == null ? null : new List<string> { folderId };
+            return Get<IDocumentsRestClient>().UploadDocument(userId, name, file, null, new List<string> { collectionId }, folderIds, false, CancellationToken.None).Id;
         }
 
         public void Dispose()

@@ -247,10 +247,7 @@ namespace TorneTor.Tests
         // A new user signed in, with a new server collection chosen for sync as the settings window does.
         private RegistryEntry SignInWithCollection()
         {
-            var email = Guid.NewGuid().ToString("N") + "@example.org";
-            var userId = (string)BackendServer.CreateUser(email, "Secret-1", "Tenant " + email)["id"];
-            kernel.Get<Core>().Login(kernel.Get<ExtendedOAuthRestClient>().Authenticate(email, "Secret-1"));
-            user = kernel.Get<UserPersistence>().LoadUser(userId);
+            user = kernel.SignInNewUser("Secret-1");
             var id = kernel.Get<ICollectionsRestClient>().CreateCollection(user.Id, "Coll").Id;
             kernel.Get<SyncResource>().SyncCollections(user, new[] { id });
             return SyncUntil(() => Registry.LoadCollectionById(id));
