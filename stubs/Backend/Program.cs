@@ -137,6 +137,7 @@ app.MapGet("/update/{file}", (string file) =>
 
 // Test-only: seeding and changes that in real life come from other people or the web app.
 var test = app.MapGroup("/test");
+test.MapPut("/update", (NameBody b) => { updateVersion = b.Name; return Results.NoContent(); });
 test.MapPost("/users", (TestUser b) => Locked(() =>
 {
     var u = store.AddUser(b.Email, b.Password, b.TotpSecret, b.Tenant, b.Role, b.FirstName, b.LastName);

@@ -140,16 +140,16 @@ namespace TorneTor.Tests
         }
 
         [Fact]
-        public void UpdateCheckOffersTheNewerVersionOfTheIndex()
+        public void UpdateCheckOffersANewerVersionOfTheIndexAndNoneForTheInstalledOne()
         {
-            BackendServer.EnsureStarted();
+            BackendServer.Call("PUT", "/test/update", new { name = TestKernel.InstalledVersion });
+            Assert.Null(kernel.Get<UpdateResource>().GetAvailableUpdate());
 
+            BackendServer.Call("PUT", "/test/update", new { name = "1.0.0" });
             var update = kernel.Get<UpdateResource>().GetAvailableUpdate();
 
             Assert.Equal("1.0.0", update.Version);
             Assert.NotNull(update.Updates["en"].X64.Url);
-            // The same version is no update.
-            Assert.False(UpdateResource.IsNewerThan("1.0.0", "1.0.0"));
         }
 
         [Fact]
