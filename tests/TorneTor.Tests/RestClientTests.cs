@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -98,6 +99,34 @@ namespace TorneTor.Tests
             Assert.Equal("0123456789", Read(documents.DownloadDocument(user.Id, uploaded.Id, uploaded.Version, null)));
             Assert.Equal("56789", Read(documents.DownloadDocument(user.Id, uploaded.Id, uploaded.Version, 5)));
             Assert.Throws<RequestedRangeNotSatisfiableException>(() => documents.DownloadDocument(user.Id, uploaded.Id, uploaded.Version, 10));
+        }
+
+        [Fact]
+        public void DocumentUploadsAndDownloadsKeepToTheRateLimitsOfTheSettings()
+        {
+            var user = SignInNewUser();
+            var settings = kernel.Get<SettingsResource>();
+            var documents = kernel.Get<IDocumentRestClient>();
+            var content = new string('x', 30 * 1024);
+            UploadDocumentResponse uploaded = null;
+            Func<Action, long> timed = action => { var watch = Stopwatch.StartNew(); action(); return watch.ElapsedMilliseconds; };
+            Action upload = () => uploaded = Upload(user.Id, null, "limited.txt", content);
+            Action download = () => Assert.Equal(content, Read(documents.DownloadDocument(user.Id, uploaded.Id, uploaded.Version, null)));
+
+            settings.UploadRateLimit = 30;
+            settings.DownloadRateLimit = 30;
+            try
+            {
+                Assert.InRange(timed(upload), 1000, 5000);
+                Assert.InRange(timed(download), 1000, 5000);
+            }
+            finally
+            {
+                settings.UploadRateLimit = 0;
+                settings.DownloadRateLimit = 0;
+            }
+            Assert.InRange(timed(upload), 0, 500);
+            Assert.InRange(timed(download), 0, 500);
         }
 
         [Fact]

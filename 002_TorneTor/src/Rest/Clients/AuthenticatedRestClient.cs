@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Threading;
@@ -37,7 +38,7 @@ namespace TorneTor.Rest.Clients
         };
 
         private readonly IOAuthInfoProvider oAuthInfoProvider;
-        private readonly SettingsResource settingsResource;
+        protected readonly SettingsResource settingsResource;
 
         protected AuthenticatedRestClient(IOAuthInfoProvider oAuthInfoProvider, SettingsResource settingsResource)
         {
@@ -134,9 +135,10 @@ namespace TorneTor.Rest.Clients
 
         /// <summary>
         /// Streams the answer into a temporary file, from the byte <paramref name="range"/> on when
-        /// given; the returned stream deletes the file when closed.
+        /// given, at no more than <paramref name="rateLimit"/> KB/s (0: no limit); the returned stream
+        /// deletes the file when closed.
         /// </summary>
-        protected Stream Download(string userId, IRestRequest request, long? range = null)
+        protected Stream Download(string userId, IRestRequest request, long? range = null, int rateLimit = 0)
         {
             string tempPath = Path.GetTempFileName();
             string errorContent = null;
@@ -146,7 +148,7 @@ namespace TorneTor.Rest.Clients
                 {
                     using (var file = File.Create(tempPath))
                     {
-                        stream.CopyTo(file);
+                        CopyThrottled(stream, file, rateLimit);
                     }
                 }
                 else
@@ -175,6 +177,28 @@ namespace TorneTor.Rest.Clients
                 throw;
             }
             return new FileStream(tempPath, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete, 4096, FileOptions.DeleteOnClose);
+        }
+
+        /// <summary>
+        /// Copies the stream, sleeping after each chunk so that no more than <paramref name="rateLimit"/>
+        /// KB/s pass (0: no limit).
+        /// </summary>
+        protected static void CopyThrottled(Stream source, Stream target, int rateLimit)
+        {
+            var buffer = new byte[8192];
+            var watch = Stopwatch.StartNew();
+            long total = 0;
+            int read;
+            while ((read = source.Read(buffer, 0, buffer.Length)) > 0)
+            {
+                target.Write(buffer, 0, read);
+                total += read;
+                long wait = rateLimit > 0 ? total * 1000 / (rateLimit * 1024L) - watch.ElapsedMilliseconds : 0;
+                if (wait > 0)
+                {
+                    Thread.Sleep((int)wait);
+                }
+            }
         }
 
         private RestClient CreateClient(string baseUri)

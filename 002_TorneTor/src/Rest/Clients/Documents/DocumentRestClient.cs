@@ -76,14 +76,14 @@ namespace TorneTor.Rest.Clients.Documents
         {
             var request = NewRequest($"documents/{documentId}/content", Method.GET);
             AddQuery(request, "version", version);
-            return Download(userId, request, range);
+            return Download(userId, request, range, settingsResource.DownloadRateLimit);
         }
 
         public NewVersionUploadResponse UploadNewVersion(string userId, string documentId, string fileName, string localPath, CancellationToken cancellationToken)
         {
             var request = NewRequest($"documents/{documentId}/versions", Method.POST);
             request.AddParameter("filename", fileName);
-            DocumentsRestClient.AddFile(request, fileName, localPath);
+            DocumentsRestClient.AddFile(request, fileName, localPath, settingsResource.UploadRateLimit);
             return Execute<NewVersionUploadResponse>(userId, request, null, cancellationToken);
         }
 

@@ -83,7 +83,7 @@ namespace TorneTor.Rest.Clients.Documents
                 request.AddParameter("folders", string.Join(",", folders));
             }
             request.AddParameter("partialFolders", partialFolders ? "true" : "false");
-            AddFile(request, fileName, localPath);
+            AddFile(request, fileName, localPath, settingsResource.UploadRateLimit);
             return Execute<UploadDocumentResponse>(userId, request, null, cancellationToken);
         }
 
@@ -101,15 +101,16 @@ namespace TorneTor.Rest.Clients.Documents
         }
 
         /// <summary>
-        /// The file as the multipart part "file", read from disk while the request is sent.
+        /// The file as the multipart part "file", read from disk while the request is sent, at no
+        /// more than <paramref name="rateLimit"/> KB/s (0: no limit).
         /// </summary>
-        internal static void AddFile(IRestRequest request, string fileName, string localPath)
+        internal static void AddFile(IRestRequest request, string fileName, string localPath, int rateLimit)
         {
             request.AddFile("file", stream =>
             {
                 using (var file = File.OpenRead(localPath))
                 {
-                    file.CopyTo(stream);
+                    CopyThrottled(file, stream, rateLimit);
                 }
             }, fileName, new FileInfo(localPath).Length);
         }
