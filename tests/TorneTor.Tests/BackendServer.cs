@@ -88,6 +88,7 @@ namespace TorneTor.Tests
             {
                 var request = (HttpWebRequest)base.GetWebRequest(address);
                 request.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
+                request.KeepAlive = false;
                 return request;
             }
         }
