@@ -26,6 +26,7 @@ using TorneTor.Rest.Clients.OAuth;
 using TorneTor.Rest.Clients.User;
 using TorneTor.Rest.Exceptions;
 using TorneTor.Service;
+using TorneTor.Service.Cleanup;
 using TorneTor.Service.Download;
 using TorneTor.Service.Sync;
 using TorneTor.Service.Transfer;
@@ -170,6 +171,31 @@ namespace TorneTor.Tests
             Assert.Equal("server", File.ReadAllText(DataPathUtils.GetDataFilePath(Entry(path))));
             Assert.Equal(2L, Entry(path).Version);
             Assert.Equal(2L, Server(id).Version);
+        }
+
+        [Fact]
+        public void ConflictRowsOfOlderClientsRevertLocalChangesButNotRenames()
+        {
+            var collection = SignInWithCollection();
+            var changed = Child(collection, "a.txt");
+            var renamed = Child(collection, "c.txt");
+            Upload(changed, "one");
+            Upload(Child(collection, "b.txt"), "one");
+            Write(changed, "local", FileMode.Truncate);
+            Assert.Equal(DokanResult.Success, drive.MoveFile(Child(collection, "b.txt"), renamed, false, Info()));
+            // CONFLICT rows as older clients left them: beside the document, with its BackendId and ParentId.
+            foreach (var path in new[] { changed, renamed })
+            {
+                var row = Entry(path).Clone();
+                row.Id = row.EntityId = null;
+                row.FileType = RegistryType.CONFLICT;
+                row.SetFileNameAndPath(collection.FilePath, "conflict " + row.FileName);
+                Registry.StoreRegistry(row);
+            }
+
+            kernel.Get<PseudoConflictResolverService>().DoWork();
+            Until(() => Entry(changed).ChangeType == RegistryChangeType.NONE && File.ReadAllText(DataPathUtils.GetDataFilePath(Entry(changed))) == "one", transfers.DoWork);
+            Assert.True(Entry(renamed).ChangeType.HasFlag(RegistryChangeType.RENAMED));
         }
 
         [Fact]
