@@ -64,7 +64,8 @@ namespace TorneTor.Persistence.Registry
                 command.ExecuteNonQuery();
             }
             // A row belongs to this view when its path is a folder or collection with the SYNCED
-            // bit, or lies anywhere below one. It is matched through the "\%" prefix, so "c:\a"
+            // bit, or lies anywhere below one. It is matched through the separator-and-"%" prefix
+            // ("\%" on Windows), so "c:\a"
             // covers "c:\a\b.txt" but not "c:\ab". When synced folders are nested, a row can match
             // more than one of them and show up more than once.
             string syncedSelect = $"CREATE VIEW IF NOT EXISTS Registry_Synced AS SELECT r.* FROM Registry AS s INDEXED BY FiletypeAndStatus JOIN Registry AS r ON (r.FilePath LIKE s.FilePath || '{System.IO.Path.DirectorySeparatorChar}%' OR r.FilePath = s.FilePath) WHERE s.Status & {(int)RegistryStatus.SYNCED} > 0 AND (s.FileType = {(int)RegistryType.FOLDER} OR s.FileType = {(int)RegistryType.COLLECTION})";
@@ -307,7 +308,7 @@ namespace TorneTor.Persistence.Registry
         }
 
         /// <summary>
-        /// Matches the path itself and everything below it. The "\%" suffix keeps sibling names
+        /// Matches the path itself and everything below it. The separator-and-"%" suffix keeps sibling names
         /// that share the same start from matching.
         /// </summary>
         public int UpdateStatusByPrefix(string prefix, RegistryStatus statesToRemove, RegistryStatus statesToAdd)
