@@ -3,6 +3,8 @@ using System.Data.SQLite;
 using System.IO;
 using System.Linq;
 using DesktopClient.Tray;
+using TorneTor.Common.Config;
+using TorneTor.Migration;
 using TorneTor.Persistence.Db;
 using TorneTor.Persistence.OAuth;
 using TorneTor.Persistence.User;
@@ -215,6 +217,49 @@ namespace TorneTor.Tests
             using (var connection = Open(dbFile))
             {
                 return (long)Scalar(connection, "PRAGMA user_version");
+            }
+        }
+    }
+
+    /// <summary>
+    /// The data migration the start runs after the database upgrade, on a data folder of its own.
+    /// </summary>
+    public class DataMigrationTests : IClassFixture<TestKernel>
+    {
+        private readonly TestKernel kernel;
+
+        public DataMigrationTests(TestKernel kernel)
+        {
+            this.kernel = kernel;
+        }
+
+        [Fact]
+        public void DataMigrationRunsThePendingStepsAfterAnUpgradeAndSkipsThemOnAFreshInstall()
+        {
+            var settings = kernel.Get<SettingsResource>();
+            var oldLog = Constants.LogFilePath + ".1";
+            Directory.CreateDirectory(Path.GetDirectoryName(oldLog));
+            settings.ProxyPassword = "kept in old logs";
+            try
+            {
+                // V14 leaves level 0 on an upgraded database: the steps run, and with a proxy
+                // password the old log files go.
+                settings.DataMigrationLevel = 0;
+                File.WriteAllText(oldLog, "old");
+                kernel.Get<MigrationResource>().Run();
+                Assert.Equal(3, settings.DataMigrationLevel);
+                Assert.False(File.Exists(oldLog));
+
+                // No level at all is a fresh installation: it jumps to the highest level.
+                settings.DataMigrationLevel = -1;
+                File.WriteAllText(oldLog, "old");
+                kernel.Get<MigrationResource>().Run();
+                Assert.Equal(3, settings.DataMigrationLevel);
+                Assert.True(File.Exists(oldLog));
+            }
+            finally
+            {
+                settings.ProxyPassword = null;
             }
         }
     }
