@@ -13,6 +13,7 @@ using TorneTor.Resource;
 using TorneTor.Rest.Clients.Collections;
 using TorneTor.Rest.Clients.Documents;
 using TorneTor.Rest.Clients.Documents.Metadata;
+using TorneTor.Rest.Clients.Folders;
 using TorneTor.Rest.Clients.OAuth;
 using TorneTor.Service.Transfer;
 using TorneTor.Service.Upload;
@@ -55,18 +56,28 @@ namespace TorneTor.Tests
         }
 
         [Fact]
+        public void ListingAServerFolderShowsItsDocumentsAndSubfoldersAndReadsTheirContent()
+        {
+            var drive = SignInWithCloudView();
+            var folders = kernel.Get<IFoldersRestClient>();
+            var cakesId = folders.CreateFolder(drive.UserId, "Cakes", drive.CollectionId, null).Id;
+            var tartsId = folders.CreateFolder(drive.UserId, "Tarts", drive.CollectionId, cakesId).Id;
+            kernel.UploadToServer(drive.UserId, "lemon.txt", "lemon", drive.CollectionId, cakesId);
+            kernel.UploadToServer(drive.UserId, "apple.txt", "apple", drive.CollectionId, cakesId);
+            kernel.UploadToServer(drive.UserId, "plum.txt", "plum", drive.CollectionId, tartsId);
+
+            Assert.Equal(new[] { "Coll" }, List(drive.Fs, drive.Path()));
+            Assert.Equal(new[] { "Cakes", "cloud.txt" }, List(drive.Fs, drive.Path("Coll")));
+            Assert.Equal(new[] { "apple.txt", "lemon.txt", "Tarts" }, List(drive.Fs, drive.Path("Coll", "Cakes")));
+            Assert.Equal(new[] { "plum.txt" }, List(drive.Fs, drive.Path("Coll", "Cakes", "Tarts")));
+            Assert.Equal("plum", Read(drive.Fs, drive.Path("Coll", "Cakes", "Tarts", "plum.txt")));
+        }
+
+        [Fact]
         public void OpeningADocumentThatIsOnlyInTheCloudDownloadsIt()
         {
             var drive = SignInWithCloudView();
-            var path = drive.Path("Coll", "cloud.txt");
-            var info = NewInfo();
-
-            Assert.Equal(DokanResult.Success, drive.Fs.CreateFile(path, FileAccess.GenericRead, FileShare.Read, FileMode.Open, FileOptions.None, FileAttributes.Normal, info));
-            var buffer = new byte[100];
-            Assert.Equal(DokanResult.Success, drive.Fs.ReadFile(path, buffer, out var read, 0, info));
-            Close(drive.Fs, path, info);
-
-            Assert.Equal(CloudContent, Encoding.UTF8.GetString(buffer, 0, read));
+            Assert.Equal(CloudContent, Read(drive.Fs, drive.Path("Coll", "cloud.txt")));
         }
 
         [Fact]
@@ -159,7 +170,17 @@ namespace TorneTor.Tests
             Assert.Equal(DokanResult.Success, fs.CreateFile(directory, FileAccess.ReadData, FileShare.ReadWrite, FileMode.Open, FileOptions.None, FileAttributes.Normal, info));
             Assert.Equal(DokanResult.Success, fs.FindFiles(directory, out var files, info));
             Close(fs, directory, info);
-            return files.Select(f => f.FileName).ToList();
+            return files.Select(f => f.FileName).OrderBy(n => n, StringComparer.OrdinalIgnoreCase).ToList();
+        }
+
+        private static string Read(TorneTorFileSystem fs, string path)
+        {
+            var info = NewInfo();
+            Assert.Equal(DokanResult.Success, fs.CreateFile(path, FileAccess.GenericRead, FileShare.Read, FileMode.Open, FileOptions.None, FileAttributes.Normal, info));
+            var buffer = new byte[100];
+            Assert.Equal(DokanResult.Success, fs.ReadFile(path, buffer, out var read, 0, info));
+            Close(fs, path, info);
+            return Encoding.UTF8.GetString(buffer, 0, read);
         }
 
         private static void Close(TorneTorFileSystem fs, string path, IDokanFileInfo info)

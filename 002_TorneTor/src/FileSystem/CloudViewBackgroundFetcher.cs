@@ -488,9 +488,7 @@ namespace TorneTor.FileSystem
 
         internal RegistryEntry CreateFolderEntry(RegistryPersistence _registryPersistence, RegistryEntry parentEntry, Folder folder)
         {
-            RegistryEntry entry = RegistryEntryUtils.CreateFolderEntry(parentEntry, folder);
-            _registryPersistence.StoreWithUniqueName(entry);
-            return entry;
+            return RegistryEntryUtils.StoreNewFolderRegistryEntry(_registryPersistence, folder, parentEntry);
         }
 
         internal RegistryEntry CreateCollectionEntry(RegistryPersistence _registryPersistence, RegistryEntry parent, Collection collection)

@@ -424,12 +424,7 @@ namespace TorneTor.FileSystem
                 folderEntry = registryPersistence.LoadFolderById(folder.Id);
                 if (folderEntry == null)
                 {
-                    folderEntry = RegistryEntryUtils.CreateFolderEntry(parent, folder);
-                    // New folders are flagged UNKNOWN in addition to any status set by
-                    // CreateFolderEntry.
-                    folderEntry.Status |= RegistryStatus.UNKNOWN;
-
-                    registryPersistence.StoreWithUniqueName(folderEntry);
+                    folderEntry = RegistryEntryUtils.StoreNewFolderRegistryEntry(registryPersistence, folder, parent);
                 }
                 else if (folderEntry.ParentId != parent.Id)
                 {
