@@ -206,11 +206,11 @@ public class Store
     static void NotArchived(Collection c, int code = REQUIRE_ARCHIVED) { if (c?.ArchivedDate != null) throw new ApiError(403, "collection is archived", code); }
 
     /// <summary>Refuses changes by guests, to archived documents and to documents locked by another user.</summary>
-    void Writable(User u, Document d)
+    void Writable(User u, Document d, bool anyLock = false)
     {
         Write(u);
         if (Archived(d) != null) throw new ApiError(403, "document is archived", REQUIRE_ARCHIVED);
-        if (d.LockedBy != null && d.LockedBy != u.Id) throw new ApiError(403, "document is locked by another user", REQUIRE_LOCK);
+        if (!anyLock && d.LockedBy != null && d.LockedBy != u.Id) throw new ApiError(403, "document is locked by another user", REQUIRE_LOCK);
     }
 
     // ---- collections ----
@@ -636,7 +636,8 @@ public class Store
     public void Lock(User u, string id, bool add)
     {
         var d = Doc(u, id);
-        Writable(u, d);
+        // Besides its holder, a user of the tenant's admin role may remove a lock.
+        Writable(u, d, !add && u.Role == "admin");
         if (add == (d.LockedBy != null)) return;
         d.LockedBy = add ? u.Id : null;
         d.Locks = add ? [LOCK] : [];

@@ -53,16 +53,7 @@ namespace TorneTor.Tests
             var shell = kernel.Get<ShellCommunicationService>();
 
             // Two documents are changed through the drive, one of them also on the server.
-            var drive = kernel.Get<FileSystemFactory>().Create("TorneTor", DataPathUtils.SyncBaseDir, DataPathUtils.DataDir, new NullLogger());
-            foreach (var name in new[] { "changed.txt", "conflict.txt" })
-            {
-                var path = Path.Combine(synced.Root, name);
-                var info = new MockDokanFileInfo { ProcessId = Process.GetCurrentProcess().Id };
-                Assert.Equal(DokanResult.Success, drive.CreateFile(path, FileAccess.GenericWrite, FileShare.None, FileMode.Open, FileOptions.None, FileAttributes.Normal, info));
-                Assert.Equal(DokanResult.Success, drive.WriteFile(path, Encoding.UTF8.GetBytes("local change"), out _, 0, info));
-                drive.Cleanup(path, info);
-                drive.CloseFile(path, info);
-            }
+            WriteThroughTheDrive(synced, "changed.txt", "conflict.txt");
             var serverVersion = Path.Combine(kernel.DataRoot, Guid.NewGuid().ToString("N"));
             File.WriteAllText(serverVersion, "server change");
             kernel.Get<IDocumentRestClient>().UploadNewVersion(synced.UserId, synced.DocumentIds[2], "conflict.txt", serverVersion, CancellationToken.None);
@@ -71,6 +62,43 @@ namespace TorneTor.Tests
 
             Until(() => shell.IsPendingChange(synced.Explorer("changed.txt")) && shell.IsPendingConflict(synced.Explorer("conflict.txt")));
             Assert.True(shell.IsSyncedUpToDate(synced.Explorer("synced.txt")));
+        }
+
+        [Fact]
+        public void ADocumentChangedOnTheDriveIsOfferedUploadAndRevertOfItsChangesAndEachDoesItsJob()
+        {
+            // As the upload settings tab saves "upload after confirmation".
+            var settings = kernel.Get<SettingsResource>();
+            settings.AutoUploadChanges = false;
+            try
+            {
+                var synced = SignInAndSync("saw.txt", "drill.txt");
+                var shell = kernel.Get<ShellCommunicationService>();
+                WriteThroughTheDrive(synced, "saw.txt", "drill.txt");
+                foreach (var name in new[] { "saw.txt", "drill.txt" })
+                {
+                    var offered = shell.GetAvailableContextMenuActions(new[] { synced.Explorer(name) }).Select(a => (Type)a.Type).ToList();
+                    Assert.Contains(Type.SYNC_CHANGES, offered);
+                    Assert.Contains(Type.REVERT, offered);
+                }
+
+                shell.PerformContextMenuAction((int)Type.SYNC_CHANGES, new[] { synced.Explorer("saw.txt") });
+                shell.PerformContextMenuAction((int)Type.REVERT, new[] { synced.Explorer("drill.txt") });
+
+                var registry = kernel.Get<RegistryPersistence>();
+                var drill = DataPathUtils.GetDataFilePath(registry.LoadByFilePath(Path.Combine(synced.Root, "drill.txt")));
+                Until(() =>
+                {
+                    kernel.Get<UploadService>().DoWork();
+                    kernel.Get<FileTransferService>().DoWork();
+                    return ServerContent(synced, 0) == "local change" && File.ReadAllText(drill) == "drill.txt";
+                });
+                Assert.Equal("drill.txt", ServerContent(synced, 1));
+            }
+            finally
+            {
+                settings.AutoUploadChanges = true;
+            }
         }
 
         [Fact]
@@ -199,6 +227,30 @@ namespace TorneTor.Tests
                 return names.All(n => registry.LoadByFilePath(Path.Combine(synced.Root, n))?.IconOverlayStatus == IconStatus.SYNCED);
             });
             return synced;
+        }
+
+        private void WriteThroughTheDrive(Synced synced, params string[] names)
+        {
+            var drive = kernel.Get<FileSystemFactory>().Create("TorneTor", DataPathUtils.SyncBaseDir, DataPathUtils.DataDir, new NullLogger());
+            foreach (var name in names)
+            {
+                var path = Path.Combine(synced.Root, name);
+                var info = new MockDokanFileInfo { ProcessId = Process.GetCurrentProcess().Id };
+                Assert.Equal(DokanResult.Success, drive.CreateFile(path, FileAccess.GenericWrite, FileShare.None, FileMode.Truncate, FileOptions.None, FileAttributes.Normal, info));
+                Assert.Equal(DokanResult.Success, drive.WriteFile(path, Encoding.UTF8.GetBytes("local change"), out _, 0, info));
+                drive.Cleanup(path, info);
+                drive.CloseFile(path, info);
+            }
+        }
+
+        private string ServerContent(Synced synced, int document)
+        {
+            var client = kernel.Get<DocumentRestClient>();
+            var version = client.GetDocumentMetadata(synced.UserId, synced.DocumentIds[document]).Version;
+            using (var reader = new StreamReader(client.DownloadDocument(synced.UserId, synced.DocumentIds[document], version, null)))
+            {
+                return reader.ReadToEnd();
+            }
         }
 
         private static void Until(Func<bool> done)

@@ -38,8 +38,8 @@ namespace TorneTor.Resource
                 // The REST call runs first, so a server failure leaves the local status unchanged.
                 // Any exception, including ones from the registry or explorer steps, yields false.
                 documentRestClient.AddLock(entry.UserId, entry.BackendId);
-                // Moves the status from DOCUMENT_UNLOCKED to DOCUMENT_LOCKED.
-                registryPersistence.UpdateStatus(entry.EntityId, RegistryStatus.DOCUMENT_UNLOCKED, RegistryStatus.DOCUMENT_LOCKED);
+                // Moves the status from DOCUMENT_UNLOCKED to DOCUMENT_LOCKED, held by the entry's user.
+                registryPersistence.UpdateStatus(entry.EntityId, RegistryStatus.DOCUMENT_UNLOCKED, RegistryStatus.DOCUMENT_LOCKED | RegistryStatus.DOCUMENT_LOCK_BY_YOU);
                 NativeExplorerApiInteraction.UpdateItem(DataPathUtils.GetVFSPath(entry));
                 return true;
             }
@@ -59,7 +59,7 @@ namespace TorneTor.Resource
             {
                 documentRestClient.RemoveLock(entry.UserId, entry.BackendId);
                 // The reverse of Lock: DOCUMENT_LOCKED becomes DOCUMENT_UNLOCKED.
-                registryPersistence.UpdateStatus(entry.EntityId, RegistryStatus.DOCUMENT_LOCKED, RegistryStatus.DOCUMENT_UNLOCKED);
+                registryPersistence.UpdateStatus(entry.EntityId, RegistryStatus.DOCUMENT_LOCKED | RegistryStatus.DOCUMENT_LOCK_BY_YOU, RegistryStatus.DOCUMENT_UNLOCKED);
                 NativeExplorerApiInteraction.UpdateItem(DataPathUtils.GetVFSPath(entry));
                 return true;
             }

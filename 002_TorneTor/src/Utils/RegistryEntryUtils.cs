@@ -25,7 +25,7 @@ namespace TorneTor.Utils
             {
                 FileName = fileName,
                 DisplayName = Path.GetFileName(filePath),
-                ChangeType = ignoredFile ? RegistryChangeType.NOTHING : RegistryChangeType.UPLOAD,
+                ChangeType = ignoredFile ? RegistryChangeType.NOTHING : RegistryChangeType.NEW,
                 CollectionId = parent.CollectionId,
                 FileType = ignoredFile ? RegistryType.IGNOREDDOCUMENT : RegistryType.DOCUMENT,
                 LastModified = DateTime.Now,
@@ -62,7 +62,7 @@ namespace TorneTor.Utils
             {
                 FileName = Path.GetFileName(filePath),
                 DisplayName = Path.GetFileName(filePath),
-                ChangeType = ignoredFolder ? RegistryChangeType.NOTHING : RegistryChangeType.UPLOAD,
+                ChangeType = ignoredFolder ? RegistryChangeType.NOTHING : RegistryChangeType.NEW,
                 IconOverlayStatus = ignoredFolder ? IconStatus.IGNORED : IconStatus.UPLOAD,
                 CollectionId = parent.CollectionId,
                 FileType = ignoredFolder ? RegistryType.IGNOREDFOLDER : registryType,
@@ -497,7 +497,7 @@ namespace TorneTor.Utils
             // Clears the backend link, so the entry no longer maps to a cloud object. Un-ignoring
             // it therefore queues a fresh upload.
             _entry.BackendId = null;
-            _entry.ChangeType = _shouldBeIgnored ? RegistryChangeType.NOTHING : RegistryChangeType.UPLOAD;
+            _entry.ChangeType = _shouldBeIgnored ? RegistryChangeType.NOTHING : RegistryChangeType.NEW;
             // Any FileType for which IsFolder is false, such as a collection, becomes a document
             // type here.
             _entry.FileType = _shouldBeIgnored ?

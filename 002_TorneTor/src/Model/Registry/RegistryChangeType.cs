@@ -21,7 +21,7 @@ namespace TorneTor.Model.Registry
         CREATED = NEW,
         Created = NEW,
         ADDED = NEW,
-        UPLOAD = NEW,
+        ADD = NEW,
         MANUALLY_CREATED = NEW,
         USER_STATE = NEW,
 
@@ -32,7 +32,7 @@ namespace TorneTor.Model.Registry
         Modification = CHANGED,
         LOCAL = CHANGED,
         Add = CHANGED,
-        ADD = CHANGED,
+        UPLOAD = CHANGED,
         Replacing = CHANGED,
         REMOVED_BOTH = CHANGED,
         RemovedOnlineAndLocally = CHANGED,

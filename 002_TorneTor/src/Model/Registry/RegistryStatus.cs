@@ -3,13 +3,14 @@ using System;
 namespace TorneTor.Model.Registry
 {
     /// <summary>
-    /// Status flags of a registry entry, stored in Registry.Status as INTEGER. The lower 16 bits
-    /// hold states that leave an entry eligible for upload; every bit in the upper 16 bits
-    /// (running states and errors) keeps it out of LoadEntryIdsToSync (mask 0xFFFF0000). Names
-    /// that spell the same meaning are aliases of one value.
+    /// Status flags of a registry entry, stored in Registry.Status as INTEGER (SQLite's 64 bits).
+    /// The lower 16 bits hold states that leave an entry eligible for upload; every bit in bits 16
+    /// to 31 (running states and errors) keeps it out of LoadEntryIdsToSync (mask 0xFFFF0000); the
+    /// bits from 32 on are states of their own that leave it eligible too. Names that spell the
+    /// same meaning are aliases of one value; a meaning of its own has a member of its own.
     /// </summary>
     [Flags]
-    public enum RegistryStatus
+    public enum RegistryStatus : long
     {
         NONE = 0,
         None = NONE,
@@ -19,10 +20,6 @@ namespace TorneTor.Model.Registry
         NO_STATE = NONE,
         UNKNOWN = NONE,
         PENDING = NONE,
-        PendingRegistration = NONE,
-        RegisteredInCloudView = NONE,
-        DOCUMENT_UNLOCKED = NONE,
-        USER_LOGGED_OUT = NONE,
 
         /// <summary>Set on every document by DB update V5, cleared once its metadata is fetched.</summary>
         EXISTS_IN_BACKEND = 0x1,
@@ -32,7 +29,6 @@ namespace TorneTor.Model.Registry
         BackendSyncConfirmed = SYNC_CONFIRMED,
         KEPT = SYNC_CONFIRMED,
         UPLOAD_CONFIRMED = SYNC_CONFIRMED,
-        VIRTUAL_CANCELLED = SYNC_CONFIRMED,
 
         /// <summary>Marked for local removal (DeleteCollection, V10 LocalDelete).</summary>
         Deleted = 0x4,
@@ -47,7 +43,6 @@ namespace TorneTor.Model.Registry
         IS_OWNER = 0x10,
         CLOUD_VIEW_V5_OWNER = IS_OWNER,
         DRAFT = IS_OWNER,
-        LOCKADMIN = IS_OWNER,
 
         ARCHIVED = 0x20,
         Archived = ARCHIVED,
@@ -85,15 +80,14 @@ namespace TorneTor.Model.Registry
         NEW_REMOTE = 0x200,
         PendingInitialSync = NEW_REMOTE,
         INITIALSYNCNEEDED = NEW_REMOTE,
-        HasBeenSynced = NEW_REMOTE,
         SYNC_INVESTIGATED = NEW_REMOTE,
         SYNCED_FOLDER_NOT_SCANNED = NEW_REMOTE,
 
-        /// <summary>A cloud view folder whose content has to be (re)loaded.</summary>
-        FOLDER_CONTENT_NOT_LOADED = 0x400,
-        RECENT_FOLDER_CONTENT_LOADED = FOLDER_CONTENT_NOT_LOADED,
-        CloudViewPopulated = FOLDER_CONTENT_NOT_LOADED,
-        ContentSynced = FOLDER_CONTENT_NOT_LOADED,
+        /// <summary>
+        /// Set by the cloud view's background fetcher on collections and on the subfolders of a
+        /// fetched folder; cleared from a folder once its content was fetched.
+        /// </summary>
+        RECENT_FOLDER_CONTENT_LOADED = 0x400,
 
         /// <summary>The local copy is being removed (RemoveLocalCopyByPrefix).</summary>
         SYNCED_CLEAR = 0x800,
@@ -108,7 +102,6 @@ namespace TorneTor.Model.Registry
         FOLDERSYNCED = SYNCED,
         SYNC_COLLECTION = SYNCED,
         syncable = SYNCED,
-        NotSynced = SYNCED,
         ShouldSync = SYNCED,
         CloudViewActive = SYNCED,
         CLOUD_VIEW_INITIALIZED = SYNCED,
@@ -137,7 +130,6 @@ namespace TorneTor.Model.Registry
         OUTDATED = REMOTE,
         UPDATE_CHECKSUM = REMOTE,
         HAS_COLLABORATION = REMOTE,
-        FILE_SYSTEM_ICONS_DISABLED = REMOTE,
         ONLY_LOCAL = REMOTE,
         PendingUpdate = REMOTE,
 
@@ -159,7 +151,6 @@ namespace TorneTor.Model.Registry
 
         IS_WRITING = 0x40000,
         OPEN_FILE = IS_WRITING,
-        FILE_WRITEABLE = IS_WRITING,
 
         REMOVE_CLONE = 0x80000,
 
@@ -174,12 +165,49 @@ namespace TorneTor.Model.Registry
         ErrorCollectionMustBeEmpty = 0x1000000,
 
         IGNORED_COLLECTION_DELETE = 0x2000000,
-        SHARED_COLLECTION_MARKED_AS_DELETED = IGNORED_COLLECTION_DELETE,
 
         /// <summary>The folder's icon state has to be recomputed.</summary>
         FOLDER_OUTDATED = 0x4000000,
 
         /// <summary>All error flags; clearing them lets the entry sync again.</summary>
-        UP_SYNC_BLOCKED = ERROR | PermissionDenied | MaxReached | MaxDepthReached | ErrorCollectionMustBeEmpty
+        UP_SYNC_BLOCKED = ERROR | PermissionDenied | MaxReached | MaxDepthReached | ErrorCollectionMustBeEmpty,
+
+        // From bit 32 on: meanings of their own that leave the entry eligible for upload.
+
+        /// <summary>An entry still to be registered; an in-place rename of it skips the synced-path check.</summary>
+        PendingRegistration = 0x100000000,
+
+        /// <summary>Set on all entries of a user who logged out.</summary>
+        USER_LOGGED_OUT = 0x200000000,
+
+        /// <summary>The user removed the document's lock (LockResource.Unlock).</summary>
+        DOCUMENT_UNLOCKED = 0x400000000,
+
+        RegisteredInCloudView = 0x800000000,
+
+        /// <summary>Set on a cloud view folder whose content the pruner removed.</summary>
+        CloudViewPopulated = 0x1000000000,
+
+        FOLDER_CONTENT_NOT_LOADED = 0x2000000000,
+
+        /// <summary>The virtual transfer of a skipped upload was cancelled.</summary>
+        VIRTUAL_CANCELLED = 0x4000000000,
+
+        /// <summary>The user may remove another user's lock of the document.</summary>
+        LOCKADMIN = 0x8000000000,
+
+        /// <summary>A collection that is not synced; cleared when no-sync mode starts.</summary>
+        NotSynced = 0x10000000000,
+
+        ContentSynced = 0x20000000000,
+
+        HasBeenSynced = 0x40000000000,
+
+        /// <summary>The entry's file system icons are disabled.</summary>
+        FILE_SYSTEM_ICONS_DISABLED = 0x80000000000,
+
+        FILE_WRITEABLE = 0x100000000000,
+
+        SHARED_COLLECTION_MARKED_AS_DELETED = 0x200000000000
     }
 }

@@ -727,7 +727,7 @@ namespace TorneTor.Persistence.Registry
             registry.FileType = (RegistryType)reader.GetInt32(FILE_TYPE_COLUMN);
             registry.ChangeType = (RegistryChangeType)reader.GetInt32(CHANGE_TYPE_COLUMN);
             registry.Checksum = reader.GetStringOrNull(CHECKSUM_COLUMN);
-            registry.Status = (RegistryStatus)reader.GetInt32(STATUS_COLUMN);
+            registry.Status = (RegistryStatus)reader.GetInt64(STATUS_COLUMN);
             registry.LastModified = reader.GetDateTime(LAST_MODIFIED_COLUMN);
             registry.IconOverlayStatus = (IconStatus)reader.GetInt32(ICON_OVERLAY_SYNC_STATUS_COLUMN);
             registry.UserId = reader.GetStringOrNull(USER_ID_COLUMN);
