@@ -174,6 +174,31 @@ namespace TorneTor.Tests
         }
 
         [Fact]
+        public void DeletingAVersionFileOnTheDriveIsRefused()
+        {
+            var (_, id) = Conflict();
+            var versionFile = VersionFile(id).FilePath;
+            var refusals = new List<string>();
+            Notifications.ShowErrorBalloonTip = refusals.Add;
+            try
+            {
+                // Explorer opens for delete and asks; after a refusal no delete is pending at the close.
+                var info = Info();
+                Assert.Equal(DokanResult.Success, drive.CreateFile(versionFile, FileAccess.Delete, FileShare.Delete, FileMode.Open, FileOptions.None, FileAttributes.Normal, info));
+                Assert.Equal(NtStatus.AccessDenied, drive.DeleteFile(versionFile, info));
+                drive.Cleanup(versionFile, info);
+                drive.CloseFile(versionFile, info);
+            }
+            finally
+            {
+                Notifications.ShowErrorBalloonTip = null;
+            }
+
+            Assert.Equal(new[] { Messages.AccessDeniedDeleteVersionFile }, refusals);
+            Assert.Equal(versionFile, VersionFile(id).FilePath);
+        }
+
+        [Fact]
         public void ConflictRowsOfOlderClientsRevertLocalChangesButNotRenames()
         {
             var collection = SignInWithCollection();

@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Security.AccessControl;
 using TorneTor.CommunicationService.Model;
+using TorneTor.FileSystem.Exceptions;
+using TorneTor.FileSystem.Util;
 using TorneTor.Model.Registry;
 using TorneTor.Utils;
 using TorneTor.VirtualFileSystem.FileSystem;
@@ -307,12 +309,12 @@ namespace TorneTor.FileSystem
         /// </summary>
         public NtStatus DeleteFile(string fileName, IDokanFileInfo info)
         {
-            return CheckDelete(fileName);
+            return CheckDelete(fileName, info);
         }
 
         public NtStatus DeleteDirectory(string fileName, IDokanFileInfo info)
         {
-            var status = CheckDelete(fileName);
+            var status = CheckDelete(fileName, info);
             if (status != DokanResult.Success)
             {
                 return status;
@@ -324,9 +326,10 @@ namespace TorneTor.FileSystem
         }
 
         /// <summary>
-        /// The root and the tenant folders directly under it cannot be deleted.
+        /// The root and the tenant folders directly under it cannot be deleted, nor what the
+        /// operations refuse to delete for its type.
         /// </summary>
-        private NtStatus CheckDelete(string fileName)
+        private NtStatus CheckDelete(string fileName, IDokanFileInfo info)
         {
             if (DataPathUtils.IsRootDirectory(fileName))
             {
@@ -336,6 +339,19 @@ namespace TorneTor.FileSystem
             if (DataPathUtils.IsRootDirectory(Path.GetDirectoryName(fileName)))
             {
                 return deniedActionResource.DeniedActionPerformed(DeniedAction.DELETE_TENANT_FOLDER);
+            }
+
+            var element = (info.Context as FileSystemContext)?.Element;
+            try
+            {
+                if (element != null)
+                {
+                    ValidationUtils.ValidateDelete(element.FileType);
+                }
+            }
+            catch (DeniedActionOperationException e)
+            {
+                return deniedActionResource.DeniedActionPerformed(e.DeniedAction);
             }
 
             return DokanResult.Success;

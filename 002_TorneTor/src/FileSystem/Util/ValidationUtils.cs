@@ -35,9 +35,14 @@ namespace TorneTor.FileSystem.Util
 
         public static void ValidateDelete(RegistryEntry entry)
         {
-            if (entry.FileType.IsVersionFile())
+            ValidateDelete(entry.FileType);
+        }
+
+        public static void ValidateDelete(RegistryType fileType)
+        {
+            if (fileType.IsVersionFile())
                 throw new DeniedActionOperationException("Version files cannot be deleted", DeniedAction.DeleteIndirectVersion);
-            if (entry.FileType.IsTenant())
+            if (fileType.IsTenant())
                 throw new DeniedActionOperationException("The tenant folder cannot be deleted", DeniedAction.DeleteTenant);
         }
 

@@ -178,7 +178,7 @@ namespace TorneTor.Service.Transfer
             var entries = registryPersistence.LoadByEntityId(entityId).ToList();
             if (entries.Any())
             {
-                Notifications.OnNewFileTransfer?.Invoke(entityId, entries.First().FileName, entries.Select(e => e.FilePath).ToList(), entries.First().UserId, ToUiDirection(direction));
+                Notifications.OnNewFileTransfer?.Invoke(entityId, entries.First().FileName, entries.Select(DataPathUtils.GetVFSPath).ToList(), entries.First().UserId, ToUiDirection(direction));
             }
         }
 
