@@ -93,11 +93,7 @@ namespace TorneTor.Tests
             Close(drive.Fs, path, info);
 
             RunUploadsUntil(() => ServerDocuments(drive).ContainsKey("new.txt"));
-            var document = ServerDocuments(drive)["new.txt"];
-            using (var reader = new StreamReader(kernel.Get<DocumentRestClient>().DownloadDocument(drive.UserId, document.Id, document.Version, null)))
-            {
-                Assert.Equal("new content", reader.ReadToEnd());
-            }
+            Assert.Equal("new content", kernel.ServerContent(drive.UserId, ServerDocuments(drive)["new.txt"].Id));
         }
 
         [Fact]

@@ -91,9 +91,9 @@ namespace TorneTor.Tests
                 {
                     kernel.Get<UploadService>().DoWork();
                     kernel.Get<FileTransferService>().DoWork();
-                    return ServerContent(synced, 0) == "local change" && File.ReadAllText(drill) == "drill.txt";
+                    return kernel.ServerContent(synced.UserId, synced.DocumentIds[0]) == "local change" && File.ReadAllText(drill) == "drill.txt";
                 });
-                Assert.Equal("drill.txt", ServerContent(synced, 1));
+                Assert.Equal("drill.txt", kernel.ServerContent(synced.UserId, synced.DocumentIds[1]));
             }
             finally
             {
@@ -240,16 +240,6 @@ namespace TorneTor.Tests
                 Assert.Equal(DokanResult.Success, drive.WriteFile(path, Encoding.UTF8.GetBytes("local change"), out _, 0, info));
                 drive.Cleanup(path, info);
                 drive.CloseFile(path, info);
-            }
-        }
-
-        private string ServerContent(Synced synced, int document)
-        {
-            var client = kernel.Get<DocumentRestClient>();
-            var version = client.GetDocumentMetadata(synced.UserId, synced.DocumentIds[document]).Version;
-            using (var reader = new StreamReader(client.DownloadDocument(synced.UserId, synced.DocumentIds[document], version, null)))
-            {
-                return reader.ReadToEnd();
             }
         }
 

@@ -114,6 +114,18 @@ namespace TorneTor.Tests
             return Get<IDocumentsRestClient>().UploadDocument(userId, name, file, null, new List<string> { collectionId }, folderIds, false, CancellationToken.None).Id;
         }
 
+        /// <summary>
+        /// The content of a document's current version on the server, as the given user downloads it.
+        /// </summary>
+        public string ServerContent(string userId, string documentId)
+        {
+            var documents = Get<IDocumentRestClient>();
+            using (var reader = new StreamReader(documents.DownloadDocument(userId, documentId, documents.GetDocumentMetadata(userId, documentId).Version, null)))
+            {
+                return reader.ReadToEnd();
+            }
+        }
+
         public void Dispose()
         {
             System.Data.SQLite.SQLiteConnection.ClearAllPools();

@@ -367,12 +367,6 @@ namespace TorneTor.Tests
 
         private DocumentFullMetadata Server(string id) => documents.GetDocumentMetadata<DocumentFullMetadata>(user.Id, id);
 
-        private string ServerContent(string id)
-        {
-            using (var reader = new StreamReader(documents.DownloadDocument(user.Id, id, Server(id).Version, null)))
-            {
-                return reader.ReadToEnd();
-            }
-        }
+        private string ServerContent(string id) => kernel.ServerContent(user.Id, id);
     }
 }
