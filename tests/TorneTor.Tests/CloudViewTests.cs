@@ -8,17 +8,22 @@ using System.Threading;
 using DesktopClient.Tray;
 using DokanNet;
 using DokanNet.Logging;
+using TorneTor.Communication.Shell;
+using TorneTor.CommunicationService.Model;
 using TorneTor.FileSystem;
+using TorneTor.Persistence.Registry;
 using TorneTor.Resource;
 using TorneTor.Rest.Clients.Collections;
 using TorneTor.Rest.Clients.Documents;
 using TorneTor.Rest.Clients.Documents.Metadata;
 using TorneTor.Rest.Clients.Folders;
 using TorneTor.Rest.Clients.OAuth;
+using TorneTor.Service.Cleanup;
 using TorneTor.Service.Transfer;
 using TorneTor.Service.Upload;
 using TorneTor.Utils;
 using Xunit;
+using static TorneTor.Tests.TestKernel;
 using FileAccess = DokanNet.FileAccess;
 
 namespace TorneTor.Tests
@@ -114,6 +119,45 @@ namespace TorneTor.Tests
 
             Assert.DoesNotContain("renamed.txt", List(drive.Fs, drive.Path("Coll")));
             RunUploadsUntil(() => !ServerDocuments(drive).Any());
+        }
+
+        [Fact]
+        public void RemovingTheLocalCopyOfAReadDocumentLeavesItInTheCloudButKeepsAnUnsentChangeWhenTheUserSaysNo()
+        {
+            var drive = SignInWithCloudView();
+            kernel.UploadToServer(drive.UserId, "kept.txt", "kept", drive.CollectionId);
+            Assert.Equal(CloudContent, Read(drive.Fs, drive.Path("Coll", "cloud.txt")));
+            Assert.Equal("kept", Read(drive.Fs, drive.Path("Coll", "kept.txt")));
+            var info = NewInfo();
+            Assert.Equal(DokanResult.Success, drive.Fs.CreateFile(drive.Path("Coll", "kept.txt"), FileAccess.GenericWrite, FileShare.None, FileMode.Open, FileOptions.None, FileAttributes.Normal, info));
+            Assert.Equal(DokanResult.Success, drive.Fs.WriteFile(drive.Path("Coll", "kept.txt"), Encoding.UTF8.GetBytes("KEPT"), out _, 0, info));
+            Close(drive.Fs, drive.Path("Coll", "kept.txt"), info);
+
+            var registry = kernel.Get<RegistryPersistence>();
+            var root = registry.LoadCollectionById(drive.CollectionId).FilePath;
+            var names = new[] { "cloud.txt", "kept.txt" };
+            var dataFiles = names.Select(n => DataPathUtils.GetDataFilePath(registry.LoadByFilePath(Path.Combine(root, n)))).ToList();
+            var explorer = names.Select(n => DataPathUtils.GetVfsPath(Path.Combine(root, n))).ToArray();
+            var shell = kernel.Get<ShellCommunicationService>();
+            var asked = 0;
+            Notifications.ShowQuestionWindow = (title, message, description) => { Interlocked.Increment(ref asked); return false; };
+            try
+            {
+                // The shell extension's action; the changed document asks after the other is marked.
+                shell.PerformContextMenuAction((int)ContextMenuActionType.REMOVE_LOCAL_COPY, explorer);
+                Until(() => asked == 1);
+            }
+            finally
+            {
+                Notifications.ShowQuestionWindow = null;
+            }
+            kernel.Get<LocalCleanupService>().DoWork();
+
+            Assert.False(File.Exists(dataFiles[0]));
+            Assert.Equal("KEPT", File.ReadAllText(dataFiles[1]));
+            // The shell service keeps the entries it looked up for a moment.
+            Until(() => shell.GetAvailableContextMenuActions(new[] { explorer[0] }).Any(a => a.Type == (int)ContextMenuActionType.MAKE_FILE_OFFLINE_AVAILABLE));
+            Assert.Equal(CloudContent, Read(drive.Fs, drive.Path("Coll", "cloud.txt")));
         }
 
         [Fact]

@@ -25,6 +25,7 @@ using TorneTor.Service.Transfer;
 using TorneTor.Service.Upload;
 using TorneTor.Utils;
 using Xunit;
+using static TorneTor.Tests.TestKernel;
 using FileAccess = DokanNet.FileAccess;
 using Type = TorneTor.CommunicationService.Model.ContextMenuActionType;
 
@@ -240,16 +241,6 @@ namespace TorneTor.Tests
                 Assert.Equal(DokanResult.Success, drive.WriteFile(path, Encoding.UTF8.GetBytes("local change"), out _, 0, info));
                 drive.Cleanup(path, info);
                 drive.CloseFile(path, info);
-            }
-        }
-
-        private static void Until(Func<bool> done)
-        {
-            var deadline = DateTime.Now.AddSeconds(15);
-            while (!done())
-            {
-                Assert.True(DateTime.Now < deadline, "Not done in time.");
-                Thread.Sleep(50);
             }
         }
 

@@ -126,6 +126,19 @@ namespace TorneTor.Tests
             }
         }
 
+        /// <summary>
+        /// Waits for an asynchronous result, up to a deadline.
+        /// </summary>
+        public static void Until(Func<bool> done)
+        {
+            var deadline = DateTime.Now.AddSeconds(15);
+            while (!done())
+            {
+                Assert.True(DateTime.Now < deadline, "Not done in time.");
+                Thread.Sleep(50);
+            }
+        }
+
         public void Dispose()
         {
             System.Data.SQLite.SQLiteConnection.ClearAllPools();

@@ -558,7 +558,7 @@ namespace TorneTor.Resource
                     if (!entry.ChangeType.HasFlag(RegistryChangeType.UPLOAD)
                         || (Notifications.ShowQuestionWindow?.Invoke(Messages.ConfirmRemoveChangedLocalCopyTitle, Messages.ConfirmRemoveChangedLocalCopyMessage, string.Format(Messages.ConfirmRemoveChangedLocalCopyDescription, entry.DisplayName)) ?? false))
                     {
-                        // remove the ONLY_LOCAL status from file, so cloud-download can be started again
+                        // mark the local copy for removal; the local cleanup removes it and makes the file cloud-only, so cloud-download can be started again
                         registryPersistence.UpdateStatusById(entry.Id, RegistryStatus.UNKNOWN, RegistryStatus.ONLY_LOCAL);
 
                         // for reloading color overlay and syncstatus if status is deleted

@@ -89,8 +89,9 @@ namespace TorneTor.Model.Registry
         /// </summary>
         RECENT_FOLDER_CONTENT_LOADED = 0x400,
 
-        /// <summary>The local copy is being removed (RemoveLocalCopyByPrefix).</summary>
+        /// <summary>The local copy is being removed (RemoveLocalCopyByPrefix, "Remove local copy").</summary>
         SYNCED_CLEAR = 0x800,
+        ONLY_LOCAL = SYNCED_CLEAR,
         UNSYNC_FOLDER = SYNCED_CLEAR,
         SYNCED_DOCUMENT = SYNCED_CLEAR,
         ShouldDelete = SYNCED_CLEAR,
@@ -130,7 +131,6 @@ namespace TorneTor.Model.Registry
         OUTDATED = REMOTE,
         UPDATE_CHECKSUM = REMOTE,
         HAS_COLLABORATION = REMOTE,
-        ONLY_LOCAL = REMOTE,
         PendingUpdate = REMOTE,
 
         /// <summary>A deletion that also removes the item in the backend.</summary>
