@@ -73,7 +73,7 @@ namespace TorneTor.Tests
                 client.Headers[HttpRequestHeader.ContentType] = "application/json";
                 var answer = method == "GET"
                     ? client.DownloadString(TestKernel.BackendUri + path)
-                    : client.UploadString(TestKernel.BackendUri + path, method, JsonConvert.SerializeObject(body ?? new { }));
+                    : client.UploadString(TestKernel.BackendUri + path, method, body == null ? "" : JsonConvert.SerializeObject(body));
                 return string.IsNullOrEmpty(answer) ? null : JToken.Parse(answer);
             }
         }

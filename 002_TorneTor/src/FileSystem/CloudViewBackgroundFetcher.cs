@@ -129,6 +129,14 @@ namespace TorneTor.FileSystem
             }
 
             PruneCloudViewData();
+
+            // A request queued while this loop pruned found it still running and started none, so
+            // the loop is started again for it; otherwise it is marked finished under the same lock.
+            lock (this)
+            {
+                backgroundFetcher = queuedFetches.Any() && settingsResource.UseCloudView
+                    ? System.Threading.Tasks.Task.Run(() => FetchQueuedContentInBackground()) : null;
+            }
         }
 
         private void PruneCloudViewData()

@@ -460,7 +460,9 @@ namespace TorneTor.Service.Download
         public void HandleDocumentDeleted(TimelineEntry entry, String userId)
         {
             String documentId = entry.GetStringDetail("document-id");
-            IEnumerable<RegistryEntry> registry = registryPersistence.LoadByBackendId(documentId);
+            // Read at once: a reader left open while the entries are deleted pins its snapshot, so a
+            // write committed meanwhile on another connection (an icon overlay refresh) fails the delete.
+            IEnumerable<RegistryEntry> registry = registryPersistence.LoadByBackendId(documentId).ToList();
             if (registry.Any()){
                 // A trash event can be followed by a restore. The server is asked again, and the
                 // local copies are removed only when the document can no longer be found.
