@@ -54,6 +54,10 @@ namespace TorneTor.Tests
 
         static TestKernel()
         {
+            // Under Mono a synchronous HTTP request waits on pool threads for its own I/O, so the
+            // program's requests from pool threads (transfers, health checks, cloud view fetches)
+            // starved a pool that starts with one thread per core until it slowly added more.
+            ThreadPool.SetMinThreads(32, 32);
             // Mono keeps HKLM in the folder MONO_REGISTRY_PATH names (read on first registry use), so the
             // installer's values can be written here; this must happen before Constants reads the version.
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(TestRoot, "registry"));
