@@ -131,16 +131,20 @@ namespace TorneTor.Tests
         }
 
         /// <summary>
-        /// Waits for an asynchronous result, up to a deadline.
+        /// Waits (up to 15 s) for an asynchronous result that is not the default, running between
+        /// looks what is asked.
         /// </summary>
-        public static void Until(Func<bool> done)
+        public static T Until<T>(Func<T> result, Action between = null)
         {
-            var deadline = DateTime.Now.AddSeconds(15);
-            while (!done())
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            T value;
+            while (Equals(value = result(), default(T)) && watch.Elapsed < TimeSpan.FromSeconds(15))
             {
-                Assert.True(DateTime.Now < deadline, "Not done in time.");
                 Thread.Sleep(50);
+                between?.Invoke();
             }
+            Assert.NotEqual(default(T), value);
+            return value;
         }
 
         public void Dispose()

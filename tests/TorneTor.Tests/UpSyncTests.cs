@@ -33,6 +33,7 @@ using TorneTor.Service.Transfer;
 using TorneTor.Service.Upload;
 using TorneTor.Utils;
 using Xunit;
+using static TorneTor.Tests.TestKernel;
 using FileAccess = DokanNet.FileAccess;
 using FileTransferDirection = TorneTor.Persistence.FileTransfer.FileTransferDirection;
 
@@ -336,20 +337,6 @@ namespace TorneTor.Tests
         }
 
         private T SyncUntil<T>(Func<T> result) => Until(result, RunSyncPass);
-
-        // Waits (bounded) for the result, running between looks what is asked.
-        private static T Until<T>(Func<T> result, Action between = null)
-        {
-            var watch = Stopwatch.StartNew();
-            T value;
-            while (Equals(value = result(), default(T)) && watch.Elapsed < TimeSpan.FromSeconds(15))
-            {
-                Thread.Sleep(100);
-                between?.Invoke();
-            }
-            Assert.NotEqual(default(T), value);
-            return value;
-        }
 
         private RegistryEntry Uploaded(string path)
         {
