@@ -7,7 +7,14 @@ namespace DesktopClient.Tray.Controls
 
     public partial class EmptyFileTransferView : UserControl, INotifyPropertyChanged
     {
-        public static readonly DependencyProperty TitleProperty = DependencyProperty.Register(nameof(Title), typeof(string), typeof(UserControl), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
+        public static readonly DependencyProperty TitleProperty = DependencyProperty.Register(nameof(Title), typeof(string), typeof(EmptyFileTransferView), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnTitleChanged));
+
+        private static void OnTitleChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            var view = (EmptyFileTransferView)d;
+            view._title = (string)e.NewValue;
+            view.PropertyChanged?.Invoke(view, new PropertyChangedEventArgs(nameof(Title)));
+        }
 
 
         private string _title;
@@ -20,8 +27,7 @@ namespace DesktopClient.Tray.Controls
             // Raising PropertyChanged lets bindings against the CLR property refresh when Title is
             // set from code.
             set {
-                _title = value;
-                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Title)));
+                SetValue(TitleProperty, value);
             }
         }
 
