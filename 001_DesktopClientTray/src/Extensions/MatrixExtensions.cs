@@ -13,13 +13,13 @@ namespace DesktopClient.Tray.Extensions
         }
 
         /// <summary>
-        /// Transforms Width and Height as a point of their own and truncates every value like the
+        /// Transforms Width and Height as a vector of their own and truncates every value like the
         /// point overload.
         /// </summary>
         public static Rectangle Transform(this Matrix matrix, Rectangle rectangle)
         {
             var lt = matrix.Transform(new System.Windows.Point { X = rectangle.X, Y = rectangle.Y });
-            var rb = matrix.Transform(new System.Windows.Point { X = rectangle.Width, Y = rectangle.Height });
+            var rb = matrix.Transform(new System.Windows.Vector { X = rectangle.Width, Y = rectangle.Height });
 
             return new Rectangle { X = (int)lt.X, Y = (int)lt.Y, Width = (int)rb.X, Height = (int)rb.Y };
         }
