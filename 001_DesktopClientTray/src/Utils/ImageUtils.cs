@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows.Interop;
 using System.Windows.Media;
@@ -48,7 +49,12 @@ namespace DesktopClient.Tray.Utils
 
         internal static ImageSource ToImageSource(Bitmap bitmap)
         {
-            return (ImageSource) new ImageSourceConverter().ConvertFrom(bitmap);
+            using (var stream = new MemoryStream())
+            {
+                bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+                stream.Position = 0;
+                return BitmapFrame.Create(stream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+            }
         }
 
         private static Icon GetFileIcon(string name, NativeMethods.SHGFI flags)
