@@ -557,6 +557,12 @@ namespace DesktopClient.Tray.Windows.Link
                         worker.DoWork += UpdateExternalLink;
                         worker.RunWorkerCompleted += (object s, RunWorkerCompletedEventArgs args) =>
                         {
+                            if (args.Error != null)
+                            {
+                                SetError(args.Error);
+                                SetBusy(false);
+                                return;
+                            }
                             Close();
                         };
                         worker.RunWorkerAsync(linkAccessControl);
