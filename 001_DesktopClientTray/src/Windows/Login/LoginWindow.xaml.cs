@@ -121,6 +121,11 @@ namespace DesktopClient.Tray.Windows.Login
             Result = AppConfig.Bindings.Get<Core>().Login(oAuthInfo);
             if (!Result.AddedTenants.Any())
             {
+                Dispatcher.Invoke(new Action(() =>
+                {
+                    totpForm.Visibility = Visibility.Hidden;
+                    loginForm.Visibility = Visibility.Visible;
+                }));
                 if (Result.DuplicateTenants.Any())
                 {
                     loginForm.SetLoginFailed(string.Format(Messages.AllTenantsAlreadyAdded, Assets.Tenants));
