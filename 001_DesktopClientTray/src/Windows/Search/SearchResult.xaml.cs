@@ -27,7 +27,8 @@ namespace DesktopClient.Tray.Windows.Search
         /// </summary>
         private int selectedPathIndex = 0;
         /// <summary>
-        /// The menu is built on first opening and rebuilt only after a menu action invalidates it.
+        /// The menu is built on first opening and rebuilt after a menu action invalidates it, when the
+        /// element has no menu yet, or when the data context has changed.
         /// </summary>
         private bool isContextMenuValid = false;
 
@@ -47,14 +48,15 @@ namespace DesktopClient.Tray.Windows.Search
         private void UpdateContextMenu(FrameworkElement fe)
         {
             //regenerate the menu
-            if (!isContextMenuValid)
+            if (!isContextMenuValid || fe.ContextMenu == null || !ReferenceEquals(fe.ContextMenu.Tag, this.DataContext))
             {
                 SearchContextMenu contextMenu = new SearchContextMenu();
                 // The menu is attached to the element passed in: the event source on right click,
                 // or this control from the button.
                 fe.ContextMenu = new ContextMenu
                 {
-                    ItemsSource = contextMenu.CreateMenuItems(this.DataContext as UiSearchResult, GetValidSelectedPath, InvalidateContextMenu)
+                    ItemsSource = contextMenu.CreateMenuItems(this.DataContext as UiSearchResult, GetValidSelectedPath, InvalidateContextMenu),
+                    Tag = this.DataContext
                 };
                 isContextMenuValid = true;
             }
