@@ -68,9 +68,9 @@ namespace DesktopClient.Tray.Windows.Settings.Tabs
                 // keeps its last state.
                 if (DownloadLimit.IsEnabled)
                 {
-                    int downloadLimit = Int32.Parse(DownloadLimit.Text);
+                    int downloadLimit;
 
-                    if (downloadLimit >= MIN_RATE_LIMIT)
+                    if (Int32.TryParse(DownloadLimit.Text, out downloadLimit) && downloadLimit >= MIN_RATE_LIMIT)
                     {
                         DownloadErrorLabel.Visibility = Visibility.Hidden;
                     }
@@ -83,9 +83,9 @@ namespace DesktopClient.Tray.Windows.Settings.Tabs
 
                 if (UploadLimit.IsEnabled)
                 {
-                    int uploadLimit = Int32.Parse(UploadLimit.Text);
+                    int uploadLimit;
 
-                    if (uploadLimit >= MIN_RATE_LIMIT)
+                    if (Int32.TryParse(UploadLimit.Text, out uploadLimit) && uploadLimit >= MIN_RATE_LIMIT)
                     {
                         UploadErrorLabel.Visibility = Visibility.Hidden;
                     }
