@@ -199,7 +199,7 @@ namespace DesktopClient.Tray.Windows.Settings.Tabs
 
         private TenantTreeNode GetTenantTreeNode(RegistryEntry tenantData, UserData user, List<CollectionBaseData> collections, IEnumerable<IFolderBaseData> folders)
         {
-            var foldersWithSyncedChild = new HashSet<string>(this.registryPersistence.LoadBackendIdsWithSyncedSubfoldersByParent(tenantData.Id));
+            var foldersWithSyncedChild = new HashSet<string>(tenantData == null ? Enumerable.Empty<string>() : this.registryPersistence.LoadBackendIdsWithSyncedSubfoldersByParent(tenantData.Id));
 
             var isSynced = this.IsTenantSynced(tenantData);
             var tenantNode = new TenantTreeNode(tenantData, user, isSynced);
@@ -215,9 +215,9 @@ namespace DesktopClient.Tray.Windows.Settings.Tabs
 
             if (folders != null)
             {
-                var folderBackendIdsContainingChanges = new HashSet<string>(this.registryPersistence.GetChildFolderBackendIdsContainingChanges(tenantData.Id,
+                var folderBackendIdsContainingChanges = new HashSet<string>(tenantData == null ? Enumerable.Empty<string>() : this.registryPersistence.GetChildFolderBackendIdsContainingChanges(tenantData.Id,
                     RegistryChangeType.LocalOrigin));
-                var syncedFolders = new HashSet<string>(this.registryPersistence.LoadBackendIdsByParentIdTypeAndStatus(tenantData.Id,
+                var syncedFolders = new HashSet<string>(tenantData == null ? Enumerable.Empty<string>() : this.registryPersistence.LoadBackendIdsByParentIdTypeAndStatus(tenantData.Id,
                     RegistryType.Folder, RegistryStatus.Synced));
                 foreach (FolderTreeNode folderTreeNode in this.GetFolderTreeNodes(tenantNode, folders, foldersWithSyncedChild, syncedFolders, folderBackendIdsContainingChanges))
                 {
@@ -511,11 +511,10 @@ namespace DesktopClient.Tray.Windows.Settings.Tabs
                     folderBackendIdsContainingChanges = new string[] { };
                 }
 
-                // Select is lazy and is not materialized here. GetAllSubfolders and the node
-                // creation run when the result is first enumerated in RunWorkerCompleted.
-                // folders.Any() and the later ToList each enumerate it again.
+                // The result is materialized here, so GetAllSubfolders and the node creation run
+                // once, on the worker thread.
                 e1.Result = this.syncResource.GetAllSubfolders(userId, collectionId, folderId).Select(f => this.CreateFolderTreeNode(f, node.Root, node, collection,
-                    syncedFolders.Contains(f.Id), foldersWithSyncedChild.Contains(f.Id), folderBackendIdsContainingChanges.Contains(f.Id)));
+                    syncedFolders.Contains(f.Id), foldersWithSyncedChild.Contains(f.Id), folderBackendIdsContainingChanges.Contains(f.Id))).ToList();
             };
 
             worker.RunWorkerCompleted += (s, e1) =>
