@@ -131,6 +131,10 @@ namespace DesktopClient.Tray.Windows.Update
 			{
 				double bytesIn = double.Parse(e.BytesReceived.ToString());
 				double totalBytes = double.Parse(e.TotalBytesToReceive.ToString());
+				if (totalBytes <= 0)
+				{
+					return;
+				}
 				// Example: 2.5 MB of 10 MB gives 25. The value is truncated, so the bar reaches
 				// 100 only when the download is complete.
 				double percentage = bytesIn / totalBytes * 100;
