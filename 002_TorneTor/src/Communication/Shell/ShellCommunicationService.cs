@@ -60,7 +60,7 @@ namespace TorneTor.Communication.Shell
         {
             // An action on a document searches its parent container. Only the first container
             // found is used, and null is passed when none qualifies.
-            var entries = paths.Select(GetRegistryEntryForPath)
+            var entries = paths.Select(GetRegistryEntryForPath).Where(e => e != null)
                 .Select(e => e.FileType == RegistryType.DOCUMENT ? registryPersistence.LoadById(e.ParentId) : e)
                 .Where(e => e is RegistryEntry &&
                     (e.FileType == RegistryType.COLLECTION ||
@@ -273,7 +273,7 @@ namespace TorneTor.Communication.Shell
         {
             // Only the first document that has a backend id and is not in process is opened; the
             // other selected paths are ignored.
-            var document = paths.Select(GetRegistryEntryForPath).FirstOrDefault(r => r.FileType == RegistryType.DOCUMENT
+            var document = paths.Select(GetRegistryEntryForPath).FirstOrDefault(r => r != null && r.FileType == RegistryType.DOCUMENT
                     && r.BackendId != null && !r.Status.HasFlag(RegistryStatus.IN_PROCESS));
 
             if (document != null)
@@ -284,7 +284,7 @@ namespace TorneTor.Communication.Shell
 
         private void AddToCollection(IEnumerable<string> paths)
         {
-            var document = paths.Select(GetRegistryEntryForPath).FirstOrDefault(r => r.FileType == RegistryType.DOCUMENT
+            var document = paths.Select(GetRegistryEntryForPath).FirstOrDefault(r => r != null && r.FileType == RegistryType.DOCUMENT
                     && r.BackendId != null);
 
             if (document is RegistryEntry)
@@ -338,7 +338,7 @@ namespace TorneTor.Communication.Shell
         private void LockAndOpen(IEnumerable<string> paths)
         {
             // Unlike lock and unlock, this runs on the calling thread.
-            RegistryEntry entry = paths.Select(GetRegistryEntryForPath).FirstOrDefault(r => r.FileType == RegistryType.DOCUMENT);
+            RegistryEntry entry = paths.Select(GetRegistryEntryForPath).FirstOrDefault(r => r != null && r.FileType == RegistryType.DOCUMENT);
 
             if (entry is RegistryEntry)
             {
