@@ -138,7 +138,7 @@ namespace TorneTor.FileSystem.Cache
             string parent = Path.GetDirectoryName(path.ToLower());
             // Walks up while ancestors are cached as missing, stopping at the first ancestor that
             // is uncached or exists.
-            while (parent.Length > 1)
+            while (parent != null && parent.Length > 1)
             {
                 var parentElement = cache.GetCacheItem(parent)?.Value as CachedFileSystemElement;
                 if (parentElement == null || parentElement.Element != null)
