@@ -189,6 +189,10 @@ namespace TorneTor.FileSystem
                     return null;
                 }
                 entry = CreateOrLoadFolder(entry, folder);
+                if (entry == null)
+                {
+                    return null;
+                }
             }
             return entry;
         }
