@@ -37,6 +37,8 @@ namespace TorneTor.Tests
                 "INSERT INTO Registry VALUES ('tenant', 't1', 'e0', 1, 'tenant', 'tenant', NULL, NULL, NULL, 3, 0, NULL, 0, 0, '2020-01-01 00:00:00', 0, 'u1', 'tenant')",
                 "INSERT INTO Registry VALUES ('running', 'd1', 'e1', 1, 'a.txt', 'a.txt', NULL, NULL, 'tenant', 0, 0, NULL, 1, -100, '2020-01-01 00:00:00', 0, 'u1', 'tenant/a.txt')",
                 "INSERT INTO Registry VALUES ('failed', 'd2', 'e2', 1, 'b.txt', 'b.txt', NULL, NULL, 'tenant', 0, 0, NULL, 0, -401, '2020-01-01 00:00:00', 0, 'u1', 'tenant/b.txt')",
+                "INSERT INTO Registry VALUES ('new1', NULL, 'e3', 1, 'c.txt', 'c.txt', NULL, NULL, 'tenant', 0, 0, NULL, 0, 0, '2020-01-01 00:00:00', 0, 'u1', 'tenant/c.txt')",
+                "INSERT INTO Registry VALUES ('new2', NULL, 'e4', 1, 'd.txt', 'd.txt', NULL, NULL, 'tenant', 0, 0, NULL, 0, 0, '2020-01-01 00:00:00', 0, 'u1', 'tenant/d.txt')",
                 "PRAGMA user_version = 4");
 
             new SQLiteDbConnectionFactory(dbFile);
@@ -47,6 +49,8 @@ namespace TorneTor.Tests
             Assert.True(running.HasFlag(RegistryStatus.SYNC_CONFIRMED) && running.HasFlag(RegistryStatus.RUNNING) && running.HasFlag(RegistryStatus.EXISTS_IN_BACKEND));
             Assert.False(running.HasError());
             Assert.True(Status(dbFile, "failed").HasError());
+            // Two documents not uploaded yet (no BackendId) in one folder are no duplicates.
+            Assert.Equal(2L, Scalar(dbFile, "SELECT COUNT(*) FROM Registry WHERE Id IN ('new1', 'new2')"));
         }
 
         [Fact]

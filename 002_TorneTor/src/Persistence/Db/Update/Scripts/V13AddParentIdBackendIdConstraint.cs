@@ -53,9 +53,9 @@ namespace TorneTor.Persistence.Db.Update.Scripts
         {
             foreach (var invalidEntry in invalidEntries)
             {
-                // IS instead of = lets NULL BackendId or ParentId match, so groups keyed on NULL
-                // are also reduced to one row.
-                using (var deleteInvalidEntriesCommand = new SQLiteCommand("DELETE FROM TempRegistry WHERE BackendId IS @BACKEND_ID AND ParentId IS @PARENT_ID AND FileType = @FILE_TYPE AND id IS NOT @ID_TO_KEEP", Connection))
+                // = never matches a NULL BackendId or ParentId, so groups keyed on NULL, which the
+                // unique constraint allows, are left untouched.
+                using (var deleteInvalidEntriesCommand = new SQLiteCommand("DELETE FROM TempRegistry WHERE BackendId = @BACKEND_ID AND ParentId = @PARENT_ID AND FileType = @FILE_TYPE AND id IS NOT @ID_TO_KEEP", Connection))
                 {
                     deleteInvalidEntriesCommand.Parameters.AddWithValue("@BACKEND_ID", invalidEntry.Item1);
                     deleteInvalidEntriesCommand.Parameters.AddWithValue("@PARENT_ID", invalidEntry.Item2);
