@@ -99,9 +99,9 @@ namespace TorneTor.Persistence.Db.Update.Scripts
             {
                 using (var command = new SQLiteCommand("SELECT 1 FROM Registry WHERE FilePath = @FilePath COLLATE NOCASE LIMIT 1", connection))
                 {
-                    // Lower-casing the path and COLLATE NOCASE both make the check
-                    // case-insensitive, matching the unique column.
-                    command.Parameters.AddWithValue("@FilePath", path.ToLower());
+                    // COLLATE NOCASE makes the check case-insensitive, matching the unique
+                    // column.
+                    command.Parameters.AddWithValue("@FilePath", path);
                     return command.ExecuteScalar() != null ;
                 }
             }
