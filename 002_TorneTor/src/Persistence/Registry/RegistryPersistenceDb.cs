@@ -325,7 +325,7 @@ namespace TorneTor.Persistence.Registry
 
         public int UpdateStatusByPrefix(string prefix, RegistryStatus statusToMatch, RegistryType type, RegistryStatus statesToRemove, RegistryStatus statesToAdd)
         {
-            using (var command = new SQLiteCommand("UPDATE Registry SET Status = (Status & ~@STATES_TO_REMOVE) | @STATES_TO_ADD WHERE FilePath = @PATH OR FilePath LIKE @PREFIX AND Status & @STATUS_TO_MATCH > 0 AND FileType = @FILE_TYPE", connectionProvider.GetConnection() as SQLiteConnection))
+            using (var command = new SQLiteCommand("UPDATE Registry SET Status = (Status & ~@STATES_TO_REMOVE) | @STATES_TO_ADD WHERE (FilePath = @PATH OR FilePath LIKE @PREFIX) AND Status & @STATUS_TO_MATCH > 0 AND FileType = @FILE_TYPE", connectionProvider.GetConnection() as SQLiteConnection))
             {
                 command.Parameters.AddWithValue("@PATH", prefix.ToLower());
                 command.Parameters.AddWithValue("@PREFIX", prefix.ToLower() + System.IO.Path.DirectorySeparatorChar + "%");
@@ -1589,7 +1589,7 @@ namespace TorneTor.Persistence.Registry
         public IEnumerable<string> GetCollectionIdsForFolderIds(IEnumerable<string> folderIds)
         {
             return connectionProvider.GetConnection().Query<string>(
-                @"SELECT DISTINCT CollectionId FROM Registry WHERE BackendId IN (@FolderIds) AND FileType = @Folder",
+                @"SELECT DISTINCT CollectionId FROM Registry WHERE BackendId IN @FolderIds AND FileType = @Folder",
                 new
                 {
                     FolderIds = folderIds,
