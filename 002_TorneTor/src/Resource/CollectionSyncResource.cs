@@ -122,8 +122,11 @@ namespace TorneTor.Resource
             // Explorer is notified and the user synced only after the collection entry has been
             // committed.
             var collectionEntry = PrepareCollection(user.TenantId, collection);
-            explorerNotificationResource.NotifyDirectorySynced(collectionEntry.FilePath);
-            userResource.SyncUser(user.Id);
+            if (collectionEntry != null)
+            {
+                explorerNotificationResource.NotifyDirectorySynced(collectionEntry.FilePath);
+                userResource.SyncUser(user.Id);
+            }
         }
 
         /// <summary>
@@ -176,8 +179,12 @@ namespace TorneTor.Resource
                 }
             });
 
-            // Runs after the transaction; First() throws when no entry exists for the tenant id.
-            folderSyncResource.HandleNewParentAvailableForCloudView(registryPersistence.LoadByBackendId(user.TenantId).First(), collection.Id);
+            // Runs after the transaction; skipped when no entry exists for the tenant id.
+            var tenantEntry = registryPersistence.LoadByBackendId(user.TenantId).FirstOrDefault();
+            if (tenantEntry != null)
+            {
+                folderSyncResource.HandleNewParentAvailableForCloudView(tenantEntry, collection.Id);
+            }
 
             if (entry != null)
             {
@@ -193,10 +200,13 @@ namespace TorneTor.Resource
                 collectionEntry = registryPersistence.LoadCollectionById(collection.Id);
                 if (collectionEntry == null)
                 {
-                    // Tenant may be null here and is passed on as it is.
+                    // Tenant may be null here; no entry is created then.
                     var tenant = registryPersistence.LoadByBackendId(tenantId, RegistryType.TENANT).FirstOrDefault();
-                    collectionEntry = RegistryEntryUtils.CreateSyncedCollectionEntry(tenant, collection);
-                    registryPersistence.StoreWithUniqueName(collectionEntry);
+                    if (tenant != null)
+                    {
+                        collectionEntry = RegistryEntryUtils.CreateSyncedCollectionEntry(tenant, collection);
+                        registryPersistence.StoreWithUniqueName(collectionEntry);
+                    }
                 }
                 else
                 {
@@ -207,7 +217,11 @@ namespace TorneTor.Resource
                 }
             });
 
-            folderSyncResource.HandleNewParentAvailableForCloudView(registryPersistence.LoadByBackendId(tenantId).First(), collection.Id);
+            var tenantEntry = registryPersistence.LoadByBackendId(tenantId).FirstOrDefault();
+            if (tenantEntry != null)
+            {
+                folderSyncResource.HandleNewParentAvailableForCloudView(tenantEntry, collection.Id);
+            }
             return collectionEntry;
         }
 
