@@ -267,7 +267,7 @@ namespace TorneTor.Resource
                     // CloudViewActive is changed under rootPath before the loop reads it per entry
                     // in the same transaction.
                     registryPersistence.UpdateStatusByPath(rootPath, RegistryStatus.CloudViewActive, RegistryStatus.None);
-                    foreach (var deletedTopMostSharedFolder in topMostShredFolderIds.Folders)
+                    foreach (var deletedTopMostSharedFolder in topMostShredFolderIds.Folders ?? new List<Folder>())
                     {
                         var registryEntry = registryPersistence.LoadByBackendIdAndDirectoryPrefix(deletedTopMostSharedFolder.Id, rootPath);
                         if (registryEntry != null)
