@@ -38,7 +38,17 @@ namespace TorneTor.Resource
                         using (var stream = documentRestClient.DownloadPreview(userId, documentId, size, version))
                         using (var fileStream = File.OpenWrite(previewPath))
                         {
-                            stream.CopyTo(fileStream);
+                            try
+                            {
+                                stream.CopyTo(fileStream);
+                            }
+                            catch
+                            {
+                                // Remove the incomplete file so the next call downloads it again.
+                                fileStream.Dispose();
+                                File.Delete(previewPath);
+                                throw;
+                            }
                         }
                     }
                     finally
