@@ -271,9 +271,13 @@ namespace TorneTor.Resource
 				return;
 			}
             TenantResponse tenants = tenantsRestClient.GetTenants(oAuthInfo);
-            // GetSyncableTenants returns null when the server gives no tenant list, and the
-            // foreach below then throws. That exception reaches the caller.
+            // GetSyncableTenants returns null when the server gives no tenant list, and then
+            // nothing is updated for this login.
             List<TenantData> syncableTenants = GetSyncableTenants(tenants.Tenants);
+			if (syncableTenants == null)
+			{
+				return;
+			}
 			foreach (TenantData t in syncableTenants)
 			{
 				// The data is stored first and the rename happens second, because
