@@ -146,9 +146,9 @@ namespace TorneTor.Resource
         {
             RegistryEntry originalRegistry = registryPersistence.LoadByBackendIdAndParentId(versionRegistry.BackendId, versionRegistry.ParentId);
 
-            // The entry is dereferenced above on the lookup line, so this null check never guards
-            // that access; a missing original makes the property reads in the initializer throw.
-            if (versionRegistry != null)
+            // The original entry may no longer be in the registry; the version file is then left
+            // with its current name.
+            if (originalRegistry != null)
             {
                 RenameVersionFile(registryPersistence, versionRegistry, new DocumentBasicMetadata()
                 {
