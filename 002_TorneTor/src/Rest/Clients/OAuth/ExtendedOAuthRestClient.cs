@@ -48,9 +48,9 @@ namespace TorneTor.Rest.Clients.OAuth
 
             var loginResponse = DoGetLoginRequest(context);
             ValidateResponseIsOk(loginResponse);
-            // This updates from authResponse, not loginResponse, so cookies set by the login page
-            // itself are not carried into the password post.
-            UpdateContext(context, authResponse);
+            // This updates from loginResponse, so cookies set by the login page itself are
+            // carried into the password post.
+            UpdateContext(context, loginResponse);
 
             var submitResponse = DoPostLoginRequest(context, email, password);
             ValidateResponseIsOk(submitResponse);
@@ -106,6 +106,11 @@ namespace TorneTor.Rest.Clients.OAuth
             ValidateResponseIsRedirect(submitResponse);
 
             var oAuthTokenResponse = DoPostTokenRequest(ExtractCode(submitResponse));
+            ValidateResponseIsOk(oAuthTokenResponse);
+            if (oAuthTokenResponse.Data == null)
+            {
+                throw new RestClientException("Token response could not be read");
+            }
             return oAuthTokenResponse.Data;
         }
 
