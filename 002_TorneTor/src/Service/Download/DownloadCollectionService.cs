@@ -220,10 +220,11 @@ namespace TorneTor.Service.Download
             var localCollections = registryPersistence.LoadByUserIdRegistryType(userId, RegistryType.COLLECTION).ToList();
             foreach (var collectionEntry in localCollections)
             {
-                // A null remote list (failed or empty response) leaves matchingCollection null, so
-                // every local collection is deleted.
+                // A null remote list (failed or empty response) deletes nothing; otherwise a local
+                // collection missing from the list or no longer syncable is deleted.
                 Collection matchingCollection = remoteCollections?.FirstOrDefault(collection => collection.Id == collectionEntry.CollectionId);
-                if (matchingCollection == null || !matchingCollection.CanBeSynced())
+                if (remoteCollections != null
+                        && (matchingCollection == null || !matchingCollection.CanBeSynced()))
                 {
                     collectionSyncResource.DeleteCollectionWithLostFoundButKeepSharedFolders(collectionEntry.CollectionId, collectionEntry.UserId);
                 }
@@ -236,8 +237,8 @@ namespace TorneTor.Service.Download
                 return;
             }
 
-            // New collections are only added when the server returned a list; a null result still
-            // ran the deletion pass above.
+            // New collections are only added when the server returned a list; a null result also
+            // skipped the deletion pass above.
             if (remoteCollections != null)
             {
                 // Looked up once before the loop so every new collection uses the same tenant
