@@ -162,6 +162,23 @@ namespace TorneTor.Tests
         }
 
         [Fact]
+        public void ServerRenameOfALocallyChangedDocumentIsHeldBackBesideIt()
+        {
+            var path = Child(SignInWithCollection(), "a.txt");
+            var id = Upload(path, "one").BackendId;
+            Write(path, "local", FileMode.Truncate);
+            documents.RenameDocument(user.Id, id, "b.txt");
+
+            // The timeline part of a pass, before the change is due for upload.
+            kernel.Get<TimelineSyncService>().DoWork();
+            kernel.Get<TimelineDispatcherService>().DoWork();
+
+            Until(() => VersionFile(id) is RegistryEntry v && File.Exists(DataPathUtils.GetDataFilePath(v)), transfers.DoWork);
+            Assert.Equal("one", File.ReadAllText(DataPathUtils.GetDataFilePath(VersionFile(id))));
+            Assert.Equal("local", File.ReadAllText(DataPathUtils.GetDataFilePath(Entry(path))));
+        }
+
+        [Fact]
         public void RevertRestoresTheServerVersion()
         {
             var (path, id) = Conflict();

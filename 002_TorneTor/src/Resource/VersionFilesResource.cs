@@ -127,7 +127,7 @@ namespace TorneTor.Resource
             }
         }
 
-        public void RenameOrCreateVersionFile(RegistryPersistence registryPersistence,
+        public string RenameOrCreateVersionFile(RegistryPersistence registryPersistence,
             DocumentBasicMetadata documentMetadata, RegistryEntry originalRegistry, out bool needsDownload)
         {
             RegistryEntry versionRegistry = registryPersistence.LoadVersionFilesForDocument(originalRegistry.BackendId, originalRegistry.ParentId);
@@ -135,10 +135,11 @@ namespace TorneTor.Resource
             {
                 RenameVersionFile(registryPersistence, versionRegistry, documentMetadata, originalRegistry);
                 needsDownload = false;
+                return versionRegistry.EntityId;
             }
             else
             {
-                DownloadLatestVersionFile(registryPersistence, documentMetadata, originalRegistry, out needsDownload);
+                return DownloadLatestVersionFile(registryPersistence, documentMetadata, originalRegistry, out needsDownload);
             }
         }
 

@@ -401,10 +401,10 @@ namespace TorneTor.Service.Download
                     if (registryEntry.IsLocalChange())
                     {
                         bool needsDownload;
-                        versionFilesResource.RenameOrCreateVersionFile(registryPersistence, documentMetadata, registryEntry, out needsDownload);
+                        string versionFile = versionFilesResource.RenameOrCreateVersionFile(registryPersistence, documentMetadata, registryEntry, out needsDownload);
                         if (needsDownload)
                         {
-                            fileTransferService.QueueDownload(registryEntry.EntityId);
+                            fileTransferService.QueueDownload(versionFile);
                         }
                     }
                     else
