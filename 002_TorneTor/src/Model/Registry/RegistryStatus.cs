@@ -107,7 +107,6 @@ namespace TorneTor.Model.Registry
         CloudViewActive = SYNCED,
         CLOUD_VIEW_INITIALIZED = SYNCED,
         PROCESSING = SYNCED,
-        TENANT_NEW = SYNCED,
         RoleForCollectionSelf = SYNCED,
 
         SHARED = 0x2000,
@@ -208,6 +207,9 @@ namespace TorneTor.Model.Registry
 
         FILE_WRITEABLE = 0x100000000000,
 
-        SHARED_COLLECTION_MARKED_AS_DELETED = 0x200000000000
+        SHARED_COLLECTION_MARKED_AS_DELETED = 0x200000000000,
+
+        /// <summary>A tenant the user was newly assigned to; cleared once a folder shared there is created.</summary>
+        TENANT_NEW = 0x400000000000
     }
 }

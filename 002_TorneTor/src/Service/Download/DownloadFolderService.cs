@@ -185,11 +185,10 @@ namespace TorneTor.Service.Download
             RegistryEntry folderEntry = CreateOrConnectFolder(folder, tenantEntry.Id);
             folderSyncResource.HandleNewParentAvailableForCloudView(tenantEntry, folder.Collection);
 
-            // The status update targets the new folder entry's id, not the tenant entry's.
             if (tenantEntry.Status.HasFlag(RegistryStatus.TENANT_NEW))
             {
                 // user now has access to tenant, clear status "TENANT_NEW"
-                registryPersistence.UpdateStatusById(folderEntry.Id, RegistryStatus.NONE, RegistryStatus.TENANT_NEW);
+                registryPersistence.UpdateStatusById(tenantEntry.Id, RegistryStatus.TENANT_NEW, RegistryStatus.NONE);
             }
         }
 
