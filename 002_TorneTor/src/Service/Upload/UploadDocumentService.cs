@@ -266,7 +266,7 @@ namespace TorneTor.Service.Upload
 
                         // When the parent is not a folder known on the server, only an error is
                         // logged, and the local file is still deleted below.
-                        if (parent.FileType == RegistryType.FOLDER && parent.BackendId != null)
+                        if (parent != null && parent.FileType == RegistryType.FOLDER && parent.BackendId != null)
                         {
                             folderRestClient.RemoveDocument(registry.UserId, registry.BackendId, parent.BackendId, true);
                         }
