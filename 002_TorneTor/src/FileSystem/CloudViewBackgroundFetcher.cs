@@ -468,7 +468,7 @@ namespace TorneTor.FileSystem
         {
             try
             {
-                return foldersRestClient.GetFolders(userId, collectionId, folderId, fields: FolderFields.GetDefaultWith(FolderOptionalFields.CLOUD_VIEW)).Folders;
+                return foldersRestClient.GetFolders(userId, collectionId, folderId, fields: FolderFields.GetDefaultWith(FolderOptionalFields.CLOUD_VIEW)).Folders ?? new List<Folder>();
             }
             catch (ForbiddenException)
             {

@@ -183,7 +183,7 @@ namespace TorneTor.FileSystem
                 // built in the previous iteration, because each request sends the combined path
                 // measured from that ancestor.
                 var folderID = knownAncestor.FileType == RegistryType.FOLDER ? knownAncestor.BackendId : null;
-                var folder = foldersRestClient.GetFolders(knownAncestor.UserId, knownAncestor.CollectionId, folderID, path: folderPath, fields: FolderFields.GetDefaultWith(FolderOptionalFields.Path)).Folders.FirstOrDefault();
+                var folder = foldersRestClient.GetFolders(knownAncestor.UserId, knownAncestor.CollectionId, folderID, path: folderPath, fields: FolderFields.GetDefaultWith(FolderOptionalFields.Path)).Folders?.FirstOrDefault();
                 if (folder == null)
                 {
                     return null;
@@ -205,7 +205,7 @@ namespace TorneTor.FileSystem
             if (!string.IsNullOrWhiteSpace(remaining))
             {
                 var parentId = parentEntry.FileType == RegistryType.FOLDER ? parentEntry.BackendId : null;
-                var folder = foldersRestClient.GetFolders(parentEntry.UserId, parentEntry.CollectionId, parentId, path: remaining, fields: FolderFields.GetDefaultWith(FolderOptionalFields.Path)).Folders.FirstOrDefault();
+                var folder = foldersRestClient.GetFolders(parentEntry.UserId, parentEntry.CollectionId, parentId, path: remaining, fields: FolderFields.GetDefaultWith(FolderOptionalFields.Path)).Folders?.FirstOrDefault();
                 if (folder != null)
                 {
                     return CreateOrLoadFolder(parentEntry, folder);

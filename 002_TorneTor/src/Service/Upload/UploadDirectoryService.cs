@@ -161,7 +161,7 @@ namespace TorneTor.Service.Upload
                 folders = foldersRestClient.GetFolders(entry.UserId, entry.CollectionId, "none");
             }
 
-            return folders.Folders.Find(folder => string.Equals(folder.Name, entry.FileName, System.StringComparison.OrdinalIgnoreCase));
+            return folders.Folders?.Find(folder => string.Equals(folder.Name, entry.FileName, System.StringComparison.OrdinalIgnoreCase));
         }
     }
 }
