@@ -52,15 +52,17 @@ namespace TorneTor.Migration
                 var sharedTopLevelFolderIds = this.GetSharedTopLevelFolderIds(tenantEntry);
 
                 // Remove all no longer available shared folders.
-                this.RemoveNoLongerVisibleFolders(tenantEntry, sharedTopLevelFolderIds);
+                if (sharedTopLevelFolderIds != null)
+                {
+                    this.RemoveNoLongerVisibleFolders(tenantEntry, sharedTopLevelFolderIds);
+                }
             }
         }
 
         private HashSet<string> GetSharedTopLevelFolderIds(RegistryEntry tenantEntry)
         {
-            // A null response or null folder list gives an empty set, which makes every tenant
-            // folder with a backend id a removal candidate.
-            return new HashSet<string>((this.foldersRestClient.GetFolders(tenantEntry.UserId, null, null, null, null, null, true, true, FolderFields.ID)?.Folders ?? new List<Folder>()).Select(f => f.Id));
+            // A null response or null folder list gives null, so no tenant folder is removed.
+            return this.foldersRestClient.GetFolders(tenantEntry.UserId, null, null, null, null, null, true, true, FolderFields.ID)?.Folders?.Select(f => f.Id).ToHashSet();
         }
 
         private void RemoveNoLongerVisibleFolders(RegistryEntry tenantEntry, HashSet<string> sharedTopLevelFolderIds)

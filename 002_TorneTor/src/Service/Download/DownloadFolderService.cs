@@ -199,11 +199,15 @@ namespace TorneTor.Service.Download
         /// <param name="userId"></param>
         public void UpdateSharedFolderAvailability(TimelineEntry timelineEntry, string userId)
         {
-            // The folder query asks only for top-level shared folders and falls back to an empty
-            // list on null, so every local top-level folder is then treated as no longer visible.
+            // The folder query asks only for top-level shared folders; a missing list (failed or
+            // empty response) changes nothing.
             var tenantEntry = registryPersistence.LoadTenantForUser(userId);
             // load top level shared folders
-            var sharedTopLevelFolders = foldersRestClient.GetFolders(userId, null, null, null, null, null, true, true, FolderFields.GetDefaultWith(FolderOptionalFields.COLLECTION))?.Folders ?? new System.Collections.Generic.List<Folder>();
+            var sharedTopLevelFolders = foldersRestClient.GetFolders(userId, null, null, null, null, null, true, true, FolderFields.GetDefaultWith(FolderOptionalFields.COLLECTION))?.Folders;
+            if (sharedTopLevelFolders == null)
+            {
+                return;
+            }
             var sharedTopLevelFolderIds = new System.Collections.Generic.HashSet<string>(sharedTopLevelFolders.Select(f => f.Id));
 
             // Additions run before removals; both work from the same server snapshot.
