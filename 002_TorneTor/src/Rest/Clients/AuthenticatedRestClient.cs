@@ -34,7 +34,10 @@ namespace TorneTor.Rest.Clients
         public static readonly JsonSerializerSettings JSON_SETTINGS = new JsonSerializerSettings
         {
             ContractResolver = new CamelCasePropertyNamesContractResolver(),
-            NullValueHandling = NullValueHandling.Ignore
+            NullValueHandling = NullValueHandling.Ignore,
+            // Local time, as the program's own dates (DateTime.Now): SQLite stores a UTC date with a
+            // "Z" after the trimmed fraction, so ".15Z" would sort after ".153Z".
+            DateTimeZoneHandling = DateTimeZoneHandling.Local
         };
 
         private readonly IOAuthInfoProvider oAuthInfoProvider;
