@@ -1,8 +1,8 @@
 /*
- * Stand-in for the Windows functions that the core P/Invokes (002_TorneTor/src/Common/Native/
+ * Stand-in for the Windows functions that the core P/Invokes (TorneTor/src/Common/Native/
  * NativeMethods.cs) and that Mono does not supply on Linux: kernel32 MoveFileEx and
  * GetDiskFreeSpaceEx, shell32 SHChangeNotify. Mono loads this library through the dllmap in
- * 002_TorneTor/TorneTor.dll.config.
+ * TorneTor/TorneTor.dll.config.
  *
  * Build: gcc -shared -fPIC -O2 -o libwin32.so stubs/win32/win32.c
  *
