@@ -163,7 +163,7 @@ namespace DesktopClient.Tray.Windows.Tray
             {
                 try
                 {
-                    (window as Window)?.Close(); // close all windows without closing the app (quit)
+                    window.Close(); // close all windows without closing the app (quit)
                 }
                 catch { }
             }

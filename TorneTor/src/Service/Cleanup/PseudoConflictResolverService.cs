@@ -35,7 +35,7 @@ namespace TorneTor.Service.Cleanup
             int cycle = 180;
             try
             {
-                cycle = (int)(3600 / Convert.ToInt32(Constants.ServicePollingInterval.TotalSeconds));
+                cycle = 3600 / Convert.ToInt32(Constants.ServicePollingInterval.TotalSeconds);
             }
             catch (Exception)
             {

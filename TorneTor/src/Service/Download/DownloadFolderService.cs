@@ -182,7 +182,7 @@ namespace TorneTor.Service.Download
         /// </summary>
         private void CreateFolderLocally(RegistryEntry tenantEntry, Folder folder)
         {
-            RegistryEntry folderEntry = CreateOrConnectFolder(folder, tenantEntry.Id);
+            CreateOrConnectFolder(folder, tenantEntry.Id);
             folderSyncResource.HandleNewParentAvailableForCloudView(tenantEntry, folder.Collection);
 
             if (tenantEntry.Status.HasFlag(RegistryStatus.TENANT_NEW))

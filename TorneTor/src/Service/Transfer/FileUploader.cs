@@ -137,7 +137,7 @@ namespace TorneTor.Service.Transfer
 
                 UpdateRegistryEntries(registryPersistence, context, checksum, uploadDocumentResponse.Id, INITIAL_DOCUMENT_VERSION);
             }
-            catch (SQLiteException sqlException) when (((ExternalException)sqlException).ErrorCode == 19)
+            catch (SQLiteException sqlException) when (sqlException.ErrorCode == 19)
             {
                 // If that entity is removed, the update is retried once. Otherwise the registry is
                 // left without the new backend id.

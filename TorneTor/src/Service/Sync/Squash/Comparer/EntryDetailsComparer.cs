@@ -72,11 +72,9 @@ namespace TorneTor.Service.Sync.Squash.Comparer
 
         private static string GetStringDetail(TimelineEntry entry, string detail)
         {
-            // Assumes Details is exactly a Dictionary<string, object>. Any other runtime type
-            // makes the cast throw.
-            if (((Dictionary<string, object>)entry.Details).ContainsKey(detail))
+            if (entry.Details.ContainsKey(detail))
             {
-                return ((Dictionary<string, object>)entry.Details)[detail] as string;
+                return entry.Details[detail] as string;
             }
             return null;
         }
