@@ -246,7 +246,9 @@ namespace TorneTor.Resource
             // Version files are removed before the entity entries are reset, so no "latest
             // version" side file is left for a document that is back in sync.
             DeleteAllVersionFiles(registryPersistence, documentMetadata.Id);
-            foreach (RegistryEntry entityEntry in registryPersistence.LoadByEntityId(entityId))
+            // Read at once: a reader left open while the entries are updated pins its snapshot, so a
+            // write committed meanwhile on another connection (an upload's) fails the update.
+            foreach (RegistryEntry entityEntry in registryPersistence.LoadByEntityId(entityId).ToList())
             {
                 UpdateRegistryEntry(registryPersistence, entityEntry, documentMetadata);
             }
