@@ -6,8 +6,6 @@ using System.Windows.Controls;
 using TorneTor;
 using TorneTor.Persistence.Registry;
 using TorneTor.Resource;
-using TorneTor.Utils;
-using log4net;
 using Ninject;
 using Localization = TorneTor.Localization;
 
@@ -19,7 +17,6 @@ namespace DesktopClient.Tray.Windows.Search
     /// </summary>
     internal class SearchContextMenu
     {
-        private readonly ILog logger = LogManager.GetLogger(typeof(SearchContextMenu));
         private readonly RegistryPersistence registryPersistence;
         private readonly ContextMenuResource contextMenuResource;
 
@@ -83,15 +80,7 @@ namespace DesktopClient.Tray.Windows.Search
         {
             if (path != null)
             {
-                try
-                {
-                    Process.Start(path);
-                }
-                catch (System.Exception e)
-                {
-                    logger.Warn($"Failed to open document '{ Obfuscator.Path(path) }'", e);
-                    Notifications.ShowErrorBalloonTip?.Invoke(string.Format(Localization.Messages.DocumentCouldNotBeOpened, System.IO.Path.GetFileName(path)));
-                }
+                SearchResult.Open(path);
             }
         }
 

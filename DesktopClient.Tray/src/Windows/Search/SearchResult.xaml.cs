@@ -20,7 +20,7 @@ namespace DesktopClient.Tray.Windows.Search
 {
     public partial class SearchResult : UserControl
     {
-        private readonly ILog logger = LogManager.GetLogger(typeof(SearchResult));
+        private static readonly ILog logger = LogManager.GetLogger(typeof(SearchResult));
         /// <summary>
         /// Index into the result's Paths. It is checked against TotalPathsCount before use because
         /// the data context can change.
@@ -74,7 +74,15 @@ namespace DesktopClient.Tray.Windows.Search
             {
                 return;
             }
-            string path = GetSelectedPath(this.DataContext as UiSearchResult);
+            Open(GetSelectedPath(this.DataContext as UiSearchResult));
+        }
+
+        /// <summary>
+        /// Opens the local copy; a failure is logged and shown in a balloon. The context menu's Open
+        /// uses it too.
+        /// </summary>
+        internal static void Open(string path)
+        {
             try
             {
                 Process.Start(path);
