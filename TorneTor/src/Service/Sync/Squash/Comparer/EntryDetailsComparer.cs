@@ -34,7 +34,7 @@ namespace TorneTor.Service.Sync.Squash.Comparer
         {
             foreach (var detail in details)
             {
-                if (GetStringDetail(e1, detail) != GetStringDetail(e2, detail))
+                if (e1.GetStringDetail(detail) != e2.GetStringDetail(detail))
                 {
                     return false;
                 }
@@ -60,7 +60,7 @@ namespace TorneTor.Service.Sync.Squash.Comparer
             // Add all details of TimelineEntry
             foreach (string detail in details)
             {
-                var stringDetail = GetStringDetail(entry, detail);
+                var stringDetail = entry.GetStringDetail(detail);
                 if (stringDetail != null)
                 {
                     hashCode = (hashCode*23) + stringDetail.GetHashCode();
@@ -68,15 +68,6 @@ namespace TorneTor.Service.Sync.Squash.Comparer
             }
 
             return hashCode;
-        }
-
-        private static string GetStringDetail(TimelineEntry entry, string detail)
-        {
-            if (entry.Details.ContainsKey(detail))
-            {
-                return entry.Details[detail] as string;
-            }
-            return null;
         }
     }
 }
