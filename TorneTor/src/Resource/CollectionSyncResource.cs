@@ -179,12 +179,8 @@ namespace TorneTor.Resource
                 }
             });
 
-            // Runs after the transaction; skipped when no entry exists for the tenant id.
-            var tenantEntry = registryPersistence.LoadByBackendId(user.TenantId).FirstOrDefault();
-            if (tenantEntry != null)
-            {
-                folderSyncResource.HandleNewParentAvailableForCloudView(tenantEntry, collection.Id);
-            }
+            // Runs after the transaction.
+            HandleNewParentAvailableForCloudView(user.TenantId, collection.Id);
 
             if (entry != null)
             {
@@ -217,12 +213,20 @@ namespace TorneTor.Resource
                 }
             });
 
+            HandleNewParentAvailableForCloudView(tenantId, collection.Id);
+            return collectionEntry;
+        }
+
+        /// <summary>
+        /// Skipped when no entry exists for the tenant id.
+        /// </summary>
+        private void HandleNewParentAvailableForCloudView(string tenantId, string collectionId)
+        {
             var tenantEntry = registryPersistence.LoadByBackendId(tenantId).FirstOrDefault();
             if (tenantEntry != null)
             {
-                folderSyncResource.HandleNewParentAvailableForCloudView(tenantEntry, collection.Id);
+                folderSyncResource.HandleNewParentAvailableForCloudView(tenantEntry, collectionId);
             }
-            return collectionEntry;
         }
 
         /// <summary>
