@@ -21,6 +21,7 @@ using TorneTor.Resource;
 using TorneTor.Rest.Clients.Collections;
 using TorneTor.Rest.Clients.Documents;
 using TorneTor.Rest.Clients.Documents.Metadata;
+using TorneTor.Rest.Clients.Folders;
 using TorneTor.Rest.Clients.Link;
 using TorneTor.Rest.Clients.OAuth;
 using TorneTor.Rest.Clients.User;
@@ -124,6 +125,26 @@ namespace TorneTor.Tests
             Assert.True(Entry(changed).Status.HasFlag(RegistryStatus.ERROR));
             Assert.DoesNotContain(Entry(changed).Id, Due(TimeSpan.Zero));
             Assert.Equal(1L, Server(changedId).Version);
+        }
+
+        [Fact]
+        public void FolderMoveRefusedToAGuestIsTurnedBack()
+        {
+            var collection = SignInWithCollection();
+            var folders = kernel.Get<IFoldersRestClient>();
+            var leftId = folders.CreateFolder(user.Id, "Left", collection.BackendId, null).Id;
+            folders.CreateFolder(user.Id, "Right", collection.BackendId, null);
+            var subId = folders.CreateFolder(user.Id, "Sub", collection.BackendId, leftId).Id;
+            var sub = Path.Combine(Child(collection, "Left"), "Sub");
+            SyncUntil(() => Entry(sub) != null && Entry(Child(collection, "Right")) != null);
+
+            BackendServer.Call("PUT", $"/test/users/{user.Id}", new { role = "guest" });
+            var moved = Path.Combine(Child(collection, "Right"), "Sub");
+            Assert.Equal(DokanResult.Success, drive.MoveFile(sub, moved, false, new MockDokanFileInfo { IsDirectory = true, ProcessId = Process.GetCurrentProcess().Id }));
+            SyncUntil(() => Entry(moved) == null);
+
+            Assert.Equal(Entry(Child(collection, "Left")).Id, Entry(sub).ParentId);
+            Assert.Equal(leftId, kernel.Get<IFolderRestClient>().GetFolder(user.Id, subId).Parent);
         }
 
         [Fact]

@@ -298,10 +298,10 @@ namespace TorneTor.Service.Upload
             dbExecutor.ExecuteTransactional((RegistryPersistence _registryPersistence) =>
             {
                 // For a root folder the collection's own entry is the parent. Otherwise the entry
-                // matching the folder's id inside that collection is used.
+                // matching the server parent's id inside that collection is used.
                 RegistryEntry collection = folder.IsRootFolder()
                     ? _registryPersistence.LoadByBackendIdAndCollectionId(folder.Collection, folder.Collection)
-                    : _registryPersistence.LoadByBackendIdAndCollectionId(folder.Id, folder.Collection);
+                    : _registryPersistence.LoadByBackendIdAndCollectionId(folder.Parent, folder.Collection);
 
                 if (collection != null)
                 {
