@@ -8,6 +8,7 @@ using System.Threading;
 using DesktopClient.Tray;
 using DokanNet;
 using DokanNet.Logging;
+using TorneTor.Common.Config;
 using TorneTor.Communication.Shell;
 using TorneTor.CommunicationService.Model;
 using TorneTor.FileSystem;
@@ -76,6 +77,28 @@ namespace TorneTor.Tests
             Assert.Equal(new[] { "apple.txt", "lemon.txt", "Tarts" }, List(drive.Fs, drive.Path("Coll", "Cakes")));
             Assert.Equal(new[] { "plum.txt" }, List(drive.Fs, drive.Path("Coll", "Cakes", "Tarts")));
             Assert.Equal("plum", Read(drive.Fs, drive.Path("Coll", "Cakes", "Tarts", "plum.txt")));
+        }
+
+        [Fact]
+        public void ListingPagesPastAVersionDateSharedByAWholePageAndGivesUpAtOnceOnAFolderGoneFromTheServer()
+        {
+            var drive = SignInWithCloudView();
+            var folders = kernel.Get<IFoldersRestClient>();
+            var manyId = folders.CreateFolder(drive.UserId, "Many", drive.CollectionId, null).Id;
+            for (var i = 0; i < 501; i++)
+            {
+                kernel.UploadToServer(drive.UserId, i + ".txt", "x", drive.CollectionId, manyId, new DateTime(2020, 1, 1));
+            }
+            var goneId = folders.CreateFolder(drive.UserId, "Gone", drive.CollectionId, null).Id;
+
+            Assert.Equal(new[] { "Coll" }, List(drive.Fs, drive.Path()));
+            Assert.Equal(new[] { "cloud.txt", "Gone", "Many" }, List(drive.Fs, drive.Path("Coll")));
+            Until(() => List(drive.Fs, drive.Path("Coll", "Many")).Count == 501);
+
+            kernel.Get<IFolderRestClient>().DeleteFolder(drive.UserId, goneId);
+            var watch = Stopwatch.StartNew();
+            Assert.Empty(List(drive.Fs, drive.Path("Coll", "Gone")));
+            Assert.True(watch.Elapsed < Constants.BackgroundContentLoadingTimeout);
         }
 
         [Fact]

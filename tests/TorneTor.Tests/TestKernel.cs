@@ -110,12 +110,12 @@ namespace TorneTor.Tests
         /// <summary>
         /// Uploads a document to the server as the given user, into a collection and optionally a folder.
         /// </summary>
-        public string UploadToServer(string userId, string name, string content, string collectionId, string folderId = null)
+        public string UploadToServer(string userId, string name, string content, string collectionId, string folderId = null, DateTime? versionDate = null)
         {
             var file = Path.Combine(DataRoot, Guid.NewGuid().ToString("N"));
             File.WriteAllText(file, content);
             var folderIds = folderId == null ? null : new List<string> { folderId };
-            return Get<IDocumentsRestClient>().UploadDocument(userId, name, file, null, new List<string> { collectionId }, folderIds, false, CancellationToken.None).Id;
+            return Get<IDocumentsRestClient>().UploadDocument(userId, name, file, versionDate, new List<string> { collectionId }, folderIds, false, CancellationToken.None).Id;
         }
 
         /// <summary>

@@ -183,9 +183,10 @@ namespace TorneTor.FileSystem
             {
                 LoadContentFromServer(context);
             }
-            catch (FolderParentNotFoundException) when (context.Parent.FileType == RegistryType.FOLDER)
+            catch (FolderParentNotFoundException e) when (context.Parent.FileType == RegistryType.FOLDER)
             {
                 logger.ErrorFormat("Folder parent '{0}' cannot be found.", context.Parent.BackendId);
+                context.CompletionSource.TrySetException(e);
                 fileSystemResource.DeleteFolder(context.Parent, useLostFound: true);
             }
             catch (OperationCanceledException)
@@ -197,8 +198,9 @@ namespace TorneTor.FileSystem
             catch (Exception e)
             {
                 // The context is still removed after logging, so the fetch is not retried unless
-                // the folder is requested again.
+                // the folder is requested again; its waiters get the failure.
                 logger.ErrorFormat("Error while fetching folder content for '{0}' ('{1}'): {2}", context.Parent.BackendId, Obfuscator.Path(context.Parent.FilePath), e);
+                context.CompletionSource.TrySetException(e);
             }
             finally
             {
@@ -294,7 +296,9 @@ namespace TorneTor.FileSystem
 
         private void LoadDocuments(BackgroundFetchContext context)
         {
-            // Cancellation is checked before the first page and after every stored batch.
+            // Cancellation is checked before the first page and after every stored batch. The
+            // paging position moves on only once the whole page is stored, so a cancelled page is
+            // fetched again.
             cancellationTokenSource.Token.ThrowIfCancellationRequested();
             List<DocumentSyncMetadata> lastDocumentsBatch;
             do
@@ -306,9 +310,9 @@ namespace TorneTor.FileSystem
                 foreach (var documentBatch in lastDocumentsBatch.Batch(DB_INSERTION_BATCH_SIZE))
                 {
                     StoreDocuments(context.UserId, context.CollectionId, context.FolderId, documentBatch.ToList());
-                    UpdateContext(context, lastDocumentsBatch.Count, GetSecondLastVersionDate(lastDocumentsBatch));
                     cancellationTokenSource.Token.ThrowIfCancellationRequested();
                 }
+                UpdateContext(context, lastDocumentsBatch.Count, GetSecondLastVersionDate(lastDocumentsBatch));
             }
             while (lastDocumentsBatch.Count == 500 && context.LastDocumentIndex < MAX_CLOUD_DOCUMENTS);
         }
@@ -321,7 +325,7 @@ namespace TorneTor.FileSystem
         /// </summary>
         private static DateTime? GetSecondLastVersionDate<T>(List<T> fetchedDocuments) where T : IDocumentBasicMetadata
         {
-            return fetchedDocuments.Select(a => a.VersionDate).Reverse().Distinct().Skip(1).FirstOrDefault();
+            return fetchedDocuments.Select(a => (DateTime?)a.VersionDate).Reverse().Distinct().Skip(1).FirstOrDefault();
         }
 
         private void StoreDocuments(string userId, string collectionId, string folderId, List<DocumentSyncMetadata> documents)
