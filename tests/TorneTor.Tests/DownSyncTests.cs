@@ -82,6 +82,33 @@ namespace TorneTor.Tests
         }
 
         [Fact]
+        public void FoldersSwappingNamesOnTheServerKeepTheirOwnDocuments()
+        {
+            var user = kernel.SignInNewUser(Password);
+            var collectionId = kernel.Get<ICollectionsRestClient>().CreateCollection(user.Id, "Pairs").Id;
+            ChooseForSync(user, collectionId);
+            var folders = kernel.Get<IFoldersRestClient>();
+            var leftId = folders.CreateFolder(user.Id, "Left", collectionId, null).Id;
+            var rightId = folders.CreateFolder(user.Id, "Right", collectionId, null).Id;
+            kernel.UploadToServer(user.Id, "l.txt", "l", collectionId, leftId);
+            kernel.UploadToServer(user.Id, "r.txt", "r", collectionId, rightId);
+            RunSync();
+
+            var folder = kernel.Get<IFolderRestClient>();
+            folder.RenameFolder(user.Id, leftId, "Middle");
+            folder.RenameFolder(user.Id, rightId, "Left");
+            folder.RenameFolder(user.Id, leftId, "Right");
+            RunSync();
+
+            // A rename onto the other's name is refused before anything is moved.
+            var registry = kernel.Get<RegistryPersistence>();
+            foreach (var (folderId, document) in new[] { (leftId, "l.txt"), (rightId, "r.txt") })
+            {
+                Assert.Equal(new[] { document }, registry.LoadByParentId(registry.LoadByBackendId(folderId).Single().Id).Select(e => e.FileName));
+            }
+        }
+
+        [Fact]
         public void ChoosingACollectionSyncsItsContentAndUnchoosingRemovesTheLocalCopy()
         {
             var user = kernel.SignInNewUser(Password);

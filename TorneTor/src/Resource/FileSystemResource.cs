@@ -310,6 +310,16 @@ namespace TorneTor.Resource
 
         public void MergeFolder(RegistryEntry registryEntry, RegistryEntry targetRegistry)
         {
+            // This check runs before any child is moved, so a refused merge leaves both folders
+            // as they were.
+            if (targetRegistry.BackendId != null && targetRegistry.BackendId != registryEntry.BackendId)
+            {
+                logger.ErrorFormat("Cannot move folder '{0}' to '{1}' as both folders are synced with different ids.",
+                    Obfuscator.Path(registryEntry.FilePath),
+                    Obfuscator.Path(targetRegistry.FilePath));
+                throw new System.InvalidOperationException("Folder cannot be moved");
+            }
+
             // The children are copied to a list first because moving them changes the parent query
             // while it is being enumerated.
             foreach (RegistryEntry childEntry in registryPersistence.LoadByParentId(registryEntry.Id).ToList())
@@ -328,16 +338,6 @@ namespace TorneTor.Resource
                 {
                     logger.WarnFormat("Cannot move unknown registry type with id '{0}'.", childEntry.Id);
                 }
-            }
-
-            // This check runs only after the children have been moved, so when it throws, those
-            // moves have already been committed.
-            if (targetRegistry.BackendId != null && targetRegistry.BackendId != registryEntry.BackendId)
-            {
-                logger.ErrorFormat("Cannot move folder '{0}' to '{1}' as both folders are synced with different ids.",
-                    Obfuscator.Path(registryEntry.FilePath),
-                    Obfuscator.Path(targetRegistry.FilePath));
-                throw new System.InvalidOperationException("Folder cannot be moved");
             }
 
             dbExecutor.Transactional(() =>
