@@ -399,11 +399,10 @@ namespace TorneTor.Resource
             {
                 if (!AppEnvironmentUtils.IsUseCloudViewFlagSetInRegistry)
                 {
-                    // Unlike the rate limits, the store is written and listeners are told before
-                    // the cache is updated. A listener reading UseCloudView during the notice may
-                    // still see the old value once it has been cached.
-                    SetValue(settingsPersistence, USE_CLOUD_VIEW, value);
+                    // As with the rate limits, the cache is set before the write so that a
+                    // listener called from SetValue already reads the new value.
                     showRemoteElements = value;
+                    SetValue(settingsPersistence, USE_CLOUD_VIEW, value);
                 }
             }
         }
