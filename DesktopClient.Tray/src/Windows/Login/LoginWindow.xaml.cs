@@ -59,6 +59,7 @@ namespace DesktopClient.Tray.Windows.Login
                 totpForm.AuthenticateCallback = totp => AuthenticateTotp(e.Context, email, totp);
                 Dispatcher.Invoke(new Action(() =>
                 {
+                    totpForm.SetEnabled();
                     totpForm.Visibility = Visibility.Visible;
                     loginForm.Visibility = Visibility.Hidden;
                 }));
