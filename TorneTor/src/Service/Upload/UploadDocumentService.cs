@@ -362,8 +362,8 @@ namespace TorneTor.Service.Upload
                 // A document without a backend id is only marked as moved in the registry.
                 MoveSameTenants(entry, GetDestinationFolderId(entry));
             }
-            // The entry is also marked as moved when MoveSameTenants reverts the move or logs a
-            // failure. Only the TemporaryException skips it.
+            // The entry is also marked as moved when MoveSameTenants reverts the move. A failed
+            // move call or the TemporaryException skips it, so the move is tried again.
             dbExecutor.Execute((RegistryPersistence p) =>
             {
                 p.MarkAsMoved(entry.Id, entry.ParentId);
@@ -406,6 +406,7 @@ namespace TorneTor.Service.Upload
                         entry.PrevCollectionId,
                         entry.PrevFolderId,
                         ex);
+                    throw;
                 }
             }
             else
