@@ -100,12 +100,21 @@ namespace TorneTor.Tests
             folder.RenameFolder(user.Id, leftId, "Right");
             RunSync();
 
-            // A rename onto the other's name is refused before anything is moved.
+            // A rename onto the other's name is refused before anything is moved, and waits.
             var registry = kernel.Get<RegistryPersistence>();
             foreach (var (folderId, document) in new[] { (leftId, "l.txt"), (rightId, "r.txt") })
             {
                 Assert.Equal(new[] { document }, registry.LoadByParentId(registry.LoadByBackendId(folderId).Single().Id).Select(e => e.FileName));
             }
+
+            // Until the clash is gone on the server.
+            folder.RenameFolder(user.Id, leftId, "East");
+            folder.RenameFolder(user.Id, rightId, "West");
+            RunSync();
+
+            var root = registry.LoadCollectionById(collectionId).FilePath;
+            Assert.Equal("l", Content(Path.Combine(root, "East", "l.txt")));
+            Assert.Equal("r", Content(Path.Combine(root, "West", "r.txt")));
         }
 
         [Fact]
